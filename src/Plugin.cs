@@ -336,7 +336,7 @@ public sealed class Plugin : BaseUnityPlugin
     /// </summary>
     private void OnDestroy()
     {
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(Guid);
         // A null shader means Awake returned before Apply ever changed the deferred settings.
         if (_shader == null) return;
         GraphicsSettings.SetCustomShader(BuiltinShaderType.DeferredShading, _original);

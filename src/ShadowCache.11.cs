@@ -15,7 +15,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
-using Service;
 using UnityEngine;
 using UnityEngine.Rendering;
 

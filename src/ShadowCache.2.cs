@@ -692,8 +692,8 @@ namespace GaldaTro
         /// </summary>
         private void TierFaceOnePass(Tracked t, int face, bool rendering)
         {
-            int slice = rendering ? t.RenderTier : _mapTier[t.Slot];
-            int cube = rendering ? t.RenderCube : _mapCube[t.Slot];
+            int slice = rendering ? t.RenderTier : (int)_mapTier[t.Slot];
+            int cube = rendering ? t.RenderCube : (int)_mapCube[t.Slot];
             if (slice < 0 || cube < 0)
             {
                 return;

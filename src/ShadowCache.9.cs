@@ -545,7 +545,7 @@ namespace GaldaTro
                 {
                     RenderNow(pick); burst += 5;
                 }
-                else { Timing.Count(pick.Ready ? Timing.Part.OnlineFace : Timing.Part.SingleFace); RenderFace(pick); }
+                else { Timing.Count(pick.Ready ? Timing.Part.Redraw : Timing.Part.SingleFace); RenderFace(pick); }
                 // While loading, up to six single faces run before a yield. Because an urgent full
                 // map adds 5, the increment here brings burst to 6, so that map is the last work
                 // before the yield.
