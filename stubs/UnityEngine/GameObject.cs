@@ -87,10 +87,13 @@ namespace UnityEngine
         }
 
         /// <summary>A deep copy: children and components, with references inside the copied tree pointed at the copies.</summary>
-        internal override Object Clone()
+        internal override Object Clone() => CloneAt(transform.position, transform.rotation);
+        internal GameObject CloneAt(Vector3 position, Quaternion rotation)
         {
             var map = new Dictionary<Object, Object>();
             var copy = CloneTree(this, null, map);
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
             foreach (var c in map.Values.OfType<Component>()) Remap(c, map);
             foreach (var g in copy.Subtree())
                 if (g.activeInHierarchy)

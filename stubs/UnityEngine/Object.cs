@@ -35,6 +35,8 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)original.Clone();
+        /// <summary>A copy of the game object placed there before its scripts wake.</summary>
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) => original.CloneAt(position, rotation);
         /// <summary>A copy of the object: a GameObject with its children and components, or a shallow copy.</summary>
         internal virtual Object Clone()
         {

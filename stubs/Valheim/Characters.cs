@@ -50,9 +50,7 @@ public class Player : Humanoid
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
     {
         if (piece == null) return false;
-        GameObject made = Object.Instantiate(piece.gameObject);
-        made.transform.position = pos;
-        made.transform.rotation = rot;
+        Object.Instantiate(piece.gameObject, pos, rot);
         return true;
     }
 }

@@ -210,9 +210,7 @@ public class EffectList
         foreach (EffectData effect in m_effectPrefabs)
         {
             if (effect == null || !effect.m_enabled || effect.m_prefab == null) continue;
-            GameObject go = Object.Instantiate(effect.m_prefab);
-            go.transform.position = basePos;
-            go.transform.rotation = baseRot;
+            GameObject go = Object.Instantiate(effect.m_prefab, basePos, baseRot);
             if (baseParent != null) go.transform.SetParent(baseParent, true);
             go.transform.localScale = go.transform.localScale * scale;
             made.Add(go);
