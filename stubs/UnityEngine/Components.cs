@@ -35,7 +35,7 @@ namespace UnityEngine
         public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None).OrderBy(c => c.depth).FirstOrDefault();
 
         private Matrix4x4? _projection, _worldToCamera;
-        private readonly Attached<CameraEvent> _buffers = new();
+        private Attached<CameraEvent> _buffers = new();
 
         public float depth { get; set; }
         public float fieldOfView { get; set; } = 60f;
@@ -70,11 +70,13 @@ namespace UnityEngine
         /// <summary>Every event with its buffers, for the host to show.</summary>
         public IEnumerable<(CameraEvent evt, CommandBuffer buffer)> commandBuffers => _buffers.list.ToList();
         internal void RunBuffers() => _buffers.Run();
+        /// <summary>A copy holds no command buffers, as they aren't part of the object.</summary>
+        internal override Component CopyForClone() { var copy = (Camera)base.CopyForClone(); copy._buffers = new(); return copy; }
     }
 
     public sealed class Light : Behaviour
     {
-        private readonly Attached<LightEvent> _buffers = new();
+        private Attached<LightEvent> _buffers = new();
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float intensity { get; set; } = 1f;
@@ -92,6 +94,8 @@ namespace UnityEngine
         public CommandBuffer[] GetCommandBuffers(LightEvent evt) => _buffers.Get(evt);
         public IEnumerable<(LightEvent evt, CommandBuffer buffer)> commandBuffers => _buffers.list.ToList();
         internal void RunBuffers() => _buffers.Run();
+        /// <summary>A copy holds no command buffers, as they aren't part of the object.</summary>
+        internal override Component CopyForClone() { var copy = (Light)base.CopyForClone(); copy._buffers = new(); return copy; }
     }
 
     public sealed class Mesh : Object
@@ -135,7 +139,7 @@ namespace UnityEngine
     {
         private Bounds? _bounds;
         private Material[] _materials = new Material[0];
-        private readonly Dictionary<string, float> _block = new();
+        private Dictionary<string, float> _block = new();
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -147,6 +151,8 @@ namespace UnityEngine
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(_materials); }
         public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.Clear(); foreach (var (k, v) in _block) properties.SetFloat(k, v); }
         public void SetPropertyBlock(MaterialPropertyBlock properties) { _block.Clear(); foreach (var (k, v) in properties.values) _block[k] = v; }
+        /// <summary>A copy has its own property block.</summary>
+        internal override Component CopyForClone() { var copy = (Renderer)base.CopyForClone(); copy._block = new(_block); return copy; }
 
         /// <summary>The mesh's bounds carried into the world, unless set.</summary>
         public Bounds bounds { get => _bounds ?? WorldBounds(LocalMesh?.bounds ?? new Bounds(Vector3.zero, Vector3.zero), transform.localToWorldMatrix); set => _bounds = value; }
@@ -221,13 +227,28 @@ namespace UnityEngine
         internal override Bounds Local => sharedMesh?.bounds ?? base.Local;
     }
 
+    /// <summary>
+    /// Falls asleep once its pose has stayed still for SleepDelay seconds (the physics engine's
+    /// wake counter), or at once through Sleep; moving it or WakeUp wakes it.
+    /// </summary>
     public sealed class Rigidbody : Component
     {
-        private bool _sleeping;
+        internal const float SleepDelay = 0.4f;
+        private bool _slept;
+        private float _stillSince;
+        private Vector3 _position;
+        private Quaternion _rotation;
         public bool isKinematic { get; set; }
-        public bool IsSleeping() => _sleeping;
-        public void Sleep() => _sleeping = true;
-        public void WakeUp() => _sleeping = false;
+        public bool IsSleeping()
+        {
+            var p = transform.position;
+            var r = transform.rotation;
+            if (!p.Equals(_position) || !r.Equals(_rotation)) { _position = p; _rotation = r; _slept = false; _stillSince = Time.time; }
+            return _slept || Time.time - _stillSince >= SleepDelay;
+        }
+        public void Sleep() { IsSleeping(); _slept = true; }
+        public void WakeUp() { IsSleeping(); _slept = false; _stillSince = Time.time; }
+        internal override void Added() { _position = transform.position; _rotation = transform.rotation; _stillSince = Time.time; }
     }
 
     public struct AnimatorStateInfo
@@ -235,20 +256,27 @@ namespace UnityEngine
         public float normalizedTime { get; internal set; }
     }
 
-    /// <summary>Integer parameters as set; a change starts a 0.25 s transition into a state one second long.</summary>
+    /// <summary>
+    /// Integer parameters as set; a change starts a 0.25 s transition into a state one second long.
+    /// The first state plays from when the animator was added, without a transition.
+    /// </summary>
     public class Animator : Behaviour
     {
-        private readonly Dictionary<string, int> _ints = new();
+        private Dictionary<string, int> _ints = new();
         private float _changed = float.NegativeInfinity;
+        private float _entered;
         public AnimatorCullingMode cullingMode { get; set; }
         public int GetInteger(string name) => _ints.TryGetValue(name, out var v) ? v : 0;
         public void SetInteger(string name, int value)
         {
-            if (GetInteger(name) != value) _changed = Time.time;
+            if (GetInteger(name) != value) _changed = _entered = Time.time;
             _ints[name] = value;
         }
         public bool IsInTransition(int layerIndex) => Time.time - _changed < 0.25f;
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new() { normalizedTime = Time.time - _changed };
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new() { normalizedTime = Time.time - _entered };
+        internal override void Added() => _entered = Time.time;
+        /// <summary>A copy has its own parameters.</summary>
+        internal override Component CopyForClone() { var copy = (Animator)base.CopyForClone(); copy._ints = new(_ints); return copy; }
     }
     public sealed class Animation : Behaviour { }
 

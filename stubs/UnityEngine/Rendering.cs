@@ -34,7 +34,13 @@ namespace UnityEngine
         private static readonly Dictionary<string, object> s_globals = new();
         private static readonly HashSet<string> s_keywords = new();
 
-        internal Shader(string name) => this.name = name;
+        /// <summary>Passes a bundle's placeholder shader has: as many as the mod's compiled shaders use.</summary>
+        internal const int CompiledPasses = 6;
+        /// <summary>A bundle's placeholder stands for a compiled shader; Find's are the game's, one unnamed pass each.</summary>
+        private readonly bool _compiled;
+        private readonly List<string> _properties = new(), _passes = new();
+
+        internal Shader(string name, bool compiled = false) { this.name = name; _compiled = compiled; }
 
         /// <summary>The one shader of that name, created the first time it is asked for.</summary>
         public static Shader Find(string name)
@@ -44,9 +50,19 @@ namespace UnityEngine
         }
 
         public bool isSupported => true;
-        /// <summary>A placeholder has one unnamed pass.</summary>
-        public int passCount => 1;
-        public int FindPropertyIndex(string propertyName) => -1;
+        /// <summary>A game shader has one unnamed pass; a bundle's placeholder has the passes of the compiled shader.</summary>
+        public int passCount => _compiled ? CompiledPasses : 1;
+        /// <summary>A bundle's placeholder holds every property the project names: a stable index per name, 0, 1, 2... in the order asked; a game shader none (-1).</summary>
+        public int FindPropertyIndex(string propertyName) => Named(_properties, propertyName);
+        /// <summary>Likewise every named pass of a bundle's placeholder, numbered in the order asked among its passes.</summary>
+        internal int FindPass(string passName) => Math.Min(Named(_passes, passName), passCount - 1);
+        private int Named(List<string> names, string name)
+        {
+            if (!_compiled || string.IsNullOrEmpty(name)) return -1;
+            int i = names.IndexOf(name);
+            if (i < 0) { names.Add(name); i = names.Count - 1; }
+            return i;
+        }
 
         public static int PropertyToID(string name)
         {
@@ -104,8 +120,8 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public int passCount => shader?.passCount ?? 0;
-        /// <summary>No named passes.</summary>
-        public int FindPass(string passName) => -1;
+        /// <summary>The shader's pass of that name, or -1.</summary>
+        public int FindPass(string passName) => shader?.FindPass(passName) ?? -1;
         /// <summary>-1 means "from the shader", which reads as 2000.</summary>
         public int renderQueue { get => _queue == -1 ? 2000 : _queue; set => _queue = value; }
 
@@ -302,7 +318,7 @@ namespace UnityEngine
                 int sp = line.IndexOf(' ');
                 if (sp < 0) continue;
                 string kind = line.Substring(0, sp), name = line.Substring(sp + 1).Trim();
-                if (kind == "shader") bundle._assets.Add(new Shader(name));
+                if (kind == "shader") bundle._assets.Add(new Shader(name, true));
                 else if (kind == "compute") bundle._assets.Add(new ComputeShader(name));
             }
             return bundle._assets.Count > 0 ? bundle : null;
@@ -404,10 +420,10 @@ namespace UnityEngine.Rendering
         private readonly List<(ComputeBuffer src, int size, Action<AsyncGPUReadbackRequest> callback)> _readbacks = new();
 
         public string name { get; set; }
-        /// <summary>The recorded commands, one method name each.</summary>
+        /// <summary>The recorded commands: the method name, and for a few what they act on.</summary>
         public IReadOnlyList<string> commands => _commands;
 
-        private void R([CallerMemberName] string method = null) => _commands.Add(method);
+        private void R(string detail = null, [CallerMemberName] string method = null) => _commands.Add(detail == null ? method : method + " " + detail);
 
         public void Clear() { _commands.Clear(); _readbacks.Clear(); }
         public void Release() => Clear();
@@ -436,7 +452,7 @@ namespace UnityEngine.Rendering
         public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) => R();
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) => R();
         public void DrawProcedural(Matrix4x4 matrix, Material material, int shaderPass, MeshTopology topology, int vertexCount) => R();
-        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) => R();
+        public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) => R(renderer == null ? "none" : renderer.name);
         public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, string name, ComputeBuffer buffer) => R();
         public void SetComputeBufferParam(ComputeShader computeShader, int kernelIndex, int nameID, ComputeBuffer buffer) => R();
         public void SetComputeFloatParam(ComputeShader computeShader, int nameID, float val) => R();
@@ -450,7 +466,7 @@ namespace UnityEngine.Rendering
         public void SetComputeVectorParam(ComputeShader computeShader, string name, Vector4 val) => R();
         public void SetGlobalBuffer(int nameID, ComputeBuffer value) => R();
         public void SetGlobalDepthBias(float bias, float slopeBias) => R();
-        public void SetGlobalFloat(int nameID, float value) => R();
+        public void SetGlobalFloat(int nameID, float value) => R(Shader.NameOfId(nameID) + " " + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
         public void SetGlobalMatrix(int nameID, Matrix4x4 value) => R();
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) => R();
         public void SetGlobalTexture(int nameID, RenderTargetIdentifier value, RenderTextureSubElement element) => R();

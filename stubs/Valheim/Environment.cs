@@ -65,11 +65,29 @@ public class EnvMan : MonoBehaviour
 
 public class Hud : MonoBehaviour
 {
+    /// <summary>Seconds the loading screen takes to fade in or out.</summary>
+    private const float FadeDuration = 1f;
+
     public static Hud instance;
     public CanvasGroup m_loadingScreen;
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
+
+    /// <summary>
+    /// As the game: the loading screen shows and fades in while there is no spawned local player,
+    /// the player teleports or waits to respawn; otherwise it fades out and then hides.
+    /// </summary>
+    private void Update()
+    {
+        if (m_loadingScreen == null) return;
+        Player player = Player.m_localPlayer;
+        bool show = player == null || !player.m_spawned || player.IsTeleporting() || (Game.instance != null && Game.instance.WaitingForRespawn());
+        GameObject screen = m_loadingScreen.gameObject;
+        if (show && screen != gameObject) screen.SetActive(true);
+        m_loadingScreen.alpha = Mathf.MoveTowards(m_loadingScreen.alpha, show ? 1f : 0f, Time.deltaTime / FadeDuration);
+        if (!show && m_loadingScreen.alpha <= 0f && screen != gameObject) screen.SetActive(false);
+    }
 }
 
 public class Game : MonoBehaviour

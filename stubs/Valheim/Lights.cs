@@ -71,7 +71,8 @@ public class LightFlicker : MonoBehaviour
 }
 
 /// <summary>
-/// Every second, turns the light's shadows off beyond m_shadowDistance (when m_shadowLod) and
+/// Every second, turns the light's shadows off (strength 0) beyond m_shadowDistance and back on at
+/// full strength within it (when m_shadowLod), and
 /// fades its range out towards m_lightDistance, switching it off beyond (when m_lightLod).
 /// </summary>
 public class LightLod : MonoBehaviour
@@ -116,7 +117,11 @@ public class LightLod : MonoBehaviour
                     if (on) m_light.range = m_baseRange * Mathf.Clamp01((m_lightDistance - distance) / (0.2f * m_lightDistance));
                 }
                 if (m_shadowLod)
-                    m_light.shadows = distance < m_shadowDistance ? m_baseShadows : LightShadows.None;
+                {
+                    bool shadowed = distance < m_shadowDistance;
+                    m_light.shadows = shadowed ? m_baseShadows : LightShadows.None;
+                    m_light.shadowStrength = shadowed ? 1f : 0f;
+                }
             }
             yield return new WaitForSeconds(1f);
         }
