@@ -314,7 +314,9 @@ public sealed class Host
                     var ps = new GameObject(fall);
                     ps.transform.SetParent(go.transform, false);
                     ps.AddComponent<ParticleSystem>();
-                    ps.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Custom/LitParticles")) { name = fall };
+                    var flakes = new Material(Shader.Find("Custom/LitParticles")) { name = fall };
+                    flakes.SetFloat("_LightNormalFactor", 0f);
+                    ps.AddComponent<ParticleSystemRenderer>().sharedMaterial = flakes;
                     ps.SetActive(false);
                 }
                 break;
