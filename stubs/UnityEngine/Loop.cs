@@ -144,7 +144,7 @@ namespace UnityEngine
             c.destroyed = true;
         }
 
-        /// <summary>Unloads everything: every game object goes (with its messages), and the global GPU state is cleared.</summary>
+        /// <summary>Unloads everything: every game object goes (with its messages), and the global GPU state is cleared; static callbacks stay, as across a scene load.</summary>
         public static void Reset()
         {
             foreach (var g in GameObject.All.Where(g => g.transform.parent == null).ToList()) Destroy(g);
@@ -154,8 +154,6 @@ namespace UnityEngine
             GraphicsSettings.Reset();
             AsyncGPUReadback.Reset();
             GUI.ResetBox();
-            Camera.onPreCull = null;
-            Camera.onPreRender = null;
         }
     }
 }
