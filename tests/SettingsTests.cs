@@ -111,12 +111,17 @@ public class PerformanceSettingsTests
     }
 
     [Fact]
-    public void SkipHiddenPiecesAttachesTheOcclusionPass()
+    public void SkipHiddenPiecesAttachesTheOcclusionPassAndShowsEveryPieceWhenOff()
     {
         using var game = new Game();
-        game.Run("frames 1");
+        game.Run("player 0 0 0", "spawn wall north 0 0 6", "frames 2");
         Assert.Contains(game.Host.Camera.GetCommandBuffers(CameraEvent.AfterEverything), b => b.name.Contains("occlusion"));
+        // Nothing is drawn here, so no GPU answer ever says a piece is hidden: the piece is hidden as an answer would.
+        typeof(Occlusion).GetMethod("Hide", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { 0 });
+        var wall = game.Host.Named["north"].GetComponentInChildren<MeshRenderer>();
+        Assert.Equal(ShadowCastingMode.ShadowsOnly, wall.shadowCastingMode);
         game.Run("set 3 - Performance/Skip hidden pieces false", "frames 1");
         Assert.Empty(game.Host.Camera.GetCommandBuffers(CameraEvent.AfterEverything));
+        Assert.Equal(ShadowCastingMode.On, wall.shadowCastingMode);
     }
 }
