@@ -264,7 +264,11 @@ public sealed class Host
                 piece = false;
                 go.layer = LayerMask.NameToLayer("static_solid");
                 for (var i = 0; i < 4; i++)
-                    Part(go, $"area {i}", new Vector3(i % 2 - 0.5f, 0.5f + i / 2, 0f), Vector3.one).layer = go.layer;
+                {
+                    var area = Part(go, $"area {i}", new Vector3(i % 2 - 0.5f, 0.5f + i / 2, 0f), Vector3.one);
+                    area.layer = go.layer;
+                    area.AddComponent<BoxCollider>();
+                }
                 go.AddComponent<MineRock5>();
                 go.AddComponent<ZNetView>();
                 break;
@@ -363,7 +367,6 @@ public sealed class Host
             case "piece": Get<ItemDrop>(go).MakePiece(); break;
             case "on" or "off" when go.TryGetComponent<Smelter>(out var smelter): smelter.m_processing = action == "on"; break;
             case "on" or "off": EnvMan.instance.SetWeatherParticles(action == "on" ? Systems(go) : null); break;
-            case "mine" when go.TryGetComponent<MineRock>(out var ore): ore.RPC_Hide(0L, (int)Num(value, 0)); break;
             case "mine": Get<MineRock5>(go).RPC_SetAreaHealth(0L, (int)Num(value, 0), 0f); break;
             case "dig":
                 Get<TerrainComp>(go).DoOperation(go.transform.position,
