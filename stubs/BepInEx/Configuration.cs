@@ -27,8 +27,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other is not null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public static bool operator ==(ConfigDefinition a, ConfigDefinition b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ConfigDefinition a, ConfigDefinition b) => !(a == b);
         public override string ToString() => Section + "." + Key;
     }
 
@@ -53,7 +51,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
         /// <summary>The nearest accepted value.</summary>
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The comment line written above the setting.</summary>
         public abstract string ToDescriptionString();
     }
@@ -74,7 +71,6 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value)
             => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString()
             => $"# Acceptable value range: From {Convert.ToString(MinValue, CultureInfo.InvariantCulture)} to {Convert.ToString(MaxValue, CultureInfo.InvariantCulture)}";
     }
@@ -189,9 +185,6 @@ namespace BepInEx.Configuration
         /// <summary>Values read from the file that no Bind has claimed; written back by Save.</summary>
         private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
-        /// <summary>Every bound setting, in bind order.</summary>
-        public IEnumerable<ConfigDefinition> Keys => _entries.Keys.ToList();
-
         /// <summary>The bound entry at section and key; KeyNotFoundException when not bound.</summary>
         public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
 
@@ -216,14 +209,14 @@ namespace BepInEx.Configuration
         }
 
         /// <summary>
-        /// Writes a header, then each section in order of first appearance: its bound entries with
+        /// Writes a header, then each section in name order: its bound entries with
         /// their description, type, default and range comments, then its orphans.
         /// </summary>
         public void Save()
         {
             var text = new StringBuilder();
             text.AppendLine("## Settings file for " + Path.GetFileNameWithoutExtension(ConfigFilePath)).AppendLine();
-            foreach (var section in _sections)
+            foreach (var section in _sections.OrderBy(s => s, StringComparer.Ordinal))
             {
                 var entries = _entries.Values.Where(e => e.Definition.Section == section).ToList();
                 var orphans = OrphanedEntries.Where(o => o.Key.Section == section).ToList();

@@ -9,7 +9,7 @@ namespace BepInEx.Logging
 {
     /// <summary>How serious a log line is.</summary>
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { None = 0, Error = 2, Warning = 4, Info = 16 }
 
     /// <summary>A log source: each line is "[Level  :    Source] text".</summary>
     public class ManualLogSource
@@ -41,11 +41,8 @@ namespace BepInEx.Logging
             LogEvent?.Invoke(level, text);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -10,11 +10,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward, DeferredLighting, DeferredShading }
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None, Soft }
+    public enum RenderingPath { UsePlayerSettings = -1, VertexLit, DeferredShading }
+    public enum DepthTextureMode { None = 0, Depth = 1 }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     /// <summary>Command buffers kept per event, as cameras and lights hold them.</summary>
     public sealed class Attached<TEvent>
@@ -55,14 +55,12 @@ namespace UnityEngine
             get => _projection ?? Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
             set => _projection = value;
         }
-        public void ResetProjectionMatrix() => _projection = null;
         /// <summary>From the transform (OpenGL convention: the camera looks down -z), unless set.</summary>
         public Matrix4x4 worldToCameraMatrix
         {
             get => _worldToCamera ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
             set => _worldToCamera = value;
         }
-        public void ResetWorldToCameraMatrix() => _worldToCamera = null;
 
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) => _buffers.Add(evt, buffer);
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) => _buffers.Remove(evt, buffer);
@@ -81,7 +79,6 @@ namespace UnityEngine
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1f;
         public float shadowNearPlane { get; set; } = 0.2f;
@@ -107,7 +104,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public int subMeshCount { get; set; } = 1;
         public bool isReadable { get; set; } = true;
-        public int vertexCount => _vertices.Length;
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
@@ -132,7 +128,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -146,11 +141,9 @@ namespace UnityEngine
         public bool isPartOfStaticBatch => false;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
         public Material sharedMaterial { get => _materials.FirstOrDefault(); set => _materials = new[] { value }; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(_materials); }
         public void GetPropertyBlock(MaterialPropertyBlock properties) { properties.Clear(); foreach (var (k, v) in _block) properties.SetFloat(k, v); }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) { _block.Clear(); foreach (var (k, v) in properties.values) _block[k] = v; }
         /// <summary>A copy has its own property block.</summary>
         internal override Component CopyForClone() { var copy = (Renderer)base.CopyForClone(); copy._block = new(_block); return copy; }
 
@@ -229,7 +222,7 @@ namespace UnityEngine
 
     /// <summary>
     /// Falls asleep once its pose has stayed still for SleepDelay seconds (the physics engine's
-    /// wake counter), or at once through Sleep; moving it or WakeUp wakes it.
+    /// wake counter), or at once through Sleep; moving it wakes it.
     /// </summary>
     public sealed class Rigidbody : Component
     {
@@ -247,7 +240,6 @@ namespace UnityEngine
             return _slept || Time.time - _stillSince >= SleepDelay;
         }
         public void Sleep() { IsSleeping(); _slept = true; }
-        public void WakeUp() { IsSleeping(); _slept = false; _stillSince = Time.time; }
         internal override void Added() { _position = transform.position; _rotation = transform.rotation; _stillSince = Time.time; }
     }
 

@@ -12,7 +12,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cube }
 
     public sealed class GameObject : Object
     {
@@ -21,7 +21,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new();
         private bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -67,14 +66,12 @@ namespace UnityEngine
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => transform.GetComponentsInChildren(includeInactive, results);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
 
         /// <summary>A unit primitive with a mesh, a renderer and a box collider.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -143,7 +140,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
 
         /// <summary>Called once when the component joins its game object.</summary>
         internal virtual void Added() { }
@@ -152,7 +148,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Below(includeInactive).SelectMany(g => g.components.OfType<T>()).FirstOrDefault();
@@ -219,8 +214,6 @@ namespace UnityEngine
         }
 
         public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add((methodName, Time.time + time, repeatRate));
-        public void Invoke(string methodName, float time) => invokes.Add((methodName, Time.time + time, -1f));
-        public void CancelInvoke() => invokes.Clear();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -238,8 +231,6 @@ namespace UnityEngine
             return r.handle;
         }
         public void StopCoroutine(string methodName) { foreach (var r in routines.Where(r => r.method == methodName)) r.done = true; }
-        public void StopCoroutine(Coroutine routine) { foreach (var r in routines.Where(r => r.handle == routine)) r.done = true; }
-        public void StopAllCoroutines() { foreach (var r in routines) r.done = true; }
     }
 
     public class YieldInstruction { }
@@ -314,8 +305,6 @@ namespace UnityEngine
                 found = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             return Cache[(type, name)] = found;
         }
-
-        internal static bool Has(MonoBehaviour m, string name) => Find(m.GetType(), name) != null;
 
         internal static void Send(MonoBehaviour m, string name)
         {

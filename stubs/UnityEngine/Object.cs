@@ -10,7 +10,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -31,7 +31,6 @@ namespace UnityEngine
             if (t > 0f) { Loop.Later(t, () => Destroy(obj)); return; }
             Loop.Destroy(obj);
         }
-        public static void DestroyImmediate(Object obj) { if (obj != null) { Loop.Destroy(obj); Loop.Collect(); } }
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)original.Clone();

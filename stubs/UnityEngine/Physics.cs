@@ -23,7 +23,6 @@ namespace UnityEngine
         };
         /// <summary>The layer's index, or -1 when no layer has that name.</summary>
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
     }
 
     public static class Physics
@@ -35,7 +34,6 @@ namespace UnityEngine
                 .Where(c => c.enabled && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore)
                             && c.bounds.SqrDistance(position) <= radius * radius);
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius) => Overlap(position, radius, -5, QueryTriggerInteraction.UseGlobal).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var n = 0;

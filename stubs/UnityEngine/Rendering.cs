@@ -15,16 +15,16 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RFloat = 18, RGBAFloat = 20 }
-    public enum RenderTextureFormat { ARGB32, Depth, ARGBHalf, Shadowmap, RGB565, ARGB4444, ARGB1555, Default, ARGB2101010, DefaultHDR, ARGB64, ARGBFloat, RGFloat, RGHalf, RFloat, RHalf, R8 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum RenderTextureSubElement { Color, Depth, Stencil, Default }
+    public enum TextureFormat { RFloat = 18 }
+    public enum RenderTextureFormat { ARGB32, Depth, Shadowmap, RGFloat, RGHalf, RFloat, R8 }
+    public enum RenderTextureReadWrite { Default, Linear }
+    public enum RenderTextureSubElement { Color, Depth }
     public enum ColorSpace { Gamma, Linear }
-    public enum MeshTopology { Triangles, Quads, Lines, LineStrip, Points }
+    public enum MeshTopology { Triangles }
     public enum CubemapFace { Unknown = -1, PositiveX, NegativeX, PositiveY, NegativeY, PositiveZ, NegativeZ }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleLeft }
 
     public class Shader : Object
     {
@@ -78,8 +78,6 @@ namespace UnityEngine
 
         public static void SetGlobalFloat(int nameID, float value) => s_globals[NameOfId(nameID)] = value;
         public static void SetGlobalFloat(string name, float value) => s_globals[name] = value;
-        public static void SetGlobalInt(int nameID, int value) => s_globals[NameOfId(nameID)] = (float)value;
-        public static void SetGlobalInt(string name, int value) => s_globals[name] = (float)value;
         public static void SetGlobalVector(int nameID, Vector4 value) => s_globals[NameOfId(nameID)] = value;
         public static void SetGlobalMatrix(int nameID, Matrix4x4 value) => s_globals[NameOfId(nameID)] = value;
         public static void SetGlobalTexture(int nameID, Texture value) => s_globals[NameOfId(nameID)] = value;
@@ -88,12 +86,9 @@ namespace UnityEngine
         public static void SetGlobalVectorArray(int nameID, Vector4[] values) => s_globals[NameOfId(nameID)] = values?.ToArray();
 
         public static float GetGlobalFloat(string name) => s_globals.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public static Vector4 GetGlobalVector(string name) => s_globals.TryGetValue(name, out var v) && v is Vector4 f ? f : default;
-        public static Texture GetGlobalTexture(string name) => s_globals.TryGetValue(name, out var v) ? v as Texture : null;
 
         public static void EnableKeyword(string keyword) => s_keywords.Add(keyword);
         public static void DisableKeyword(string keyword) => s_keywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => s_keywords.Contains(keyword);
 
         internal static void ResetGlobals() { s_globals.Clear(); s_keywords.Clear(); }
     }
@@ -129,8 +124,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOfId(nameID), value);
         public float GetFloat(string name) => _values.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public float GetFloat(int nameID) => GetFloat(Shader.NameOfId(nameID));
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => _values[name] = value;
         public Texture GetTexture(string name) => _values.TryGetValue(name, out var v) ? v as Texture : null;
         /// <summary>True when the material holds a value of that name.</summary>
@@ -143,7 +136,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => _tags.TryGetValue(tag, out var v) ? v : defaultValue;
         public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
@@ -153,9 +145,7 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, float> _floats = new();
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out var v) ? v : 0f;
         public void Clear() => _floats.Clear();
-        internal IReadOnlyDictionary<string, float> values => _floats;
     }
 
     public class Texture : Object
@@ -219,12 +209,11 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         { this.width = width; this.height = height; _pixels = new Color[Math.Max(0, width * height)]; }
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     /// <summary>A GPU buffer kept as bytes; not a UnityEngine.Object.</summary>
-    public sealed class ComputeBuffer : IDisposable
+    public sealed class ComputeBuffer
     {
         private byte[] _data;
 
@@ -233,7 +222,6 @@ namespace UnityEngine
         public int stride { get; }
         public bool IsValid() => _data != null;
         public void Release() => _data = null;
-        public void Dispose() => Release();
 
         public void SetData(Array data) => SetData(data, 0, 0, data.Length);
         /// <summary>Copies count elements; both start indices count in elements of the managed array's type.</summary>
@@ -241,11 +229,6 @@ namespace UnityEngine
         {
             int size = ElementSize(data);
             Bytes(data).Slice(managedBufferStartIndex * size, count * size).CopyTo(_data.AsSpan(computeBufferStartIndex * size));
-        }
-        public void GetData(Array data)
-        {
-            var dst = Bytes(data);
-            _data.AsSpan(0, Math.Min(_data.Length, dst.Length)).CopyTo(dst);
         }
 
         private static int ElementSize(Array a) => RuntimeHelpers.SizeOf(a.GetType().GetElementType().TypeHandle);
@@ -365,32 +348,21 @@ namespace UnityEngine
         internal static void ResetBox() => lastBoxText = null;
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
-    }
+    public static class Debug { }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum BuiltinRenderTextureType { CurrentActive = 1, CameraTarget = 2, Depth = 3, DepthNormals = 4, GBuffer0 = 10, GBuffer1, GBuffer2, GBuffer3, Reflections, MotionVectors, ResolvedDepth }
+    public enum BlendMode { Zero, One, DstColor }
+    public enum BuiltinRenderTextureType { CurrentActive = 1, CameraTarget = 2, GBuffer2, ResolvedDepth }
     public enum BuiltinShaderMode { Disabled, UseBuiltin, UseCustom }
-    public enum BuiltinShaderType { DeferredShading, DeferredReflections, LegacyDeferredLighting, ScreenSpaceShadows, DepthNormals, MotionVectors, LightHalo, LensFlare }
-    public enum CameraEvent
-    {
-        BeforeDepthTexture, AfterDepthTexture, BeforeGBuffer, AfterGBuffer, BeforeLighting, AfterLighting, BeforeFinalPass,
-        AfterFinalPass, BeforeForwardOpaque, AfterForwardOpaque, BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox,
-        AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha, BeforeImageEffects, AfterImageEffects, AfterEverything,
-        BeforeReflections, AfterReflections, BeforeHaloAndLensFlares, AfterHaloAndLensFlares
-    }
-    public enum LightEvent { BeforeShadowMap, AfterShadowMap, BeforeScreenspaceMask, AfterScreenspaceMask, BeforeShadowMapPass, AfterShadowMapPass }
-    public enum CullMode { Off, Front, Back }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum TextureDimension { Unknown = -1, None, Any, Tex2D, Tex3D, Cube, Tex2DArray, CubeArray }
+    public enum BuiltinShaderType { DeferredShading }
+    public enum CameraEvent { BeforeDepthTexture, BeforeLighting, AfterLighting, AfterEverything }
+    public enum LightEvent { BeforeShadowMap, AfterScreenspaceMask }
+    public enum CullMode { Off }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Direct3D12 = 18, Vulkan = 21 }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly }
+    public enum TextureDimension { None, Tex2D, Cube, CubeArray }
 
     public struct RenderTargetIdentifier
     {
@@ -414,7 +386,7 @@ namespace UnityEngine.Rendering
     }
 
     /// <summary>Records its commands by method name; executing it only queues its readbacks.</summary>
-    public class CommandBuffer : IDisposable
+    public class CommandBuffer
     {
         private readonly List<string> _commands = new();
         private readonly List<(ComputeBuffer src, int size, Action<AsyncGPUReadbackRequest> callback)> _readbacks = new();
@@ -427,7 +399,6 @@ namespace UnityEngine.Rendering
 
         public void Clear() { _commands.Clear(); _readbacks.Clear(); }
         public void Release() => Clear();
-        public void Dispose() => Release();
 
         /// <summary>Called by Graphics.ExecuteCommandBuffer and the frame loop: queues the readbacks, draws nothing.</summary>
         internal void Execute()
@@ -514,7 +485,6 @@ namespace UnityEngine.Rendering
 
         public bool done => state?.done ?? false;
         public bool hasError => state?.error ?? true;
-        public int layerCount => 1;
         /// <summary>All zero: nothing is drawn.</summary>
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
@@ -545,7 +515,7 @@ namespace UnityEngine.Rendering
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Invalid, Temp, Persistent }
     public enum NativeArrayOptions { UninitializedMemory, ClearMemory }
 
     /// <summary>A managed array, or a view (offset, length) into one.</summary>
@@ -556,8 +526,6 @@ namespace Unity.Collections
 
         public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
         { _array = new T[length]; _offset = 0; _length = length; }
-        public NativeArray(T[] array, Allocator allocator)
-        { _array = (T[])array.Clone(); _offset = 0; _length = array.Length; }
         private NativeArray(T[] array, int offset, int length) { _array = array; _offset = offset; _length = length; }
 
         public int Length => _length;
@@ -578,7 +546,6 @@ namespace Unity.Collections
 
         public static void Copy(NativeArray<T> src, T[] dst, int length)
             => Array.Copy(src._array, src._offset, dst, 0, length <= src._length ? length : throw new ArgumentOutOfRangeException(nameof(length)));
-        public T[] ToArray() => _array.AsSpan(_offset, _length).ToArray();
         public void Dispose() => _array = null;
 
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < _length; i++) yield return _array[_offset + i]; }

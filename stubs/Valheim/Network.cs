@@ -15,8 +15,6 @@ public struct Vector2s : System.IEquatable<Vector2s>
     public bool Equals(Vector2s other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2s other && Equals(other);
     public override int GetHashCode() => x * 397 ^ y;
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
     public override string ToString() => $"({x}, {y})";
 }
 
@@ -49,7 +47,6 @@ public class ZDO
     }
 
     public int GetPrefab() => m_prefab;
-    public Vector3 GetPosition() => m_position;
     public override string ToString() => $"ZDO {m_uid} (prefab {m_prefab})";
 }
 
@@ -65,16 +62,6 @@ public class ZDOMan
 
     internal void AddZDO(ZDO zdo) { if (!m_objects.Contains(zdo)) m_objects.Add(zdo); }
     internal void RemoveZDO(ZDO zdo) => m_objects.Remove(zdo);
-
-    /// <summary>
-    /// Removes a ZDO as when it is destroyed elsewhere: the scene then destroys its instance.
-    /// For the host; the scene's own Destroy removes its ZDO without this call.
-    /// </summary>
-    public void DestroyZDO(ZDO zdo)
-    {
-        if (!m_objects.Remove(zdo)) return;
-        if (ZNetScene.instance != null) ZNetScene.instance.OnZDODestroyed(zdo);
-    }
 
     /// <summary>The ZDOs whose position lies in the sector or in the ring of area.m_area sectors around it.</summary>
     public void FindSectorObjects(Vector2s sector, SimulationDistance area, List<ZDO> sectorObjects)
