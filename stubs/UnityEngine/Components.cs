@@ -32,7 +32,7 @@ namespace UnityEngine
         public static CameraCallback onPreCull;
         public static CameraCallback onPreRender;
         /// <summary>The first enabled camera.</summary>
-        public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None).OrderBy(c => c.depth).FirstOrDefault();
+        public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.enabled).OrderBy(c => c.depth).FirstOrDefault();
 
         private Matrix4x4? _projection, _worldToCamera;
         private Attached<CameraEvent> _buffers = new();
@@ -157,7 +157,7 @@ namespace UnityEngine
             {
                 if (!enabled || forceRenderingOff || !gameObject.activeInHierarchy || shadowCastingMode == ShadowCastingMode.ShadowsOnly) return false;
                 var planes = new Plane[6];
-                foreach (var cam in FindObjectsByType<Camera>(FindObjectsSortMode.None))
+                foreach (var cam in FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.enabled))
                 {
                     GeometryUtility.CalculateFrustumPlanes(cam, planes);
                     if (GeometryUtility.TestPlanesAABB(planes, bounds)) return true;

@@ -63,14 +63,14 @@ namespace UnityEngine
         /// <summary>Each enabled camera in depth order: the culling and rendering callbacks, then its command buffers and the lights'.</summary>
         private static void Render()
         {
-            foreach (var cam in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).OrderBy(c => c.depth))
+            foreach (var cam in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.enabled).OrderBy(c => c.depth))
             {
                 Camera.onPreCull?.Invoke(cam);
                 foreach (var m in cam.GetComponents<MonoBehaviour>()) if (m.isActiveAndEnabled) Messages.Send(m, "OnPreCull");
                 Camera.onPreRender?.Invoke(cam);
                 foreach (var m in cam.GetComponents<MonoBehaviour>()) if (m.isActiveAndEnabled) Messages.Send(m, "OnPreRender");
                 cam.RunBuffers();
-                foreach (var light in Object.FindObjectsByType<Light>(FindObjectsSortMode.None)) light.RunBuffers();
+                foreach (var light in Object.FindObjectsByType<Light>(FindObjectsSortMode.None)) if (light.enabled) light.RunBuffers();
             }
         }
 
@@ -147,6 +147,7 @@ namespace UnityEngine
         /// <summary>Unloads everything: every game object goes (with its messages), and the global GPU state is cleared; static callbacks stay, as across a scene load.</summary>
         public static void Reset()
         {
+            s_last = Time.Clock.Elapsed.TotalSeconds;
             foreach (var g in GameObject.All.Where(g => g.transform.parent == null).ToList()) Destroy(g);
             Collect();
             s_later.Clear();

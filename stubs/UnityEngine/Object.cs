@@ -46,9 +46,9 @@ namespace UnityEngine
             return copy;
         }
 
+        /// <summary>The objects of that type on active game objects, enabled or not.</summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
-            => GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>()
-                .Where(c => !(c is Behaviour b) || b.enabled).ToArray();
+            => GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().ToArray();
 
         public static bool operator ==(Object x, Object y) => Alive(x) ? ReferenceEquals(x, y) : !Alive(y);
         public static bool operator !=(Object x, Object y) => !(x == y);
