@@ -17,7 +17,7 @@ namespace UnityEngine
     public enum AnimatorCullingMode { AlwaysAnimate }
 
     /// <summary>Command buffers kept per event, as cameras and lights hold them.</summary>
-    public sealed class Attached<TEvent>
+    internal sealed class Attached<TEvent>
     {
         internal readonly List<(TEvent evt, CommandBuffer buffer)> list = new();
         internal void Add(TEvent evt, CommandBuffer buffer) => list.Add((evt, buffer));

@@ -295,8 +295,6 @@ namespace UnityEngine
     internal static class Messages
     {
         private static readonly Dictionary<(Type, string), MethodInfo> Cache = new();
-        /// <summary>Exceptions thrown by scripts, logged as the engine logs them; the frame goes on.</summary>
-        internal static readonly List<Exception> Thrown = new();
 
         internal static MethodInfo Find(Type type, string name)
         {
@@ -316,7 +314,6 @@ namespace UnityEngine
 
         internal static void Report(MonoBehaviour m, string where, Exception e)
         {
-            Thrown.Add(e);
             Console.Error.WriteLine($"Exception in {m.GetType().Name}.{where}: {e}");
         }
     }
