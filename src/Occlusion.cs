@@ -145,7 +145,7 @@ internal static class Occlusion
             }
             // Resetting on every frame while a door moves keeps any answer made during the swing
             // from hiding anything.
-            if (s_doors.Count > 0) { s_resetFrame = Time.frameCount; s_gpuReset = true; }
+            if (s_doors.Count > 0) { s_resetFrame = Time.frameCount + 1; s_gpuReset = true; }
         }
         Apply(pos);
 

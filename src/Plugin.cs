@@ -337,8 +337,8 @@ public sealed class Plugin : BaseUnityPlugin
     private void OnDestroy()
     {
         _harmony?.UnpatchAll(Guid);
-        // A null shader means Awake returned before Apply ever changed the deferred settings.
-        if (_shader == null) return;
+        // No Harmony means Awake stopped before saving the deferred settings and changed none.
+        if (_harmony == null) return;
         GraphicsSettings.SetCustomShader(BuiltinShaderType.DeferredShading, _original);
         GraphicsSettings.SetShaderMode(BuiltinShaderType.DeferredShading, _originalMode);
     }

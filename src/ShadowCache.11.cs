@@ -258,7 +258,7 @@ namespace GaldaTro
                 else if (t.Tiny)
                 {
                     // Handheld glow takes free slots only, never evicting another light.
-                    c = FindSlot(_near, rest, t.Priority, false);
+                    c = FindSlot(_near, rear, t.Priority, false);
                     // Both searches run with evict false, so nothing is released. Max prefers the
                     // main pool because its indices are higher: c=9 and f=2 gives 9, while c=-1
                     // and f=2 gives 2.
@@ -269,12 +269,12 @@ namespace GaldaTro
                 {
                     // Near slots first, then the main pool.
                     c = FindSlot(0, _near, t.Priority, true);
-                    if (c < 0) c = FindSlot(_near, rest, t.Priority, true);
+                    if (c < 0) c = FindSlot(_near, rear, t.Priority, true);
                 }
                 else
                 {
                     // Main pool first, then a free near slot.
-                    c = FindSlot(_near, rest, t.Priority, true);
+                    c = FindSlot(_near, rear, t.Priority, true);
                     if (c < 0) c = FindSlot(0, _near, t.Priority, false);
                 }
 

@@ -333,7 +333,7 @@ namespace GaldaTro
             { dimension = TextureDimension.CubeArray, volumeDepth = 6 * max,
               useMipMap = false, filterMode = FilterMode.Point,
               name = near ? "WireDynShadowMapsSparse" : "WireFarDynShadowMapsSparse" };
-            if (!grown.Create()) { grown.Release(); Plugin.Log.LogWarning("Could not grow sparse moving-shadow pool."); return false; }
+            if (!grown.Create()) { grown.Release(); Destroy(grown); Plugin.Log.LogWarning("Could not grow sparse moving-shadow pool."); return false; }
             var owners = near ? _dynNearOwners : _dynFarOwners;
             // Physical indices are kept, so owners and _dynPhysical stay valid after the swap.
             // Only cubes that drew faces last frame are copied; the rest render afresh.

@@ -152,9 +152,9 @@ namespace GaldaTro
 
         private void ReleaseNativeMovingResources()
         {
-            if (_nativeMovingNear != null) _nativeMovingNear.Release();
-            if (_nativeMovingFar  != null) _nativeMovingFar.Release();
-            if (_nativeMovingFlat != null) _nativeMovingFlat.Release();
+            if (_nativeMovingNear != null) { _nativeMovingNear.Release(); Destroy(_nativeMovingNear); }
+            if (_nativeMovingFar  != null) { _nativeMovingFar.Release(); Destroy(_nativeMovingFar); }
+            if (_nativeMovingFlat != null) { _nativeMovingFlat.Release(); Destroy(_nativeMovingFlat); }
             if (_nativeMovingCopyMat != null) Destroy(_nativeMovingCopyMat);
             _nativeMovingNear = _nativeMovingFar = _nativeMovingFlat = null;
             _nativeMovingCopyMat = null;
@@ -219,9 +219,10 @@ namespace GaldaTro
             if (previous != null && previousSlots > 0)
             {
                 int[] owners = near ? _dynNearOwners : _dynFarOwners;
-                // Only slots whose logical owner is still active are copied. Each one goes to the
-                // same slice index, so a slot keeps its cube index across reallocation.
-                for (int old = 0; old < previousSlots; old++)
+                // Only slots whose logical owner is still active, and that fit the new array at the
+                // same face size, are copied. Each one goes to the same slice index, so a slot keeps
+                // its cube index across reallocation.
+                for (int old = 0; previous.width == res && old < Mathf.Min(previousSlots, capacity); old++)
                 {
                     int logical = owners[old];
                     if (logical < 0 || _nativeMovingActive[logical] <= .5f) continue;

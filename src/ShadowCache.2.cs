@@ -91,6 +91,14 @@ namespace GaldaTro
                 }
             }
             FlatMeshes.Clear();
+            foreach (KeyValuePair<Mesh, Mesh> kvp in LoweredMeshes)
+            {
+                if (kvp.Value != null)
+                {
+                    Destroy(kvp.Value);
+                }
+            }
+            LoweredMeshes.Clear();
             // These two maps own nothing: wall meshes are the FlatMeshes values destroyed above,
             // and masks are plain ints.
             WallOfRenderer.Clear();
@@ -141,16 +149,19 @@ namespace GaldaTro
                 if (_tierRG[i] != null)
                 {
                     _tierRG[i].Release();
+                    Destroy(_tierRG[i]);
                     _tierRG[i] = null;
                 }
                 if (_tierFlatRG[i] != null)
                 {
                     _tierFlatRG[i].Release();
+                    Destroy(_tierFlatRG[i]);
                     _tierFlatRG[i] = null;
                 }
                 if (_tierRipple[i] != null)
                 {
                     _tierRipple[i].Release();
+                    Destroy(_tierRipple[i]);
                     _tierRipple[i] = null;
                 }
             }
@@ -866,7 +877,7 @@ namespace GaldaTro
             ChangedPieceRenderers.Clear();
             if (any)
             {
-                TerrainChanged(bounds.center, bounds.extents.x);
+                TerrainChanged(bounds.center, bounds.extents.magnitude);
             }
         }
 

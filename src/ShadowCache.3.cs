@@ -583,9 +583,9 @@ namespace GaldaTro
 
         private void ReleaseNativeMovingResources()
         {
-            if (_nativeMovingNear != null) _nativeMovingNear.Release();
-            if (_nativeMovingFar != null) _nativeMovingFar.Release();
-            if (_nativeMovingFlat != null) _nativeMovingFlat.Release();
+            if (_nativeMovingNear != null) { _nativeMovingNear.Release(); Destroy(_nativeMovingNear); }
+            if (_nativeMovingFar != null) { _nativeMovingFar.Release(); Destroy(_nativeMovingFar); }
+            if (_nativeMovingFlat != null) { _nativeMovingFlat.Release(); Destroy(_nativeMovingFlat); }
             if (_nativeMovingCopyMat != null) Destroy(_nativeMovingCopyMat);
             _nativeMovingNear = _nativeMovingFar = _nativeMovingFlat = null;
             _nativeMovingCopyMat = null;

@@ -146,17 +146,18 @@ internal sealed partial class ShadowCache : MonoBehaviour
         // everything is rebuilt.
         if (_maps != null && _builtNativeOnly != wantNativeOnly)
             Plugin.Log.LogWarning($"Shadow maps: {(wantNativeOnly ? "depth only" : "native depth unavailable, keeping colour copies too")}; rebuilding them.");
-        _builtNativeOnly = wantNativeOnly; _movRes = movRes;
+        // _movRes is set once every texture below is made, so a failed build is tried again.
+        _builtNativeOnly = wantNativeOnly; _movRes = 0;
         // In depth-only mode these arrays shrink to one 16 px cube. The global texture is still
         // bound to them.
         int dynFull = wantNativeOnly ? 16 : res;
         int farDynRes = wantNativeOnly ? 16 : farRes;
         ReleaseAll();
         ReleaseNativeResources();
-        if (_maps != null) _maps.Release();
-        if (_face != null) _face.Release();
-        if (_farMaps != null) _farMaps.Release();
-        if (_farFace != null) _farFace.Release();
+        if (_maps != null) { _maps.Release(); Destroy(_maps); }
+        if (_face != null) { _face.Release(); Destroy(_face); }
+        if (_farMaps != null) { _farMaps.Release(); Destroy(_farMaps); }
+        if (_farFace != null) { _farFace.Release(); Destroy(_farFace); }
         _resolution = res;
         _farResolution = farRes;
         _near = slots;
@@ -222,8 +223,8 @@ internal sealed partial class ShadowCache : MonoBehaviour
         }
         else ReleaseTiers();
         ReleaseNativeMovingResources();
-        if (_dynMaps != null) _dynMaps.Release(); if (_farDynMaps != null) _farDynMaps.Release();
-        if (_dynFace != null) { _dynFace.Release(); _dynFace = null; }
+        if (_dynMaps != null) { _dynMaps.Release(); Destroy(_dynMaps); } if (_farDynMaps != null) { _farDynMaps.Release(); Destroy(_farDynMaps); }
+        if (_dynFace != null) { _dynFace.Release(); Destroy(_dynFace); _dynFace = null; }
         if (_movScratch != null) { _movScratch.Release(); Destroy(_movScratch); _movScratch = null; }
         var dynRes = wantNativeOnly ? 16 : movRes;
         _dynMaps = new RenderTexture(dynRes, dynRes, 0, RenderTextureFormat.RGHalf)
@@ -246,6 +247,7 @@ internal sealed partial class ShadowCache : MonoBehaviour
             return false;
         }
         Shader.SetGlobalTexture(DynMapsId, _dynMaps);
+        _movRes = movRes;
         System.Array.Clear(_dynActive, 0, _dynActive.Length);
         System.Array.Clear(_dynFacesLast, 0, _dynFacesLast.Length);
 
@@ -441,10 +443,10 @@ internal sealed partial class ShadowCache : MonoBehaviour
                 nearReady++;
                 from = nearFrom;
             }
-            else if (tracked.Tiny) from = Mathf.Max(FindSlot(_near, farEnd, tracked.Priority, false),
+            else if (tracked.Tiny) from = Mathf.Max(FindSlot(_near, ultraStart, tracked.Priority, false),
                                                FindSlot(0, _near, tracked.Priority, false));
-            else if (large) { from = FindSlot(0, _near, tracked.Priority, true); if (from < 0) from = FindSlot(_near, farEnd, tracked.Priority, true); }
-            else { from = FindSlot(_near, farEnd, tracked.Priority, true); if (from < 0) from = FindSlot(0, _near, tracked.Priority, false); }
+            else if (large) { from = FindSlot(0, _near, tracked.Priority, true); if (from < 0) from = FindSlot(_near, ultraStart, tracked.Priority, true); }
+            else { from = FindSlot(_near, ultraStart, tracked.Priority, true); if (from < 0) from = FindSlot(0, _near, tracked.Priority, false); }
             // Only a light without a slot falls back to an ultra slot. A light that already holds
             // one keeps it.
             if (from < 0 && tracked.Slot < 0 && _ultra > 0)

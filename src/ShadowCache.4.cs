@@ -431,7 +431,8 @@ namespace GaldaTro
                 && _dynMaps != null && _farDynMaps != null && _movRes == res)
                 return true;
 
-            _movRes = res;
+            // _movRes is set once the moving maps below are made, so a failed build is tried again.
+            _movRes = 0;
             ReleaseAll();
             _resolution = res;
             _near = slots;
@@ -464,10 +465,10 @@ namespace GaldaTro
             // The native moving arrays are released, so EnsureNativeMovingTier rebuilds them
             // against the new sizes and capacities.
             ReleaseNativeMovingResources();
-            if (_dynMaps != null) _dynMaps.Release();
-            if (_farDynMaps != null) _farDynMaps.Release();
+            if (_dynMaps != null) { _dynMaps.Release(); UnityEngine.Object.Destroy(_dynMaps); }
+            if (_farDynMaps != null) { _farDynMaps.Release(); UnityEngine.Object.Destroy(_farDynMaps); }
             if (_movScratch != null) { _movScratch.Release(); UnityEngine.Object.Destroy(_movScratch); _movScratch = null; }
-            if (_movRipple != null) { _movRipple.Release(); _movRipple = null; }
+            if (_movRipple != null) { _movRipple.Release(); UnityEngine.Object.Destroy(_movRipple); _movRipple = null; }
             // The two dynamic arrays are 16 px single-cube RGHalf textures. The scratch is at full
             // resolution, with 4 cubes when geometry shaders are supported and 1 otherwise.
             _dynMaps = CubeArray(16, 1, RenderTextureFormat.RGHalf, "WireDynShadowMaps");
@@ -480,6 +481,7 @@ namespace GaldaTro
             }
             Shader.SetGlobalTexture(DynMapsId, _dynMaps);
             Shader.SetGlobalTexture(FarDynMapsId, _farDynMaps);
+            _movRes = res;
             // Moving-shadow activity and last-face records are reset, because slot contents no
             // longer match the new textures.
             Array.Clear(_dynActive, 0, _dynActive.Length);

@@ -533,7 +533,7 @@ internal sealed partial class ShadowCache : MonoBehaviour
                 if (DynFaces[slot] != 0 && _dynPhysical[slot] < 0) DynCandidates.RemoveAt(i); // starved
             }
         }
-        if (DynCandidates.Count == 0) { if (evicted) { UploadDynActive(); UploadNativeMovingActive(); } return; }
+        if (DynCandidates.Count == 0) { if (evicted || releasedMoving) { UploadDynActive(); UploadNativeMovingActive(); } return; }
         // Reuse one command buffer, executed at pre-cull of the main camera.
         if (_frameCb == null) _frameCb = new CommandBuffer { name = "WireMovingShadows" };
         _frameCb.Clear();

@@ -163,7 +163,7 @@ namespace GaldaTro
                     // Casters are drawn later in a single batch covering all faces, so a per-face
                     // scissor cannot apply to them.
                     _frameCb.DisableScissorRect();
-                    GsVP[f] = GL.GetGPUProjectionMatrix(proj, true) * vp;
+                    GsVP[f] = proj * vp;
                     foreach (int c in FaceRenderers)
                     {
                         int m;

@@ -554,6 +554,11 @@ namespace GaldaTro
             t.StructMatrices.Clear();
             foreach (Transform root in Roots)
             {
+                // Workbench and stonecutter pieces add their colliders as structural proxies.
+                if (Structural(root.GetComponent<Piece>()))
+                {
+                    AddStructural(t, root);
+                }
                 root.GetComponentsInChildren(false, Renderers);
                 bool rug = IsRug(root.name);
                 bool character = root.GetComponent<Character>() != null;

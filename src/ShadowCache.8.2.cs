@@ -118,6 +118,7 @@ internal sealed partial class ShadowCache : MonoBehaviour
             if (_tierFace[t] != null && _tierFace[t] != _face && _tierFace[t] != _farFace)
             {
                 _tierFace[t].Release(); _tierBack[t].Release(); _tierFlatFront[t].Release(); _tierFlatBack[t].Release();
+                Destroy(_tierFace[t]); Destroy(_tierBack[t]); Destroy(_tierFlatFront[t]); Destroy(_tierFlatBack[t]);
             }
             _tierFace[t] = _tierBack[t] = _tierFlatFront[t] = _tierFlatBack[t] = null;
         }

@@ -416,7 +416,7 @@ namespace GaldaTro
                     if (DynFaces[DynCandidates[i]] != 0 && _dynPhysical[DynCandidates[i]] < 0) DynCandidates.RemoveAt(i);
             }
 
-            if (DynCandidates.Count == 0) { if (movingChanged) { UploadDynActive(); UploadNativeMovingActive(); } return; }
+            if (DynCandidates.Count == 0) { if (movingChanged || freedMoving) { UploadDynActive(); UploadNativeMovingActive(); } return; }
             // The buffer is created once and reused. Clearing it, and resetting s_entryCount and
             // _slotUsed, starts a fresh recording and batch for this frame.
             if (_frameCb == null) _frameCb = new CommandBuffer { name = "WireMovingShadows" };

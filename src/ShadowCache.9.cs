@@ -168,7 +168,7 @@ namespace GaldaTro
                     _frameCb.DisableScissorRect();
                     // Matrix given to every batched entry of this face, set up once rather than
                     // once per caster.
-                    Matrix4x4 gv = GL.GetGPUProjectionMatrix(gpuProj, true) * view;
+                    Matrix4x4 gv = gpuProj * view;
                     // Packs the light position with the target slice in w.
                     Vector4 cast = new Vector4(lp.x, lp.y, lp.z, FaceSlice(rectBase, f));
                     // Batched mode pays the generic matrix/constant setup once per batch instead of once

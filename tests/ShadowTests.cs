@@ -57,6 +57,23 @@ public class ShadowTests
         // One buffer records the frame's moving shadow maps; it exists once something moved.
         var moving = (CommandBuffer)typeof(ShadowCache).GetField("_frameCb", Any).GetValue(ShadowCache.Instance);
         Assert.Contains("DrawRenderer body", moving?.commands ?? Array.Empty<string>());
+
+        // With geometry shaders every face's casters go in one draw, each entry with its face's
+        // projection converted for the GPU once: depth runs the way the engine's conversion gives.
+        static float Depth(Matrix4x4 m, Vector3 p) { var c = m * new Vector4(p.x, p.y, p.z, 1f); return c.z / c.w; }
+        var gpu = GL.GetGPUProjectionMatrix(Matrix4x4.Perspective(90f, 1f, 0.1f, 10f), true);
+        var nearerIsDeeper = Depth(gpu, new Vector3(0f, 0f, -1f)) > Depth(gpu, new Vector3(0f, 0f, -2f));
+        var wolf = game.Host.Named["wolf"].transform.position;
+        var faces = 0;
+        foreach (var entry in (Array)typeof(ShadowCache).GetField("s_sorted", Any).GetValue(null))
+        {
+            var vp = (Matrix4x4)entry.GetType().GetField("Vp").GetValue(entry);
+            var light = (Vector3)(Vector4)entry.GetType().GetField("Center").GetValue(entry);
+            if ((vp * new Vector4(wolf.x, wolf.y, wolf.z, 1f)).w <= 0f) continue;
+            Assert.Equal(nearerIsDeeper, Depth(vp, (light + wolf) * 0.5f) > Depth(vp, wolf));
+            faces++;
+        }
+        Assert.True(faces > 0);
     }
 
     [Fact]
