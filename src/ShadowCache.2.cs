@@ -1,898 +1,585 @@
-/*
- * Keeps the one-pass shadow path's per-tier textures and its caches of derived materials and
- * meshes, and draws the casters that need special handling. Casters whose material has a ripple or
- * displacement route are routed by TakeRippled or QueueRippledFace into lists. DrawRippled and
- * DrawRippledMoving later drain those lists through DrawRippledInto, which renders real depth into
- * a scratch texture and then combines it into a cube face or a moving-face slice. TierFaceOnePass
- * converts a tier's flat texture into the pool's native cube face. The receiver methods cache an
- * eye-relative inverse camera projection. The ground and scenery hooks drop cached copies or mark
- * areas for refresh.
- */
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Runtime.InteropServices;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Debug = UnityEngine.Debug;
 
 namespace GaldaTro
 {
     internal sealed partial class ShadowCache : MonoBehaviour
     {
-        /// <summary>
-        /// Builds three textures per tier, all at TierRes: a cube RFloat target, a flat 2D RFloat
-        /// read later by TierFaceOnePass, and a 32-bit depth-only scratch for DrawRippledInto. With
-        /// OnePass off, the method ends with every slot null.
-        /// </summary>
-        private void MakeOnePassFaces()
+        internal static ShadowCache Instance;
+        internal static Shader DistanceShader;
+
+        const int NearMax = 32;
+        const int     FarMax = 64;
+        const int    MaxSlots = NearMax + FarMax;
+        const float SettleSeconds   = 0.15f;
+        const float UrgentMargin    = 12f;   // replace now if this much closer
+        const float MovedDistance   = 0.25f;
+        // Throughput cap for cubes still taking their first render. Without it
+        // a busy area renders dozens per frame and the game stutters; capped,
+        // they appear within a second anyway.
+        const int LoadingFacesPerFrame = 6;
+        // Hysteresis against churn at the near boundary.
+        const float KeepMargin = 15f;
+        const float SwapMargin = 10f;
+        const float NearSwapMargin = 2.5f;
+        RenderTexture _dynMaps;
+        RenderTexture _dynFace;
+        Camera _dynCamera;
+        RenderTexture _farDynMaps;
+        const int InitialMovingCubes = 4;
+        const int NativeDepthBits = 16;
+        int _dynNearCapacity, _dynFarCapacity;
+        bool _dynPhysicalDirty;
+        static bool _shrinkPools;
+        float _nextIdleCheck;
+        int _idleChecks;
+        static Vector3 s_sortCam;
+        static Tracked[] s_sortSlots;
+
+        RenderTexture _maps, _face;
+        RenderTexture _farMaps, _farFace;
+        RenderTexture _faceBack, _farFaceBack, _flatFront, _flatBack, _farFlatFront, _farFlatBack;
+        RenderTexture _stage, _farStage;
+        bool _active;
+        Material _combine, _frontMat, _backMat;
+        CommandBuffer _staticCb, _combineCb;
+        // Push cast along the face normal for the cloth table cloths that
+        // overhang their rims, which would show four straight shadow edges.
+        const float ClothPush = 0.15f;
+        static MaterialPropertyBlock _proxyProps;
+        static MaterialPropertyBlock _structProps;
+        internal static Shader FrontShader, BackShader, CombineShader, NativeCopyShader;
+        RenderTexture _nativeNearMaps, _nativeFarMaps;
+        RenderTexture _nativeNearStage, _nativeFarStage;
+        RenderTexture _nativeNearFlat, _nativeFarFlat;
+        Material _nativeCopyMat;
+        CommandBuffer _nativeCopyCb;
+        bool _nativeFailed, _nativeReportedReady;
+        RenderTexture _nativeMovingNear, _nativeMovingFar;
+        RenderTexture _nativeMovingFlat;
+        Material _nativeMovingCopyMat;
+        bool _nativeMovingFailed;
+        static bool? _supportsShadowmap;
+        bool _hasUploadedDynActive;
+        bool _hasUploadedNativeMovingActive, _hasUploadedNativeMovingRanges;
+        bool _hasUploadedNativeStaticActive, _hasUploadedNativeStaticRanges;
+        bool _hasUploadedDynFaceMask;
+        int _farResolution;
+        Camera _camera;
+        int _resolution, _ultra, _near;
+        bool _rendering;
+        static int GameLimit => LightLod.m_shadowLimit;
+        static bool GameOff => GameLimit == 0;
+        static bool GameLimited => GameLimit > 0;
+
+        const float VanillaShadowDistance = 20f;
+
+        static bool BeyondGame(Tracked t, Vector3 player, float margin)
         {
-            // Releasing first means a rebuild at a new resolution never leaves the previous
-            // textures allocated.
-            ReleaseOnePassFaces();
-            if (!OnePass)
+            // With the game's limit off (0) or not positive, no light counts as beyond the game's
+            // range.
+            if (!GameLimited || t.Light == null) return false;
+            // A light with no LightLod uses the default 20 m. The margin lets callers widen the
+            // range so a light near the edge does not flip back and forth.
+            float distance = t.Lod != null ? t.Lod.m_shadowDistance : VanillaShadowDistance;
+            return Vector3.Distance(t.Light.transform.position, player) >= distance + margin;
+        }
+
+        static Vector3 s_budgetCam;
+        static Tracked[] s_budgetSlots;
+
+        // Keeps the candidates within the game's own shadow limit, counted in
+        // faces, nearest first. A candidate with no faces to draw always passes.
+        void HoldToGameBudget(List<int> candidates, int[] draw, Vector3 cam)
+        {
+            if (!GameLimited || candidates.Count == 0) return;
+            // The game's limit counts lights, so it becomes a face budget of six faces per light:
+            // a limit of 4 allows 24 faces.
+            int limit = GameLimit * 6;
+            int used = 0;
+            BudgetOrder.Clear();
+            BudgetOrder.AddRange(candidates);
+            s_budgetCam = cam;
+            s_budgetSlots = _slots;
+            BudgetOrder.Sort(BudgetNearer);
+            candidates.Clear();
+            foreach (int d in BudgetOrder)
             {
-                return;
-            }
-            for (int i = 0; i < 4; i++)
-            {
-                int res = TierRes(i);
-                _tierRG[i] = new RenderTexture(res, res, 16, RenderTextureFormat.RFloat)
-                {
-                    dimension = TextureDimension.Cube,
-                    useMipMap = false,
-                    filterMode = FilterMode.Point,
-                    name = "WireTierFaceRG" + i
-                };
-                _tierRG[i].Create();
-                _tierFlatRG[i] = new RenderTexture(res, res, 0, RenderTextureFormat.RFloat)
-                {
-                    dimension = TextureDimension.Tex2D,
-                    useMipMap = false,
-                    filterMode = FilterMode.Point,
-                    name = "WireTierFlatRG" + i
-                };
-                _tierFlatRG[i].Create();
-                _tierRipple[i] = new RenderTexture(res, res, 32, RenderTextureFormat.Depth)
-                {
-                    filterMode = FilterMode.Point,
-                    name = "WireTierFaceRipple" + i
-                };
-                _tierRipple[i].Create();
+                int f = 0;
+                // Counts the set bits of the face mask by clearing the lowest one each pass: a
+                // mask of 0b101011 gives four faces.
+                for (int m = draw[d]; m != 0; m &= m - 1) f++;
+                // A candidate that would overflow the budget is skipped, but the loop goes on, so
+                // a nearer large cube can be dropped while a farther cube with fewer faces still
+                // fits.
+                if (f <= 0 || used + f <= limit) { used += f; candidates.Add(d); }
             }
         }
 
-        /// <summary>
-        /// Destroys every material and mesh these caches instantiated and empties the caches, so
-        /// the next lookup builds fresh copies.
-        /// </summary>
-        private static void DestroyDrawCopies()
+        // ===================================================================
+        // Machines move only while they work. Each gets one group spanning
+        // its animated parts; at rest its geometry is cached and it hashes as
+        // still. After work stops it counts as moving for MachineSettle.
+        const float MachineSettle = 2.5f;
+        internal static void RegisterMachine(Smelter smelter)
         {
-            foreach (KeyValuePair<Material, (Material mat, int pass)> kvp in RippleCache)
+            // Each smelter is registered once; repeated calls are ignored.
+            if (smelter == null || ZNetView.m_forceDisableInit || MachineBySmelter.ContainsKey(smelter)) return;
+            // Only eitr refineries, spinning wheels and smelters with a windmill become machines.
+            bool workbench = smelter.name.IndexOf("eitrrefinery", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                smelter.name.IndexOf("spinningwheel", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                smelter.m_windmill != null || smelter.GetComponent<Windmill>() != null;
+            if (!workbench) return;
+            var roots = new List<Transform>();
+            if (smelter.m_animators != null)
+                foreach (var a in smelter.m_animators) if (a != null) roots.Add(a.transform);
+            var wm = smelter.m_windmill != null ? smelter.m_windmill : smelter.GetComponent<Windmill>();
+            if (wm != null)
             {
-                // A ripple entry can hold the original material itself when that material had no
-                // cull property, and destroying it would destroy a shared material this class
-                // never created.
-                if (kvp.Value.mat != null && kvp.Value.mat != kvp.Key)
-                {
-                    Destroy(kvp.Value.mat);
-                }
+                if (Propeller(wm) != null) roots.Add(Propeller(wm));
+                if (Bom(wm) != null) roots.Add(Bom(wm));
+                if (GrindstoneField?.GetValue(wm) is Transform g && g != null) roots.Add(g);
             }
-            RippleCache.Clear();
-            foreach (KeyValuePair<Mesh, Mesh> kvp in FlatMeshes)
-            {
-                if (kvp.Value != null)
-                {
-                    Destroy(kvp.Value);
-                }
-            }
-            FlatMeshes.Clear();
-            foreach (KeyValuePair<Mesh, Mesh> kvp in LoweredMeshes)
-            {
-                if (kvp.Value != null)
-                {
-                    Destroy(kvp.Value);
-                }
-            }
-            LoweredMeshes.Clear();
-            // These two maps own nothing: wall meshes are the FlatMeshes values destroyed above,
-            // and masks are plain ints.
-            WallOfRenderer.Clear();
-            RippledMasks.Clear();
-            foreach (KeyValuePair<(Material, Shader, bool), Material> kvp in ClipMaterials)
-            {
-                if (kvp.Value != null)
-                {
-                    Destroy(kvp.Value);
-                }
-            }
-            ClipMaterials.Clear();
-            foreach (KeyValuePair<Material, Material> kvp in Sheets)
-            {
-                if (kvp.Value != null)
-                {
-                    Destroy(kvp.Value);
-                }
-            }
-            Sheets.Clear();
-            foreach (KeyValuePair<Material, Material> kvp in ItemCuts)
-            {
-                if (kvp.Value != null)
-                {
-                    Destroy(kvp.Value);
-                }
-            }
-            ItemCuts.Clear();
-            ItemCutsOf.Clear();
+            AddMachine(smelter, roots, smelter, wm, null);
         }
 
-        /// <summary>
-        /// Zero or negative displacement counts as untessellated, even when both properties exist.
-        /// </summary>
-        private static bool Tessellated(Material m)
+        // Turrets register their body, neck and armed and unarmed models; a
+        // turn of the body counts as movement.
+        internal static void RegisterTurret(Turret turret)
         {
-            return m.HasProperty(TessId) && m.HasProperty(DisplacementId) && m.GetFloat(DisplacementId) > 0f;
+            if (turret == null || ZNetView.m_forceDisableInit) return;
+            // Turrets have no lookup map, so duplicates are found by scanning the list.
+            if (Machines.Exists(m => m.Owner == turret)) return;
+            var roots = new List<Transform>();
+            foreach (var g in new[] { turret.m_turretBody, turret.m_turretNeck,
+                turret.m_turretBodyArmed, turret.m_turretBodyUnarmed })
+                if (g != null) roots.Add(g.transform);
+            // Only the body's rotation is watched for turning.
+            AddMachine(turret, roots, null, null, turret.m_turretBody != null ? turret.m_turretBody.transform : null);
         }
 
-        /// <summary>
-        /// Every slot is null-checked, so this also works when the textures were never made or were
-        /// already released.
-        /// </summary>
-        private void ReleaseOnePassFaces()
+        static void AddMachine(Component owner, List<Transform> roots, Smelter smelter, Windmill wm, Transform turret)
         {
-            for (int i = 0; i < 4; i++)
+            var renderers = new List<Renderer>();
+            foreach (var root in roots)
+                foreach (var r in root.GetComponentsInChildren<Renderer>(true))
+                    if (!(r is ParticleSystemRenderer) && r.shadowCastingMode != ShadowCastingMode.Off &&
+                        !SeeThrough(r) && !renderers.Contains(r))
+                        renderers.Add(r);
+            // With nothing to cast, the machine is not recorded, so a later call may register it
+            // again.
+            if (renderers.Count == 0) return;
+            // The bounds start from the first renderer so the world origin is not included.
+            var b = renderers[0].bounds;
+            foreach (var r in renderers) b.Encapsulate(r.bounds);
+            var machine = new Machine
             {
-                if (_tierRG[i] != null)
+                Owner = owner, Smelter = smelter, Windmill = wm, Turret = turret,
+                LastTurn = turret != null ? turret.rotation : Quaternion.identity,
+                Renderers = renderers.ToArray(), Center = b.center,
+                Radius = b.extents.magnitude + 0.5f, StillHash = Quantize(b.center, 100f) * 13 + 7,
+            };
+            Machines.Add(machine);
+            if (smelter != null) MachineBySmelter[smelter] = machine;
+            foreach (var r in machine.Renderers) MachineHidden.Add(r);
+            PieceChanged(machine.Center, owner);
+        }
+
+        static void CacheRestMachineGeometry(Machine m)
+        {
+            var casters = new Caster[m.Renderers.Length];
+            for (int k = 0; k < casters.Length; k++)
+            {
+                var r = m.Renderers[k];
+                // A destroyed renderer drops the cache, and the machine falls back to drawing its
+                // renderers directly.
+                if (r == null) { m.RestGeometry = null; return; }
+                if (!SubCounts.TryGetValue(r, out int subs))
                 {
-                    _tierRG[i].Release();
-                    Destroy(_tierRG[i]);
-                    _tierRG[i] = null;
+                    // The submesh-count cache is cleared once it passes 8192 entries so it cannot
+                    // grow without bound.
+                    if (SubCounts.Count > 8192) SubCounts.Clear();
+                    var smr = r as SkinnedMeshRenderer;
+                    subs = smr != null && smr.sharedMesh != null ? smr.sharedMesh.subMeshCount
+                        : r.GetComponent<MeshFilter>() is MeshFilter mf && mf.sharedMesh != null ? mf.sharedMesh.subMeshCount : 1;
+                    SubCounts[r] = subs;
                 }
-                if (_tierFlatRG[i] != null)
+                var b = r.bounds;
+                casters[k] = new Caster { R = r, B = b, Radius = b.extents.magnitude, Subs = subs };
+            }
+            // The visibility mask is stored with the geometry so a change in visibility rebuilds
+            // it.
+            m.RestVisibility = DropGeometryVisibility(m.Renderers);
+            m.RestGeometry = casters;
+        }
+
+        // Called as a smelter starts or stops working; after it stops it
+        // counts as moving for MachineSettle seconds.
+        internal static void MachineAnimation(Smelter smelter, bool active)
+        {
+            if (smelter == null || !MachineBySmelter.TryGetValue(smelter, out var m)) return;
+            // The settle timer starts only when work goes from active to stopped.
+            if (m.Active && !active) m.Until = Time.time + MachineSettle;
+            // When work starts, the cached rest geometry no longer matches and is dropped.
+            if (active && !m.Active) m.RestGeometry = null;
+            m.Active = active;
+        }
+
+        void AddMachineGroups(Vector3 cam, float far)
+        {
+            // The loop runs backwards because it removes entries as it goes.
+            for (int i = Machines.Count - 1; i >= 0; i--)
+            {
+                var m = Machines[i];
+                if (m.Owner == null) {
+                    // Unity's == null is true for a destroyed smelter, and the removal would then
+                    // be skipped. ReferenceEquals still removes the stale key.
+                    if (!ReferenceEquals(m.Smelter, null)) MachineBySmelter.Remove(m.Smelter);
+                    foreach (var r in m.Renderers) MachineHidden.Remove(r);
+                    Machines.RemoveAt(i); continue;
+                }
+                // Squared distances: a machine is skipped only when its whole radius lies past
+                // far.
+                if ((m.Center - cam).sqrMagnitude > (far + m.Radius) * (far + m.Radius)) continue;
+                // A turn of more than 0.05 degrees keeps the turret moving for ItemSettle, 0.3 s.
+                if (m.Turret != null && Quaternion.Angle(m.Turret.rotation, m.LastTurn) > 0.05f)
+                { m.LastTurn = m.Turret.rotation; m.Until = Time.time + ItemSettle; }
+                // A windmill that is producing power counts as moving even when the smelter is not
+                // working.
+                if (m.Active || Time.time < m.Until || (m.Windmill != null && m.Windmill.GetPowerOutput() > 0f))
                 {
-                    _tierFlatRG[i].Release();
-                    Destroy(_tierFlatRG[i]);
-                    _tierFlatRG[i] = null;
+                    m.RestGeometry = null;
+                    // Time.frameCount as the hash changes every frame, so a moving machine is
+                    // redrawn every frame.
+                    AddGroup(m.Center, m.Radius, Time.frameCount, false, m.Renderers, false, KindMachine);
+                    continue;
                 }
-                if (_tierRipple[i] != null)
-                {
-                    _tierRipple[i].Release();
-                    Destroy(_tierRipple[i]);
-                    _tierRipple[i] = null;
-                }
+                int mask = DropGeometryVisibility(m.Renderers);
+                if (m.RestGeometry == null || m.RestVisibility != mask) CacheRestMachineGeometry(m);
+                if (m.RestGeometry != null)
+                    AddCachedCasterGroup(m.Center, m.Radius, m.StillHash ^ m.RestVisibility, m.RestGeometry, KindMachine);
+                else
+                    AddGroup(m.Center, m.Radius, m.StillHash ^ mask, false, m.Renderers, false, KindMachine);
             }
         }
 
-        /// <summary>
-        /// Memoises, per original material, the material and ShadowCaster pass used for rippled
-        /// drawing. Materials that don't qualify are cached as (null, -1), so they are examined
-        /// only once.
-        /// </summary>
-        private static Material RippleWay(Material orig, out int pass)
+        // Wall-mounted lights, recognised by their piece or root name.
+        static bool IsSconce(Light light)
         {
-            // Unity's overloaded == makes a destroyed copy compare equal to null. The pass >= 0
-            // test tells such a stale copy, which gets rebuilt, apart from a cached negative
-            // result.
-            if (!RippleCache.TryGetValue(orig, out (Material mat, int pass) way) ||
-                (way.mat == null && way.pass >= 0))
-            {
-                way = (null, -1);
-                string shader = orig.shader.name;
-                if (((shader == "Custom/Piece" || shader == "Custom/StaticRock") &&
-                     orig.HasProperty(RippleDistanceId) && orig.GetFloat(RippleDistanceId) > 0f) ||
-                    Tessellated(orig))
-                {
-                    int p = orig.FindPass("ShadowCaster");
-                    if (p >= 0)
-                    {
-                        Material mat = orig;
-                        // Only a material with a cull property is copied, and the copy is set to
-                        // cull nothing so back faces also write depth. Otherwise the original is
-                        // drawn as is.
-                        if (orig.HasProperty(CullId))
-                        {
-                            mat = new Material(orig) { hideFlags = HideFlags.HideAndDontSave };
-                            mat.SetFloat(CullId, (float)CullMode.Off);
-                        }
-                        way = (mat, p);
-                    }
-                }
-                RippleCache[orig] = way;
-            }
-            pass = way.pass;
-            return way.mat;
+            if (light == null) return false;
+            var p = light.GetComponentInParent<Piece>();
+            // Matches on the piece name, or on the root name when there is no piece, ignoring
+            // case.
+            var id = (p != null ? p.name : light.transform.root.name).ToLowerInvariant();
+            return id.Contains("sconce") || id.Contains("walltorch") || id.Contains("wall_torch") ||
+                   id.Contains("walllantern") || id.Contains("wall_lantern") ||
+                   id.Contains("walllight") || id.Contains("wall_light");
         }
 
-        /// <summary>
-        /// Returning true tells the caller the submesh is queued for the rippled path and must not
-        /// also be drawn normally.
-        /// </summary>
-        private static bool TakeRippled(Renderer r, Material orig, int sub)
+        void UploadDynPhysical()
         {
-            Material mat = RippleWay(orig, out int pass);
-            if (mat == null)
+            if (!_dynPhysicalDirty) return;
+            _dynPhysicalDirty = false;
+            Shader.SetGlobalFloatArray(DynPhysicalId, _dynPhysicalUniform);
+        }
+
+        void ResetDynPool()
+        {
+            for (int i = 0; i < MaxSlots; i++)
             {
-                return false;
+                _dynPhysical[i] = -1;
+                _dynPhysicalUniform[i] = -1;
             }
-            s_rippled.Add(new Rippled { Renderer = r, Material = mat, Sub = sub, Pass = pass });
+            for (int i = 0; i < NearMax; i++) _dynNearOwners[i] = -1;
+            for (int i = 0; i < FarMax; i++) _dynFarOwners[i] = -1;
+            _dynPhysicalDirty = false;
+            Shader.SetGlobalFloatArray(DynPhysicalId, _dynPhysicalUniform);
+        }
+
+        void FreeDynSlot(int sl)
+        {
+            if (sl < 0 || sl >= MaxSlots) return;
+            int p = _dynPhysical[sl];
+            if (p < 0) return;
+            (sl < _near ? _dynNearOwners : _dynFarOwners)[p] = -1;
+            _dynPhysical[sl] = -1;
+            _dynPhysicalUniform[sl] = -1;
+            _dynPhysicalDirty = true;
+        }
+
+        bool GrowDynPool(bool near, int required)
+        {
+            int current = near ? _dynNearCapacity : _dynFarCapacity;
+            // Capacity doubles, or jumps straight to what is required if that is larger, then is
+            // clamped to the pool's cap. At 4 cubes, needing 5, with a near cap of 32, it grows to
+            // 8.
+            int max = Mathf.Min(near ? Mathf.Min(_near, _nearMovingCap) : Mathf.Min(Mathf.Max(1, _slots.Length - _near), _farMovingCap), Mathf.Max(required, current * 2));
+            // Already at the cap: the caller must cope without a new cube.
+            if (max <= current) return false;
+            // In the native-only build the sparse arrays are not sized by capacity, so only the
+            // counter changes.
+            if (_builtNativeOnly) {
+                if (near) _dynNearCapacity = max;
+                else _dynFarCapacity = max;
+                Plugin.Note("[sparse-moving] " + (near ? "near" : "far") + " moving pool grew to " + max + " cubes.");
+                return true;
+            }
+            var oldMaps = near ? _dynMaps : _farDynMaps;
+            // A cube array holds six layers per cube.
+            var grown = new RenderTexture(oldMaps.width, oldMaps.height, 0, RenderTextureFormat.RGHalf)
+            { dimension = TextureDimension.CubeArray, volumeDepth = 6 * max,
+              useMipMap = false, filterMode = FilterMode.Point,
+              name = near ? "WireDynShadowMapsSparse" : "WireFarDynShadowMapsSparse" };
+            if (!grown.Create()) { grown.Release(); Destroy(grown); Plugin.Log.LogWarning("Could not grow sparse moving-shadow pool."); return false; }
+            var owners = near ? _dynNearOwners : _dynFarOwners;
+            // Physical indices are kept, so owners and _dynPhysical stay valid after the swap.
+            // Only cubes that drew faces last frame are copied; the rest render afresh.
+            for (int i = 0; i < current; i++)
+            {
+                int sl = owners[i];
+                if (sl < 0 || _dynFacesLast[sl] == 0) continue;
+                for (int f = 0; f < 6; f++)
+                    Graphics.CopyTexture(oldMaps, i * 6 + f, 0, grown, i * 6 + f, 0);
+            }
+            if (near) { _dynMaps = grown; _dynNearCapacity = max; Shader.SetGlobalTexture(DynMapsId, grown); }
+            else { _farDynMaps = grown; _dynFarCapacity = max; Shader.SetGlobalTexture(FarDynMapsId, grown); }
+            // The old array is freed only after the new one is bound globally, so shaders never
+            // see a released texture.
+            oldMaps.Release();
+            Destroy(oldMaps);
+            Plugin.Note("[sparse-moving] " + (near ? "near" : "far") + " moving pool grew to " + max + " cubes.");
             return true;
         }
 
-        /// <summary>
-        /// Depth goes into the tier's scratch, and the combine writes into face t.Face of the tier
-        /// cube. The queued list is read here but not emptied.
-        /// </summary>
-        private void DrawRippled(CommandBuffer cb, Tracked t, int tier, float range)
+        void ShrinkMovingPools()
         {
-            if (s_rippled.Count == 0)
-            {
-                return;
-            }
-            DrawRippledInto(cb, s_rippled, 0, s_rippled.Count, _tierRipple[tier],
-                new RenderTargetIdentifier(_tierRG[tier], 0, (CubemapFace)t.Face, 0),
-                t.Face, t.Center, NearPlane(t), range);
+            if (_dynMaps == null || _farDynMaps == null) return;
+            int initialNear = InitialNear, initialFar = InitialFar;
+            if (_dynNearCapacity <= initialNear && _dynFarCapacity <= initialFar) return;
+            // The native-only build keeps one-cube textures, while the capacity counters below
+            // still go back to their initial sizes.
+            int nearCapacity = _builtNativeOnly ? 1 : initialNear;
+            int farCapacity = _builtNativeOnly ? 1 : initialFar;
+            var nearReplacement = new RenderTexture(_dynMaps.width, _dynMaps.height, 0, RenderTextureFormat.RGHalf)
+            { dimension = TextureDimension.CubeArray, volumeDepth = 6 * nearCapacity,
+              useMipMap = false, filterMode = FilterMode.Point, name = "WireDynShadowMaps" };
+            var farReplacement = new RenderTexture(_farDynMaps.width, _farDynMaps.height, 0, RenderTextureFormat.RGHalf)
+            { dimension = TextureDimension.CubeArray, volumeDepth = 6 * farCapacity,
+              useMipMap = false, filterMode = FilterMode.Point, name = "WireFarDynShadowMaps" };
+            // If either replacement fails, both are discarded and the pools stay as they are.
+            if (!nearReplacement.Create() || !farReplacement.Create())
+            { nearReplacement.Release(); Destroy(nearReplacement); farReplacement.Release(); Destroy(farReplacement); return; }
+            // The pending frame buffer is dropped because the textures it would draw into are
+            // about to be destroyed.
+            _framePending = false; _frameCb?.Clear();
+            int oldNear = _dynNearCapacity, oldFar = _dynFarCapacity;
+            // All moving state is cleared so every moving cube re-renders into the new, empty
+            // arrays.
+            for (int i = 0; i < MaxSlots; i++) { _dynActive[i] = 0; _dynFacesLast[i] = 0; _pickupInvalidFaces[i] = 0; }
+            System.Array.Clear(_faceHash, 0, _faceHash.Length);
+            ResetDynPool();
+            ReleaseNativeMovingResources();
+            _dynMaps.Release(); Destroy(_dynMaps);
+            _farDynMaps.Release(); Destroy(_farDynMaps);
+            _dynMaps = nearReplacement;
+            _farDynMaps = farReplacement;
+            _dynNearCapacity = initialNear; _dynFarCapacity = initialFar;
+            Shader.SetGlobalTexture(DynMapsId, nearReplacement);
+            Shader.SetGlobalTexture(FarDynMapsId, farReplacement);
+            UploadDynActive();
+            Plugin.Note("[sparse-moving] pools shrunk: near " + oldNear + " -> " + initialNear + ", far " + oldFar + " -> " + initialFar + " cubes.");
         }
 
         /// <summary>
-        /// Draws parts[start] to parts[start + count - 1] with their own ShadowCaster passes into
-        /// the scratch depth texture. It then draws one full-screen triangle on target with combine
-        /// pass 5, which reads that depth. The optional rect scissors the combine step only.
+        /// The initial pool is 4 cubes, limited by the pool's caps and never less than 1.
         /// </summary>
-        private void DrawRippledInto(CommandBuffer cb, List<Rippled> parts, int start, int count, RenderTexture depth,
-            RenderTargetIdentifier target, int face, Vector3 light, float nearCut, float range, Rect? only = null)
+        int InitialNear => Mathf.Max(1, Mathf.Min(InitialMovingCubes, Mathf.Min(_near, _nearMovingCap)));
+        int InitialFar => Mathf.Max(1, Mathf.Min(InitialMovingCubes, Mathf.Min(Mathf.Max(1, _slots.Length - _near), _farMovingCap)));
+        void ShrinkWhenIdle()
         {
-            if (_combine == null)
+            if (Time.time < _nextIdleCheck) return;
+            // Idle checks run every SwapMargin seconds, that is 10 s.
+            _nextIdleCheck = Time.time + SwapMargin;
+            // A pending frame or pools already at their initial size restart the idle count.
+            if (_framePending || (_dynNearCapacity <= InitialNear && _dynFarCapacity <= InitialFar)) { _idleChecks = 0; return; }
+            int occupied = 0, farOccupied = 0;
+            for (int i = 0; i < _dynNearCapacity; i++) if (_dynNearOwners[i] >= 0) occupied++;
+            for (int i = 0; i < _dynFarCapacity; i++) if (_dynFarOwners[i] >= 0) farOccupied++;
+            if (occupied > InitialNear || farOccupied > InitialFar) { _idleChecks = 0; return; }
+            // The pools shrink only after three checks in a row find them idle, about 20 to 30
+            // seconds of low use.
+            if (++_idleChecks < 3) return;
+            _idleChecks = 0; ShrinkMovingPools();
+        }
+
+        bool EvictFurther(int sl, Vector3 cam)
+        {
+            // Cube ownership stays fixed while a frame's commands are still pending.
+            if (_framePending) return false;
+            var incoming = _slots[sl];
+            if (incoming == null) return false;
+            float incomingDist = (incoming.Center - cam).sqrMagnitude;
+            bool near = sl < _near;
+            int[] owners = near ? _dynNearOwners : _dynFarOwners;
+            int capacity = near ? _dynNearCapacity : _dynFarCapacity;
+            // Squared distances, and 1.5625 is 1.25 squared, so only an occupant more than 25%
+            // farther than the incoming light is evicted. An incoming light at 8 m can only push
+            // out an occupant beyond 10 m.
+            int victim = -1; float victimDist = incomingDist * 1.5625f;
+            for (int i = 0; i < capacity; i++)
             {
-                _combine = new Material(CombineShader) { hideFlags = HideFlags.HideAndDontSave };
+                int s = owners[i];
+                if (s < 0 || s == sl) continue;
+                var occupant = _slots[s];
+                // An occupant whose slot is empty counts as infinitely far, so it is the first to
+                // be evicted.
+                float dist = occupant != null ? (occupant.Center - cam).sqrMagnitude : float.MaxValue;
+                if (dist > victimDist) { victimDist = dist; victim = s; }
             }
-            // 1.7320508 is the square root of 3. Along a cube-face corner direction, distance
-            // nearCut has depth nearCut / sqrt(3), so this near plane clips nothing closer than
-            // nearCut in any direction. For example, nearCut 0.3 gives 0.173, and nearCut 0.06
-            // gives 0.035, which is raised to the 0.05 floor.
-            float near = Mathf.Max(0.05f, nearCut / 1.7320508f);
-            Matrix4x4 proj = Matrix4x4.Scale(new Vector3(-1f, 1f, 1f)) * Matrix4x4.Perspective(90f, 1f, near, range);
-            // The GPU form is used only to supply m22 and m23 to the combine pass, so they match
-            // the depth convention actually written into the texture.
-            Matrix4x4 gpuProj = GL.GetGPUProjectionMatrix(proj, true);
-            cb.SetRenderTarget(depth);
-            cb.ClearRenderTarget(true, false, Color.clear);
-            cb.SetViewProjectionMatrices(FaceViewBasis[face] * Matrix4x4.Translate(-light), proj);
-            // Zero shadow bias and the SHADOWS_DEPTH keyword make the ShadowCaster passes write
-            // plain depth. The slope bias of 3 applies only while casters draw and is reset right
-            // after.
-            cb.SetGlobalVector(ShadowBiasId, Vector4.zero);
-            cb.EnableShaderKeyword("SHADOWS_DEPTH");
-            cb.SetGlobalDepthBias(0f, 3f);
-            for (int i = start; i < start + count; i++)
+            if (victim < 0) return false;
+            _dynFacesLast[victim] = 0;
+            _dynActive[victim] = 0;
+            _nativeMovingActive[victim] = 0;
+            for (int f = 0; f < 6; f++) _faceHash[victim * 6 + f] = 0;
+            FreeDynSlot(victim);
+            return true;
+        }
+
+        float FarMovingCutoff(Vector3 cam)
+        {
+            int cap = _farMovingCap;
+            int count = 0;
+            for (int s = _near; s < UltraStart && s < _slots.Length; s++)
             {
-                Renderer r = parts[i].Renderer;
-                // Prefers the flattened wall mesh, then the lowered displaced mesh. When neither
-                // exists, or the submesh index is past the mesh's count, the renderer draws its
-                // own mesh.
-                Mesh mesh = FlatWall(r) ?? Lowered(r, parts[i].Material);
-                if (mesh != null && parts[i].Sub < mesh.subMeshCount)
-                {
-                    // DrawMesh carries no renderer state, so the renderer's property block is
-                    // copied in to keep its per-object values.
-                    r.GetPropertyBlock(s_ownProps);
-                    cb.DrawMesh(mesh, r.localToWorldMatrix, parts[i].Material, parts[i].Sub, parts[i].Pass, s_ownProps);
-                }
-                else
-                {
-                    cb.DrawRenderer(r, parts[i].Material, parts[i].Sub, parts[i].Pass);
-                }
+                var w = _slots[s];
+                if (w == null || !w.Ready || w.Tiny) continue;
+                _farMovingDist[count++] = (w.Center - cam).sqrMagnitude;
             }
-            cb.SetGlobalDepthBias(0f, 0f);
-            cb.DisableShaderKeyword("SHADOWS_DEPTH");
-            cb.SetRenderTarget(target);
-            if (only.HasValue)
+            // With no more ready, non-tiny far lights than the cap, there is no cutoff. A cap of 0
+            // gives -1, which no squared distance is below.
+            if (count <= cap) return float.MaxValue;
+            if (cap <= 0) return -1f;
+            Array.Sort(_farMovingDist, 0, count);
+            // This is the squared distance of the cap-th nearest light: with a cap of 3 and
+            // distances 4, 9, 16 and 25 it is 16.
+            return _farMovingDist[cap - 1];
+        }
+
+        void ReserveNewMovingCubes(int requestedNear, int requestedFar)
+        {
+            if (requestedNear > 0)
             {
-                cb.EnableScissorRect(only.Value);
+                int free = 0;
+                for (int i = 0; i < _dynNearCapacity; i++) if (_dynNearOwners[i] < 0) free++;
+                // Requests only the shortfall. With 4 cubes, 1 free and 3 wanted it asks for 6,
+                // and the doubling in GrowDynPool makes that 8.
+                if (requestedNear > free) GrowDynPool(true, _dynNearCapacity + requestedNear - free);
             }
-            cb.SetGlobalTexture(RippleDepthId, depth, RenderTextureSubElement.Depth);
-            // x and y carry the projection's depth terms, and z carries the scratch width in
-            // texels.
-            cb.SetGlobalVector(RippleParamsId, new Vector4(gpuProj.m23, gpuProj.m22, depth.width, 0f));
-            cb.SetGlobalFloat(NearCutId, nearCut);
-            cb.DrawProcedural(Matrix4x4.identity, _combine, 5, MeshTopology.Triangles, 3);
-            if (only.HasValue)
+            if (requestedFar > 0)
             {
-                cb.DisableScissorRect();
+                int free = 0;
+                for (int i = 0; i < _dynFarCapacity; i++) if (_dynFarOwners[i] < 0) free++;
+                if (requestedFar > free) GrowDynPool(false, _dynFarCapacity + requestedFar - free);
             }
         }
 
-        /// <summary>
-        /// Caches by instance ID, storing null for renderers that aren't walls too. The whole map
-        /// is dropped once it passes 16384 entries.
-        /// </summary>
-        private static Mesh FlatWall(Renderer r)
+        bool EnsureDynSlot(int sl)
         {
-            int id = r.GetInstanceID();
-            // A stored null is still a real null reference, so it returns as a cached "not a
-            // wall". A destroyed mesh is neither a null reference nor alive by Unity's ==, so it
-            // falls through and is rebuilt.
-            if (WallOfRenderer.TryGetValue(id, out Mesh known) && (ReferenceEquals(known, null) || known != null))
+            if (_dynPhysical[sl] >= 0) return true;
+            bool near = sl < _near;
+            var owners = near ? _dynNearOwners : _dynFarOwners;
+            int capacity = near ? _dynNearCapacity : _dynFarCapacity;
+            int free = -1;
+            for (int i = 0; i < capacity; i++) if (owners[i] < 0) { free = i; break; }
+            if (free < 0)
             {
-                return known;
+                if (!GrowDynPool(near, capacity + 1)) return false;
+                // Growth keeps the existing indices, so the first new cube sits at the old
+                // capacity.
+                free = capacity;
             }
-            if (WallOfRenderer.Count > 16384)
-            {
-                WallOfRenderer.Clear();
-            }
-            Mesh flat = null;
-            Piece piece = r.GetComponentInParent<Piece>();
-            string prefab = piece != null ? piece.name : r.transform.root.name;
-            if (prefab.StartsWith("stone_wall_1x1", StringComparison.Ordinal) ||
-                prefab.StartsWith("stone_wall_2x1", StringComparison.Ordinal) ||
-                prefab.StartsWith("stone_wall_4x2", StringComparison.Ordinal))
-            {
-                // Static-batched renderers are skipped because their MeshFilter holds the combined
-                // batch, not the wall's own mesh.
-                if (!r.isPartOfStaticBatch && r.TryGetComponent(out MeshFilter mf))
-                {
-                    flat = Flattened(mf.sharedMesh);
-                }
-            }
-            WallOfRenderer[id] = flat;
-            return flat;
+            owners[free] = sl;
+            _dynPhysical[sl] = free;
+            _dynPhysicalUniform[sl] = free;
+            _dynPhysicalDirty = true;
+            return true;
         }
 
-        /// <summary>
-        /// Clamps the z of the wall's inner vertices to ±0.4 so that only a slab 0.8 thick casts
-        /// there. Vertices within inset of the x or y edges keep their depth. Results are cached
-        /// per source mesh, and unreadable meshes yield null.
-        /// </summary>
-        private static Mesh Flattened(Mesh mesh)
+        void DynTarget(int sl, out RenderTexture maps, out int cube)
         {
-            if (mesh == null || !mesh.isReadable)
-            {
-                return null;
-            }
-            if (FlatMeshes.TryGetValue(mesh, out Mesh flat) && flat != null)
-            {
-                return flat;
-            }
-            Bounds b = mesh.bounds;
-            // For example, extents.z 1.0 gives inset 0.6, so with x spanning -1 to 1 only vertices
-            // with x between -0.4 and 0.4 (and likewise for y) are clamped. A wall no thicker than
-            // 0.8 gives inset <= 0 and is left alone.
-            float inset = b.extents.z - 0.4f;
-            if (inset <= 0f)
-            {
-                return null;
-            }
-            Vector3[] verts = mesh.vertices;
-            for (int i = 0; i < verts.Length; i++)
-            {
-                if (verts[i].x >= b.min.x + inset && verts[i].x <= b.max.x - inset &&
-                    verts[i].y >= b.min.y + inset && verts[i].y <= b.max.y - inset)
-                {
-                    verts[i].z = Mathf.Clamp(verts[i].z, -0.4f, 0.4f);
-                }
-            }
-            flat = Instantiate(mesh);
-            flat.hideFlags = HideFlags.HideAndDontSave;
-            flat.vertices = verts;
-            flat.RecalculateBounds();
-            FlatMeshes[mesh] = flat;
-            return flat;
+            maps = sl < _near ? _dynMaps : _farDynMaps;
+            cube = _dynPhysical[sl];
         }
 
-        /// <summary>
-        /// Pushes every vertex inward along its normal by the material's displacement, and caches
-        /// the clone per source mesh. A mesh without one normal per vertex yields null.
-        /// </summary>
-        private static Mesh Lowered(Renderer r, Material m)
+        internal void InvalidateMovingFaces()
         {
-            if (m == null || !Tessellated(m) || r.isPartOfStaticBatch)
-            {
-                return null;
-            }
-            float d = m.GetFloat(DisplacementId);
-            if (!r.TryGetComponent(out MeshFilter mf))
-            {
-                return null;
-            }
-            Mesh src = mf.sharedMesh;
-            if (src == null || !src.isReadable)
-            {
-                return null;
-            }
-            if (LoweredMeshes.TryGetValue(src, out Mesh clone) && clone != null)
-            {
-                return clone;
-            }
-            Vector3[] verts = src.vertices;
-            Vector3[] normals = src.normals;
-            if (normals.Length != verts.Length)
-            {
-                return null;
-            }
-            // Vertices at the same position, split for seams, share one summed normal so all
-            // copies move together and the surface stays closed. For example, normals (0,1,0) and
-            // (1,0,0) sum to (1,1,0). With d 0.5, both copies move by about (-0.354, -0.354, 0).
-            s_weld.Clear();
-            for (int i = 0; i < verts.Length; i++)
-            {
-                s_weld[verts[i]] = s_weld.TryGetValue(verts[i], out Vector3 sum) ? sum + normals[i] : normals[i];
-            }
-            for (int i = 0; i < verts.Length; i++)
-            {
-                verts[i] -= s_weld[verts[i]].normalized * d;
-            }
-            s_weld.Clear();
-            clone = Instantiate(src);
-            clone.hideFlags = HideFlags.HideAndDontSave;
-            clone.vertices = verts;
-            clone.RecalculateBounds();
-            LoweredMeshes[src] = clone;
-            return clone;
+            for (int i = 0; i < _faceHash.Length; i++) _faceHash[i] = int.MinValue;
         }
 
-        /// <summary>
-        /// Drops the lowered clone of a changed terrain mesh, so the next Lowered call rebuilds it
-        /// from the new vertices.
-        /// </summary>
-        internal static void GroundChanged(Mesh mesh)
-        {
-            if (mesh == null || !LoweredMeshes.TryGetValue(mesh, out Mesh clone))
-            {
-                return;
-            }
-            if (clone != null)
-            {
-                Destroy(clone);
-            }
-            LoweredMeshes.Remove(mesh);
-        }
+        const float SwingSeconds = 0.4f;
+        GameObject _ghost;
+        Vector3 _ghostLocalCenter;
+        Vector3 _ghostCenter;
+        float _ghostRadius;
+        int _ghostHash;
+        bool _ghostActive;
 
-        /// <summary>
-        /// Also forgets the ground material's ripple entry, destroying its cull-off copy only when
-        /// that copy is not the shared material itself.
-        /// </summary>
-        internal static void GroundGone(Heightmap ground)
-        {
-            if (ground.TryGetComponent(out MeshFilter mf))
-            {
-                GroundChanged(mf.sharedMesh);
-            }
-            if (!ground.TryGetComponent(out MeshRenderer mr) || mr.sharedMaterial == null)
-            {
-                return;
-            }
-            if (RippleCache.TryGetValue(mr.sharedMaterial, out (Material mat, int pass) way) && way.mat != null &&
-                way.mat != mr.sharedMaterial)
-            {
-                Destroy(way.mat);
-            }
-            RippleCache.Remove(mr.sharedMaterial);
-        }
-
-        /// <summary>
-        /// Returns a bitmask where bit i means submesh i has a ripple route. For example, with
-        /// rippled materials on submeshes 0 and 2, the mask is 0b101 = 5. A failed TryGetValue
-        /// leaves mask at 0, which is why it can be OR-ed into directly. Bits stop at 30 so the
-        /// value stays a positive int, and zero masks are cached too.
-        /// </summary>
-        private static int RippledSubs(Renderer r, int subs)
-        {
-            if (RippledMasks.TryGetValue(r, out int mask))
-            {
-                return mask;
-            }
-            if (RippledMasks.Count > 8192)
-            {
-                RippledMasks.Clear();
-            }
-            r.GetSharedMaterials(Materials);
-            for (int i = 0; i < subs && i < Materials.Count && i < 31; i++)
-            {
-                if (Materials[i] != null && RippleWay(Materials[i], out _) != null)
-                {
-                    mask |= 1 << i;
-                }
-            }
-            RippledMasks[r] = mask;
-            return mask;
-        }
-
-        /// <summary>
-        /// Appends the rippled submeshes of every caster in FaceRenderers to s_movingParts. A
-        /// RippledFace is recorded only when at least one part was added, so DrawRippledMoving
-        /// never gets an empty range.
-        /// </summary>
-        private static void QueueRippledFace(int slice, int face, Vector3 light, float near, float range, RectInt rect)
-        {
-            int start = s_movingParts.Count;
-            foreach (int ci in FaceRenderers)
-            {
-                Caster c = Casters[ci];
-                if (c.Rippled == 0)
-                {
-                    continue;
-                }
-                c.R.GetSharedMaterials(Materials);
-                for (int s = 0; s < c.Subs && s < Materials.Count; s++)
-                {
-                    if ((c.Rippled & (1 << s)) == 0 || Materials[s] == null)
-                    {
-                        continue;
-                    }
-                    Material mat = RippleWay(Materials[s], out int pass);
-                    if (mat != null)
-                    {
-                        s_movingParts.Add(new Rippled { Renderer = c.R, Material = mat, Sub = s, Pass = pass });
-                    }
-                }
-            }
-            if (s_movingParts.Count > start)
-            {
-                s_movingFaces.Add(new RippledFace { Slice = slice, Face = face, Start = start, Count = s_movingParts.Count - start, Light = light, Near = near, Range = range, Rect = new Rect(rect.x, rect.y, rect.width, rect.height) });
-            }
-        }
-
-        /// <summary>
-        /// All moving faces share one depth scratch sized to _movScratch's width, which is
-        /// recreated when that width changes. Each face combines into its own array slice,
-        /// scissored to its rect. The draws are recorded into _frameCb rather than run at once.
-        /// </summary>
-        private void DrawRippledMoving()
-        {
-            if (s_movingFaces.Count == 0)
-            {
-                return;
-            }
-            if (_movRipple == null || _movRipple.width != _movScratch.width)
-            {
-                if (_movRipple != null)
-                {
-                    _movRipple.Release();
-                }
-                _movRipple = new RenderTexture(_movScratch.width, _movScratch.width, 32, RenderTextureFormat.Depth)
-                {
-                    filterMode = FilterMode.Point,
-                    name = "WireMovingFaceRipple"
-                };
-                _movRipple.Create();
-            }
-            foreach (RippledFace f in s_movingFaces)
-            {
-                DrawRippledInto(_frameCb, s_movingParts, f.Start, f.Count, _movRipple,
-                    new RenderTargetIdentifier(_movScratch, 0, CubemapFace.Unknown, f.Slice),
-                    f.Face, f.Light, f.Near, f.Range, f.Rect);
-            }
-            // NearCut is reset so later passes in the same buffer don't inherit the last face's
-            // value. Clearing both lists readies them for the next frame.
-            _frameCb.SetGlobalFloat(NearCutId, 0f);
-            s_movingFaces.Clear();
-            s_movingParts.Clear();
-        }
-
-        /// <summary>
-        /// Draws each direct caster that is live, not an effect, within range of the light and
-        /// overlapping this face. Rippled submeshes are diverted to s_rippled instead. Range uses
-        /// the box's closest point: with range 10, limitSq is 100, so a box 11 away (121) is
-        /// skipped.
-        /// </summary>
-        private static void DrawDirect(CommandBuffer cb, Tracked t, float range)
-        {
-            s_effectSkip.Clear();
-            foreach (Renderer e in Effects)
-            {
-                if (e != null)
-                {
-                    s_effectSkip.Add(e);
-                }
-            }
-            int bit = 1 << t.Face;
-            float limitSq = range * range;
-            for (int i = 0; i < t.Direct.Count; i++)
-            {
-                Renderer r = t.Direct[i];
-                if (r == null || !r.enabled || r.forceRenderingOff || !r.gameObject.activeInHierarchy || s_effectSkip.Contains(r))
-                {
-                    continue;
-                }
-                Bounds b = r.bounds;
-                if (b.SqrDistance(t.Center) > limitSq)
-                {
-                    continue;
-                }
-                // FacesFor tests the bounding sphere of the box, with radius equal to the extents'
-                // length, against the light's faces. Only casters touching bit t.Face are drawn.
-                if ((FacesFor(b.center - t.Center, b.extents.magnitude) & bit) == 0)
-                {
-                    continue;
-                }
-                r.GetSharedMaterials(Materials);
-                int s = t.DirectSub[i];
-                // TakeRippled runs only when the material exists, and when it queues the submesh
-                // this skips the ordinary draw.
-                if (s >= Materials.Count || Materials[s] == null || TakeRippled(r, Materials[s], s))
-                {
-                    continue;
-                }
-                cb.DrawRenderer(r, ClipMaterial(Materials[s], FrontBackShader, false), s, 1);
-            }
-        }
-
-        /// <summary>
-        /// Draws sheets with pass 0, then proxy meshes with pass 2, then explicit renderers with
-        /// pass 1. The first NearProxies proxies get _WireProxy 1 and the rest get 2.
-        /// </summary>
-        private void DrawUntaggedOnePass(CommandBuffer cb, Tracked t)
-        {
-            if (t.Explicit.Count == 0 && t.ProxyMeshes.Count == 0 && t.Sheets.Count == 0)
-            {
-                return;
-            }
-            if (_frontBackMat == null)
-            {
-                _frontBackMat = new Material(FrontBackShader) { hideFlags = HideFlags.HideAndDontSave };
-            }
-            if (_proxyProps == null)
-            {
-                _proxyProps = new MaterialPropertyBlock();
-                _proxyProps.SetFloat("_WireProxy", 1f);
-                _structProps = new MaterialPropertyBlock();
-                _structProps.SetFloat("_WireProxy", 2f);
-            }
-            foreach (Renderer r in t.Sheets)
-            {
-                if (r == null || !r.enabled || !r.gameObject.activeInHierarchy)
-                {
-                    continue;
-                }
-                r.GetSharedMaterials(Materials);
-                Mesh m = IsClothRenderer(r) && !r.isPartOfStaticBatch && (r.TryGetComponent(out MeshFilter sheetMf)) ? sheetMf.sharedMesh : null;
-                // A cloth mesh is moved 0.15 away from the light after its world transform. A
-                // sheet centred along +x from the light shifts by (0.15, 0, 0). The zero matrix
-                // only arises when no mesh is taken, and then it is unused.
-                Matrix4x4 shift = m == null ? new Matrix4x4() : Matrix4x4.Translate((r.bounds.center - t.Center).normalized * 0.15f) * r.localToWorldMatrix;
-                for (int s = 0; s < Materials.Count; s++)
-                {
-                    if (Materials[s] == null)
-                    {
-                        continue;
-                    }
-                    Material sheetMat = ClipMaterial(Materials[s], FrontBackShader, false);
-                    if (m != null && s < m.subMeshCount)
-                    {
-                        cb.DrawMesh(m, shift, sheetMat, s, 0);
-                    }
-                    else
-                    {
-                        cb.DrawRenderer(r, sheetMat, s, 0);
-                    }
-                }
-            }
-            for (int i = 0; i < t.ProxyMeshes.Count; i++)
-            {
-                cb.DrawMesh(t.ProxyMeshes[i], t.ProxyMatrices[i], _frontBackMat, 0, 2, i < t.NearProxies ? _proxyProps : _structProps);
-            }
-            for (int i = 0; i < t.Explicit.Count; i++)
-            {
-                Renderer r = t.Explicit[i];
-                if (r == null || !r.enabled || !r.gameObject.activeInHierarchy)
-                {
-                    continue;
-                }
-                r.GetSharedMaterials(Materials);
-                int s = t.ExplicitSub[i];
-                Material src = s < Materials.Count ? Materials[s] : null;
-                // Stand and drop visuals are never diverted to the rippled path and pass true to
-                // ClipMaterial. A missing material falls back to the shared front-back material.
-                bool structure = StandVisuals.Contains(r) || DropVisuals.Contains(r);
-                if (!structure && src != null && TakeRippled(r, src, s))
-                {
-                    continue;
-                }
-                Material mat = src != null ? ClipMaterial(src, FrontBackShader, structure) : _frontBackMat;
-                cb.DrawRenderer(r, mat, s, 1);
-            }
-        }
-
-        /// <summary>
-        /// Writes one face of a stored cube, taking the tier and cube either from the in-progress
-        /// render or from the slot's saved map. A negative index means nothing is allocated, and
-        /// the method returns.
-        /// </summary>
-        private void TierFaceOnePass(Tracked t, int face, bool rendering)
-        {
-            int slice = rendering ? t.RenderTier : (int)_mapTier[t.Slot];
-            int cube = rendering ? t.RenderCube : (int)_mapCube[t.Slot];
-            if (slice < 0 || cube < 0)
-            {
-                return;
-            }
-            if (_combine == null)
-            {
-                _combine = new Material(CombineShader) { hideFlags = HideFlags.HideAndDontSave };
-            }
-            if (_nativeCopyCb == null)
-            {
-                _nativeCopyCb = new CommandBuffer { name = "Wire's Shadows native depth conversion" };
-            }
-            _nativeCopyCb.Clear();
-            // Each cube takes six consecutive array slices, so cube 2, face 3 targets slice 15.
-            _nativeCopyCb.SetRenderTarget(new RenderTargetIdentifier(_pool[slice], 0, CubemapFace.Unknown, cube * 6 + face));
-            _nativeCopyCb.SetGlobalFloat(NativeInvRangeId, 1f / (rendering ? t.RenderRange : t.NativeCacheRange));
-            _nativeCopyCb.SetGlobalTexture(FrontBackId, _tierFlatRG[slice]);
-            _nativeCopyCb.DrawProcedural(Matrix4x4.identity, _combine, 4, MeshTopology.Triangles, 3);
-            // This buffer runs immediately, unlike the per-frame buffer, and is cleared and reused
-            // on every call.
-            Graphics.ExecuteCommandBuffer(_nativeCopyCb);
-        }
-
-        /// <summary>
-        /// Recomputes the eye-relative inverse only on the first call or when the view-projection
-        /// or eye position changed, then sets the globals at once.
-        /// </summary>
-        private void PrepareReceiverProjection(Camera cam)
-        {
-            Matrix4x4 vp = GL.GetGPUProjectionMatrix(cam.projectionMatrix, false) * cam.worldToCameraMatrix;
-            Vector3 eye = cam.transform.position;
-            if (!_receiverValid || !_receiverVP.Equals(vp) || !_receiverEye.Equals(eye))
-            {
-                _receiverVP = vp;
-                _receiverEye = eye;
-                _receiverInverse = RelativeInverse(vp, eye);
-                _receiverValid = true;
-            }
-            Shader.SetGlobalMatrix(ReceiverInverseId, _receiverInverse);
-            Shader.SetGlobalVector(ReceiverEyeId, eye);
-        }
-
-        /// <summary>
-        /// Records the values cached by PrepareReceiverProjection, so that method must already have
-        /// run this frame for them to be current.
-        /// </summary>
-        private void RecordReceiverProjection(CommandBuffer cb)
-        {
-            cb.SetGlobalMatrix(ReceiverInverseId, _receiverInverse);
-            cb.SetGlobalVector(ReceiverEyeId, _receiverEye);
-        }
-
-        /// <summary>
-        /// Inverts m by Gauss-Jordan elimination with partial pivoting, in double precision, on a
-        /// 4x8 array holding [m | identity] with a row stride of 8. It then forms Translate(-eye)
-        /// times the inverse. Rows 0 to 2 lose eye[i] times the inverse's last row, which starts at
-        /// a[28], so results come out relative to the eye without float loss at large world
-        /// coordinates.
-        /// </summary>
-        private Matrix4x4 RelativeInverse(Matrix4x4 m, Vector3 eye)
-        {
-            double[] a = _receiverInverseWork;
-            for (int i = 0; i < 4; i++)
-            {
-                for (int j = 0; j < 4; j++)
-                {
-                    a[i * 8 + j] = m[i, j];
-                    a[i * 8 + j + 4] = i == j ? 1.0 : 0.0;
-                }
-            }
-            for (int col = 0; col < 4; col++)
-            {
-                int pivot = col;
-                for (int row = col + 1; row < 4; row++)
-                {
-                    if (Math.Abs(a[row * 8 + col]) > Math.Abs(a[pivot * 8 + col]))
-                    {
-                        pivot = row;
-                    }
-                }
-                for (int j = 0; j < 8; j++)
-                {
-                    (a[col * 8 + j], a[pivot * 8 + j]) = (a[pivot * 8 + j], a[col * 8 + j]);
-                }
-                double div = a[col * 8 + col];
-                // A zero pivot after row swapping means m is singular, so the same product is
-                // returned computed in single precision instead.
-                if (div == 0.0)
-                {
-                    return Matrix4x4.Translate(-eye) * m.inverse;
-                }
-                for (int j = 0; j < 8; j++)
-                {
-                    a[col * 8 + j] /= div;
-                }
-                // Every other row is cleared, not just the rows below, so the right half ends up
-                // as the inverse with no back-substitution.
-                for (int row = 0; row < 4; row++)
-                {
-                    if (row == col)
-                    {
-                        continue;
-                    }
-                    double f = a[row * 8 + col];
-                    for (int j = 0; j < 8; j++)
-                    {
-                        a[row * 8 + j] -= f * a[col * 8 + j];
-                    }
-                }
-            }
-            Matrix4x4 inv = default;
-            for (int i = 0; i < 4; i++)
-            {
-                for (int j = 0; j < 4; j++)
-                {
-                    inv[i, j] = (float)(a[i * 8 + j + 4] - (i < 3 ? eye[i] * a[28 + j] : 0.0));
-                }
-            }
-            return inv;
-        }
-
-        /// <summary>
-        /// Only persistent scenery with a ZDO counts, while pieces, logs, item drops and characters
-        /// are ignored. The shadow-casting static-layer renderers, inactive children included, are
-        /// merged into one box that is passed to TerrainChanged.
-        /// </summary>
-        internal static void SceneryGone(ZNetView nv)
-        {
-            ShadowCache cache = Instance;
-            if (cache == null || !cache._active || nv == null || !nv.m_persistent || nv.GetZDO() == null)
-            {
-                return;
-            }
-            GameObject go = nv.gameObject;
-            if (go.GetComponent<Piece>() != null || go.GetComponent<TreeLog>() != null || go.GetComponent<ItemDrop>() != null || go.GetComponent<Character>() != null)
-            {
-                return;
-            }
-            Bounds bounds = default;
-            bool any = false;
-            go.GetComponentsInChildren(true, ChangedPieceRenderers);
-            foreach (Renderer r in ChangedPieceRenderers)
-            {
-                if (!r.enabled || r.shadowCastingMode == ShadowCastingMode.Off || (StaticLayerMask & (1 << r.gameObject.layer)) == 0)
-                {
-                    continue;
-                }
-                if (!r.TryGetComponent(out MeshFilter mf) || mf.sharedMesh == null)
-                {
-                    continue;
-                }
-                Vector3 s = r.transform.lossyScale;
-                float scale = Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z));
-                Bounds lb = mf.sharedMesh.bounds;
-                // Each box is a cube whose side is twice the largest scale times the mesh's
-                // half-diagonal, so it covers the mesh under any rotation. For example, extents
-                // (1,2,2) have length 3, and at scale 1.5 the side is 9.
-                Bounds wb = new Bounds(r.transform.TransformPoint(lb.center), Vector3.one * (2f * scale * lb.extents.magnitude));
-                if (!any)
-                {
-                    bounds = wb;
-                    any = true;
-                }
-                else
-                {
-                    bounds.Encapsulate(wb);
-                }
-            }
-            // Emptying the shared list keeps it from holding renderers of the removed object.
-            ChangedPieceRenderers.Clear();
-            if (any)
-            {
-                TerrainChanged(bounds.center, bounds.extents.magnitude);
-            }
-        }
-
-        /// <summary>
-        /// The collider's half-diagonal is the radius of a sphere that encloses its whole box.
-        /// Parts that are inactive in the hierarchy are ignored.
-        /// </summary>
-        internal static void ScenerySplit(Collider part)
-        {
-            if (part == null || !part.gameObject.activeInHierarchy)
-            {
-                return;
-            }
-            Bounds bounds = part.bounds;
-            TerrainChanged(bounds.center, bounds.extents.magnitude);
-        }
+        const float ItemRadius = 0.8f;
+        const float VramShare = 0.2f;
+        int _fitRes, _fitSlots, _fitNearMoving, _fitFarMoving;
+        bool _builtNativeOnly;
+        RenderTexture _movScratch;
+        int _movRes;
+        bool _batchingReassign;
+        const float OffscreenWeight = 3f;
+        const float ScreenWeight = 4f;
+        const float TierMargin = 4f;
+        const float TinyRank = 1000f;
+        const float ItemSettle = 0.3f;
+        const float TurnDot = 0.9f;
+        Vector3 _lastForward;
+        float _nextTurnReassign;
+        Vector3 _lastReassignEye;
+        const float MovedReassign = 2f;
+        const int MaxPromotions = 3;
+        CommandBuffer _frameCb;
+        bool _framePending;
+        bool _benchmarkSkipMovingGpu;
+        static bool s_benchVanillaShadows;
+        Material _distMaterial;
+        const int VolatileBit = 64;
+        internal const int KindCharacter = 1;
+        internal const int KindSwing = 2;
+        internal const int KindMachine = 4;
+        internal const int KindDrop = 8;
+        internal const int KindGhost = 16;
+        internal const int KindStand = 32;
+        static int _groupCount;
+        static bool _benchSampling;
+        static long _benchGatherTicks, _benchHashTicks;
+        static int _benchSamples, _benchGroups, _benchCandidates, _benchFaces;
+        static int _benchCharacterFaces, _benchSwingFaces, _benchMachineFaces, _benchDropFaces, _benchGhostFaces, _benchStandFaces;
+        static int _benchChangedHashFaces, _benchNewFaces, _benchMovingLightFaces, _benchPickupFaces;
+        static int _benchCoarseExtraFaceLinks, _benchPreciseAddedFaceLinks;
+        static int _benchPartialFaces, _benchFullFaces, _benchDraws;
+        const int MovingGridWidth = 16;
+        const float MovingGridSize = 24f;
+        const float MovingGridHalf = 192f;
+        static float MovingGridX, MovingGridZ, MovingGridMaxRadius;
+        const float DimEdge = 1f;
+        const float FillSeconds = 8f;
+        const int FillFacesPerFrame = 3;
+        static bool _teleporting, _reassignSoon;
+        static int OverflowReports;
+        internal static int StaticLayerMask;
+        static Mesh _cube;
+        internal static Shader LightingShader;
+        internal const int TierCount = 4;
+        bool _tiered;
+        long _poolBudget;
+        bool _tiersFailed;
     }
 }
