@@ -1,5 +1,5 @@
 /*
- * Job 14: the benchmark and the quick benchmark end with their result in the log and on screen,
+ * The benchmark and the quick benchmark end with their result in the log and on screen,
  * and switch themselves off.
  */
 using UnityEngine;

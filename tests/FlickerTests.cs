@@ -1,5 +1,5 @@
 /*
- * Job 11: flicker culling and distance. Job 19: fire jitter removed.
+ * Flicker culling and distance, and fire jitter removed.
  */
 using System.Collections.Generic;
 using System.Linq;

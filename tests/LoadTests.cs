@@ -1,6 +1,6 @@
 /*
- * Job 1: the plugin loads as BepInEx loads it, or leaves the game's lighting alone without its
- * shaders. Job 2: values under old names and headings carry over. Job 20: it unloads cleanly.
+ * The plugin loads as BepInEx loads it, or leaves the game's lighting alone without its shaders;
+ * values under old names and headings carry over; it unloads cleanly.
  */
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,5 @@
 /*
- * Job 15: the timing log. Job 16: the debug log.
+ * The timing log and the debug log.
  */
 using System.Linq;
 using Xunit;

@@ -1,5 +1,5 @@
 /*
- * The rules behind the jobs: which part switches reach the shadow cache, the fire flicker
+ * The rules behind the features: which part switches reach the shadow cache, the fire flicker
  * transpiler's check, the bounds of mined areas, and the timing log's window.
  */
 using System;

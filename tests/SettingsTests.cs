@@ -1,5 +1,5 @@
 /*
- * Jobs 3 to 13: each setting, changed as a player changes it, shows in the engine and game state.
+ * Each setting, changed as a player changes it, shows in the engine and game state.
  */
 using System.Linq;
 using System.Reflection;

@@ -1,6 +1,6 @@
 /*
- * Job 4: the Shadows setting hands slots to the lights and takes the game's own shadows from them.
- * Job 18: a character moving near a light is drawn into that light's moving shadow map. And the
+ * The Shadows setting hands slots to the lights and takes the game's own shadows from them. A
+ * character moving near a light is drawn into that light's moving shadow map. And the
  * rule that ranks lights for the near, main and ultra slots.
  */
 using System;

@@ -1,5 +1,5 @@
 /*
- * Job 17: a change in the world near a light reaches the shadow cache, which redraws that light's
+ * A change in the world near a light reaches the shadow cache, which redraws that light's
  * cached shadow map.
  */
 using System.Collections.Generic;
