@@ -208,7 +208,7 @@ namespace GaldaTro
                     SubCounts[r] = subs;
                 }
                 var b = r.bounds;
-                casters[k] = new Caster { R = r, B = b, Radius = b.extents.magnitude, Subs = subs };
+                casters[k] = new Caster { Renderer = r, Bounds = b, Radius = b.extents.magnitude, Subs = subs };
             }
             // The visibility mask is stored with the geometry so a change in visibility rebuilds
             // it.

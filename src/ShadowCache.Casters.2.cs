@@ -86,7 +86,7 @@ namespace GaldaTro
                     if ((LightCasterFaces[ci] & (1 << f)) == 0) continue;
                     int c = LightCasters[ci];
                     var cas = Casters[c];
-                    var r = ScreenRect(faceProj, cas.B, size);
+                    var r = ScreenRect(faceProj, cas.Bounds, size);
                     if (r.width <= 0 || r.height <= 0) continue;
                     FaceRenderers.Add(c);
                     FaceRects.Add(r);
@@ -181,7 +181,7 @@ namespace GaldaTro
                     {
                         var cas = Casters[c];
                         for (int s = 0; s < cas.Subs; s++)
-                            _frameCb.DrawRenderer(cas.R, _distMaterial, s, 0);
+                            _frameCb.DrawRenderer(cas.Renderer, _distMaterial, s, 0);
                     }
                     _frameCb.DisableScissorRect();
                 }
@@ -199,7 +199,7 @@ namespace GaldaTro
                     var cas = Casters[c];
                     _frameCb.SetGlobalFloat(FaceMaskId, GsMask[c]);
                     for (int s = 0; s < cas.Subs; s++)
-                        _frameCb.DrawRenderer(cas.R, _distMaterial, s, s_gsPass);
+                        _frameCb.DrawRenderer(cas.Renderer, _distMaterial, s, s_gsPass);
                 }
                 if (_benchSampling) _benchDraws += GsOrder.Count;
             }
@@ -269,7 +269,7 @@ namespace GaldaTro
         {
             int s0 = Casters.Count;
             foreach (var c in s.Geometry)
-                if (c.R != null && c.R.enabled && c.R.gameObject.activeInHierarchy)
+                if (c.Renderer != null && c.Renderer.enabled && c.Renderer.gameObject.activeInHierarchy)
                     Casters.Add(c);
             if (Casters.Count == s0) return;
             if (_groupCount == Groups.Count) Groups.Add(new Group());
@@ -330,7 +330,7 @@ namespace GaldaTro
                     SubCounts[r] = subs;
                 }
                 var b = r.bounds;  // conservative even for skinned; re-read next tick
-                Casters.Add(new Caster { R = r, B = b, Radius = b.extents.magnitude, Subs = subs });
+                Casters.Add(new Caster { Renderer = r, Bounds = b, Radius = b.extents.magnitude, Subs = subs });
             }
             if (Casters.Count == s) return;
             // Group objects are pooled and reused. _groupCount is the live count, and entries past
@@ -499,7 +499,7 @@ namespace GaldaTro
                     SubCounts[r] = subs;
                 }
                 var b = r.bounds;
-                geometry[i] = new Caster { R = r, B = b, Radius = b.extents.magnitude, Subs = subs };
+                geometry[i] = new Caster { Renderer = r, Bounds = b, Radius = b.extents.magnitude, Subs = subs };
             }
             d.CachedGeometry = geometry; d.GeometryPosition = pos; d.GeometryRotation = tr.rotation; d.GeometryScale = tr.lossyScale; d.GeometryVisibility = DropGeometryVisibility(d.Renderers);
             // The + binds tighter than ^, so this is (position*7 + rotation) XOR visibility. A
@@ -512,7 +512,7 @@ namespace GaldaTro
             if (!LitByAny(center, radius)) return;
             int start = Casters.Count;
             foreach (var caster in geometry)
-                if (caster.R != null && caster.R.enabled && caster.R.gameObject.activeInHierarchy)
+                if (caster.Renderer != null && caster.Renderer.enabled && caster.Renderer.gameObject.activeInHierarchy)
                     Casters.Add(caster);
             if (Casters.Count == start) return;
             if (_groupCount == Groups.Count) Groups.Add(new Group());

@@ -295,7 +295,7 @@ namespace GaldaTro
             int start = Casters.Count;
             foreach (Caster unit in s.Geometry)
             {
-                if (unit.R != null && unit.R.enabled && unit.R.gameObject.activeInHierarchy)
+                if (unit.Renderer != null && unit.Renderer.enabled && unit.Renderer.gameObject.activeInHierarchy)
                 {
                     Casters.Add(unit);
                 }
@@ -454,7 +454,7 @@ namespace GaldaTro
                     SubCounts[r] = subs;
                 }
                 Bounds b = r.bounds;
-                Casters.Add(new Caster { R = r, B = b, Radius = b.extents.magnitude, Subs = subs,
+                Casters.Add(new Caster { Renderer = r, Bounds = b, Radius = b.extents.magnitude, Subs = subs,
                     Rippled = kind == 2 ? RippledSubs(r, subs) : 0,
                     Item = kind == 8 || kind == 1 });
             }

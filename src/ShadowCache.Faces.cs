@@ -91,7 +91,7 @@ namespace GaldaTro
                         continue;
                     }
                     Caster c = Casters[idx];
-                    RectInt rr = ScreenRect(vp, r0, r1, r2, c.B, size);
+                    RectInt rr = ScreenRect(vp, r0, r1, r2, c.Bounds, size);
                     // An empty rect means the caster projects off this face, so it is neither
                     // drawn nor counted.
                     if (rr.width <= 0 || rr.height <= 0) continue;
@@ -191,7 +191,7 @@ namespace GaldaTro
                     foreach (int ri in FaceRenderers)
                     {
                         Caster c = Casters[ri];
-                        if (c.Sheet != null) { _frameCb.DrawRenderer(c.R, c.Sheet, 0, s_sheetPass); continue; }
+                        if (c.Sheet != null) { _frameCb.DrawRenderer(c.Renderer, c.Sheet, 0, s_sheetPass); continue; }
                         // fc stays negative once CountBegin returns a negative value, which skips
                         // CountFor for the whole face.
                         if (fc >= 0) fc = CountFor(ri, t, fc);
@@ -200,8 +200,8 @@ namespace GaldaTro
                             // Rippled submeshes are skipped here and left to QueueRippledFace and
                             // DrawRippledMoving.
                             if ((c.Rippled & (1 << s)) != 0) continue;
-                            _frameCb.DrawRenderer(c.R,
-                                c.Item ? ItemDraw(c.R, s, _distMaterial) : _distMaterial, s, 0);
+                            _frameCb.DrawRenderer(c.Renderer,
+                                c.Item ? ItemDraw(c.Renderer, s, _distMaterial) : _distMaterial, s, 0);
                         }
                     }
                     CountEnd(fc);

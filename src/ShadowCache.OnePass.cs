@@ -515,7 +515,7 @@ namespace GaldaTro
                 {
                     continue;
                 }
-                c.R.GetSharedMaterials(Materials);
+                c.Renderer.GetSharedMaterials(Materials);
                 for (int s = 0; s < c.Subs && s < Materials.Count; s++)
                 {
                     if ((c.Rippled & (1 << s)) == 0 || Materials[s] == null)
@@ -525,7 +525,7 @@ namespace GaldaTro
                     Material mat = RippleWay(Materials[s], out int pass);
                     if (mat != null)
                     {
-                        s_movingParts.Add(new Rippled { Renderer = c.R, Material = mat, Sub = s, Pass = pass });
+                        s_movingParts.Add(new Rippled { Renderer = c.Renderer, Material = mat, Sub = s, Pass = pass });
                     }
                 }
             }

@@ -116,7 +116,7 @@ namespace GaldaTro
                 float r = b.extents.magnitude;
                 if (!LitByAny(b.center, r)) continue;
                 int start = Casters.Count;
-                Casters.Add(new Caster { R = pc.R, B = b, Radius = r, Subs = 1, Sheet = pc.Sheet });
+                Casters.Add(new Caster { Renderer = pc.R, Bounds = b, Radius = r, Subs = 1, Sheet = pc.Sheet });
                 // Group objects are reused across passes. The list only grows when `_groupCount`
                 // has reached its size.
                 if (_groupCount == Groups.Count) Groups.Add(new Group());

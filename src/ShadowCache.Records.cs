@@ -184,8 +184,8 @@ namespace GaldaTro
         /// </summary>
         private struct Caster
         {
-            internal Renderer R;
-            internal Bounds B;
+            internal Renderer Renderer;
+            internal Bounds Bounds;
             internal int Subs;
             internal float Radius;
             internal Material Sheet;
@@ -197,7 +197,7 @@ namespace GaldaTro
             /// </summary>
             internal int Faces(Vector3 lp)
             {
-                return FacesFor(B.center - lp, Radius);
+                return FacesFor(Bounds.center - lp, Radius);
             }
         }
 

@@ -76,7 +76,7 @@ namespace GaldaTro
                     int subs = r is SkinnedMeshRenderer sm && sm.sharedMesh != null ? sm.sharedMesh.subMeshCount :
                                r.GetComponent<MeshFilter>() is MeshFilter mf && mf.sharedMesh != null ? mf.sharedMesh.subMeshCount : 1;
                     Bounds cb = r.bounds;
-                    geometry.Add(new Caster { R = r, B = cb, Radius = cb.extents.magnitude, Subs = subs, Item = true });
+                    geometry.Add(new Caster { Renderer = r, Bounds = cb, Radius = cb.extents.magnitude, Subs = subs, Item = true });
                 }
                 entry.Geometry = geometry.ToArray();
                 entry.Center = anyBounds ? bounds.center : stand.transform.position;
@@ -302,7 +302,7 @@ namespace GaldaTro
             // Targets mip 0 and the given depth slice of maps.
             _frameCb.SetRenderTarget(new RenderTargetIdentifier(maps, 0, CubemapFace.Unknown, slice));
             _frameCb.SetViewProjectionMatrices(view, proj);
-            _frameCb.DrawRenderer(c.R, c.Sheet, 0, s_sheetPass);
+            _frameCb.DrawRenderer(c.Renderer, c.Sheet, 0, s_sheetPass);
         }
 
         // Draws the gathered entries per caster into the whole scratch array, six entries per draw,
@@ -339,7 +339,7 @@ namespace GaldaTro
                         // submesh.
                         for (int sub = 0; sub < c.Subs; sub++)
                             if ((c.Rippled & 1 << sub) == 0)
-                                _frameCb.DrawRenderer(c.R, c.Item ? ItemDraw(c.R, sub, _distMaterial) : _distMaterial, sub, s_batchPass);
+                                _frameCb.DrawRenderer(c.Renderer, c.Item ? ItemDraw(c.Renderer, sub, _distMaterial) : _distMaterial, sub, s_batchPass);
                         if (_benchSampling) _benchDraws++;
                     }
                     list.Clear();
@@ -517,7 +517,7 @@ namespace GaldaTro
                     SubCounts[r] = subs;
                 }
                 Bounds b = r.bounds;
-                casters[q] = new Caster { R = r, B = b, Radius = b.extents.magnitude, Subs = subs, Item = true };
+                casters[q] = new Caster { Renderer = r, Bounds = b, Radius = b.extents.magnitude, Subs = subs, Item = true };
             }
             d.CachedGeometry = casters;
             // The pose read here and the visibility key are stored together with the casters.
@@ -535,7 +535,7 @@ namespace GaldaTro
             if (!LitByAny(center, radius)) return;
             int start = Casters.Count;
             foreach (Caster c in geometry)
-                if (c.R != null && c.R.enabled && c.R.gameObject.activeInHierarchy) Casters.Add(c);
+                if (c.Renderer != null && c.Renderer.enabled && c.Renderer.gameObject.activeInHierarchy) Casters.Add(c);
             // When none of the casters is shown, no group is added.
             if (Casters.Count == start) return;
             // Group objects are reused from earlier frames; a new one is allocated only when

@@ -284,15 +284,15 @@ namespace GaldaTro
         private static readonly int[] DynFaceReasons = new int[576];
         private struct Caster
         {
-            internal UnityEngine.Renderer R;
-            internal Bounds B;
+            internal UnityEngine.Renderer Renderer;
+            internal Bounds Bounds;
             internal int Subs;
             internal float Radius;
             /// <summary>
             /// lp is the light position. The mask is computed from the offset between the light and
             /// the bounds center, with Radius passed along.
             /// </summary>
-            internal int Faces(Vector3 lp) => FacesFor(B.center - lp, Radius);
+            internal int Faces(Vector3 lp) => FacesFor(Bounds.center - lp, Radius);
         }
 
         private sealed class Group

@@ -509,7 +509,7 @@ namespace GaldaTro
                                (mf = r.GetComponent<MeshFilter>()) != null && mf.sharedMesh != null ?
                                mf.sharedMesh.subMeshCount : 1;
                     Bounds rb = r.bounds;
-                    geometry.Add(new Caster { R = r, B = rb, Radius = rb.extents.magnitude, Subs = subs });
+                    geometry.Add(new Caster { Renderer = r, Bounds = rb, Radius = rb.extents.magnitude, Subs = subs });
                 }
                 s.Geometry = geometry.ToArray();
                 s.Center = any ? stand.transform.position : b.center;

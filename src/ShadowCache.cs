@@ -593,7 +593,7 @@ namespace GaldaTro
                 Bounds b = r.bounds;
                 casters[i] = new Caster
                 {
-                    R = r, B = b, Radius = b.extents.magnitude, Subs = subs
+                    Renderer = r, Bounds = b, Radius = b.extents.magnitude, Subs = subs
                 };
             }
             m.RestVisibility = DropGeometryVisibility(m.Renderers);
