@@ -109,14 +109,14 @@ namespace GaldaTro
             for (int i = Particles.Count - 1; i >= 0; i--)
             {
                 var pc = Particles[i];
-                if (pc.R == null || pc.Ps == null) { Particles[i] = Particles[Particles.Count - 1]; Particles.RemoveAt(Particles.Count - 1); continue; }
-                if (!pc.R.enabled || !pc.R.gameObject.activeInHierarchy || pc.Ps.particleCount == 0) continue;
-                var b = pc.R.bounds;
+                if (pc.Renderer == null || pc.Ps == null) { Particles[i] = Particles[Particles.Count - 1]; Particles.RemoveAt(Particles.Count - 1); continue; }
+                if (!pc.Renderer.enabled || !pc.Renderer.gameObject.activeInHierarchy || pc.Ps.particleCount == 0) continue;
+                var b = pc.Renderer.bounds;
                 if ((b.center - cam).sqrMagnitude > far2) continue;
                 float r = b.extents.magnitude;
                 if (!LitByAny(b.center, r)) continue;
                 int start = Casters.Count;
-                Casters.Add(new Caster { Renderer = pc.R, Bounds = b, Radius = r, Subs = 1, Sheet = pc.Sheet });
+                Casters.Add(new Caster { Renderer = pc.Renderer, Bounds = b, Radius = r, Subs = 1, Sheet = pc.Sheet });
                 // Group objects are reused across passes. The list only grows when `_groupCount`
                 // has reached its size.
                 if (_groupCount == Groups.Count) Groups.Add(new Group());

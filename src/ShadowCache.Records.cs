@@ -301,7 +301,7 @@ namespace GaldaTro
 
         private struct ParticleCaster
         {
-            internal ParticleSystemRenderer R;
+            internal ParticleSystemRenderer Renderer;
             internal ParticleSystem Ps;
             internal Material Sheet;
         }

@@ -252,8 +252,8 @@ namespace GaldaTro
                     if (effectRenderer is ParticleSystemRenderer pr && pr.GetComponent<ParticleSystem>() is { } ps
                         && pr.sharedMaterial is Material mat && SheetMaterial(mat) is Material sheet)
                     {
-                        if (Particles.Count > 512) Particles.RemoveAll(p => p.R == null);
-                        Particles.Add(new ParticleCaster { R = pr, Ps = ps, Sheet = sheet });
+                        if (Particles.Count > 512) Particles.RemoveAll(p => p.Renderer == null);
+                        Particles.Add(new ParticleCaster { Renderer = pr, Ps = ps, Sheet = sheet });
                     }
                 }
             }
