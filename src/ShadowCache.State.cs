@@ -51,13 +51,13 @@ namespace GaldaTro
         }
 
         /// <summary>
-        /// Links one Machine to one tracked light. Pairs stores it under M and then under the
+        /// Links one Machine to one tracked light. Pairs stores it under Machine and then under the
         /// light, so each machine and light combination maps to a single Pair. State is a single
         /// byte rather than an enum.
         /// </summary>
         private sealed class Pair
         {
-            internal Machine M;
+            internal Machine Machine;
             internal int Index, Stamp;
             internal float Start;
             internal float Asked;

@@ -722,7 +722,7 @@ namespace GaldaTro
                 // out of pairs: the spin stays visible rather than
                 // getting a shadow the age-out can no longer clear
                 if (s_pairFree.Count == 0 && s_pairNext >= MaxPairs) return false;
-                per[t] = p = new Pair { M = m, Index = s_pairFree.Count > 0
+                per[t] = p = new Pair { Machine = m, Index = s_pairFree.Count > 0
                     ? s_pairFree.Pop() : s_pairNext++, Stamp = int.MinValue };
             }
             if (p.Stamp != t.MapStamp)
@@ -794,7 +794,7 @@ namespace GaldaTro
         private static void SeenRead()
         {
             if (s_counting.Count == 0 || s_seenPending || s_seenBuf == null) return;
-            foreach (Pair p in s_counting) p.Asked = p.M.Turns;
+            foreach (Pair p in s_counting) p.Asked = p.Machine.Turns;
             s_seenPending = true;
             AsyncGPUReadback.Request(s_seenBuf, SeenBack);
         }
