@@ -214,7 +214,7 @@ namespace GaldaTro
             AddColliderless(t.Center, Range(t));
             // Own is null when the light keeps its own shadows, so End then removes nothing.
             var own = OwnShades(t) ? null : OwnPart(t);
-            var prep = new Prep { P = t, Own = own, Center = t.Center };
+            var prep = new Prep { Tracked = t, Own = own, Center = t.Center };
             // Roots is a shared scratch list, so the prep takes its own copy before another light
             // refills it.
             prep.Roots.AddRange(Roots);
@@ -231,7 +231,7 @@ namespace GaldaTro
             {
                 var root = pr.Roots[pr.Next++];
                 if (root != null)
-                    SortRoot(pr.P, root);
+                    SortRoot(pr.Tracked, root);
                 if (Stopwatch.GetTimestamp() > until)
                     return pr.Next >= pr.Roots.Count;
             }
@@ -240,7 +240,7 @@ namespace GaldaTro
 
         private static void End(Prep pr, Tracked t)
         {
-            var source = pr.P;
+            var source = pr.Tracked;
             var own = pr.Own;
             // Removals run from the end so RemoveAt never shifts unvisited entries, and each Sub
             // list is trimmed at the same index to stay paired.

@@ -225,9 +225,9 @@ namespace GaldaTro
         private static void PatchPrep(Prep pr)
         {
             if (s_change == ChangeKind.Placed) { if (!pr.Roots.Contains(s_changeRoot)) pr.Roots.Add(s_changeRoot); return; }
-            if (s_change == ChangeKind.Machine) { RemoveParts(pr.P, MachineHidden); return; }
+            if (s_change == ChangeKind.Machine) { RemoveParts(pr.Tracked, MachineHidden); return; }
             if (s_change != ChangeKind.Swapped) return;
-            RemoveSwapped(pr.P);
+            RemoveSwapped(pr.Tracked);
             var srcDrop = s_changeRoot.GetComponent<ItemDrop>();
             if (srcDrop != null)
             {
@@ -235,7 +235,7 @@ namespace GaldaTro
                 // placed.
                 if (Drops.TryGetValue(srcDrop, out var drop) && drop.Placed)
                     foreach (var r in drop.Renderers)
-                        if (r != null) AddStaticItemRenderer(pr.P, r);
+                        if (r != null) AddStaticItemRenderer(pr.Tracked, r);
                 return;
             }
             int at = pr.Roots.IndexOf(s_changeRoot);

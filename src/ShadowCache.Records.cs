@@ -251,7 +251,7 @@ namespace GaldaTro
 
         private sealed class Prep
         {
-            internal Tracked P;
+            internal Tracked Tracked;
             internal int Next;
             internal Component Own;
             internal Vector3 Center;
