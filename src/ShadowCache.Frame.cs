@@ -500,7 +500,7 @@ namespace GaldaTro
                             ? _nativeMovingTouched[s * 6 + queuedFace] : new RectInt();
                         if (sparseMiss && (touched.width <= 0 || touched.height <= 0)) continue;
                         if (Batching)
-                            s_jobs.Add(new Job { T = t, Slice = FaceSlice(s * 6, queuedFace), Cube = cube, Face = queuedFace, Touched = touched });
+                            s_jobs.Add(new Job { Tracked = t, Slice = FaceSlice(s * 6, queuedFace), Cube = cube, Face = queuedFace, Touched = touched });
                         else
                             QueueNativeMovingFace(t, scratch, queuedFace, cube, queuedFace, touched);
                     }

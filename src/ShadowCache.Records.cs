@@ -294,7 +294,7 @@ namespace GaldaTro
 
         private struct Job
         {
-            public Tracked T;
+            public Tracked Tracked;
             public int Slice, Cube, Face;
             public RectInt Touched;
         }

@@ -354,7 +354,7 @@ namespace GaldaTro
             // The batched draws come first, then the rippled casters, then the queued per-face
             // jobs into _movScratch; _slotUsed returns to zero at the end.
             DrawRippledMoving();
-            foreach (Job job in s_jobs) QueueNativeMovingFace(job.T, _movScratch, job.Slice, job.Cube, job.Face, job.Touched);
+            foreach (Job job in s_jobs) QueueNativeMovingFace(job.Tracked, _movScratch, job.Slice, job.Cube, job.Face, job.Touched);
             s_jobs.Clear();
             _slotUsed = 0;
         }
