@@ -38,7 +38,7 @@ namespace GaldaTro
         internal static void LogMade(TreeLog log)
         {
             if (ZNetView.m_forceDisableInit) return;
-            var pl = new Log { Of = log, Renderers = log.GetComponentsInChildren<Renderer>(true) };
+            var pl = new Log { TreeLog = log, Renderers = log.GetComponentsInChildren<Renderer>(true) };
             foreach (var r in pl.Renderers) LogHidden.Add(r);
             Logs.Add(pl);
             var c = Instance;
@@ -57,12 +57,12 @@ namespace GaldaTro
             for (int i = Logs.Count - 1; i >= 0; i--)
             {
                 var pl = Logs[i];
-                if (pl.Of == null)
+                if (pl.TreeLog == null)
                 {
                     foreach (var r in pl.Renderers) LogHidden.Remove(r);
                     Logs[i] = Logs[Logs.Count - 1]; Logs.RemoveAt(Logs.Count - 1); continue;
                 }
-                var t = pl.Of.transform;
+                var t = pl.TreeLog.transform;
                 var p = t.position;
                 if ((p - cam).sqrMagnitude > far2) continue;
                 var b = new Bounds(); bool any = false;

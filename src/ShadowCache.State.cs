@@ -130,7 +130,7 @@ namespace GaldaTro
         /// </summary>
         private sealed class Log
         {
-            internal TreeLog Of;
+            internal TreeLog TreeLog;
             internal Renderer[] Renderers;
         }
 
