@@ -425,16 +425,16 @@ namespace GaldaTro
         /// Length 96, the slot count that the 576-entry face arrays multiply by 6. DynDraw,
         /// DynPartial, DynCharFaces and DynOrigin are also 96 long.
         /// </summary>
-        private static readonly int[] DynFaces = new int[96];
-        private static readonly int[] DynDraw = new int[96];
+        private static readonly int[] DynFaces = new int[MaxSlots];
+        private static readonly int[] DynDraw = new int[MaxSlots];
         private static readonly int[] DynFaceHash = new int[576];
         private static readonly int[] DynFaceLp = new int[576];
         private static readonly int[] FaceHashNow = new int[6];
         private static readonly int[] StableHashNow = new int[6];
         private static readonly int[] DynFaceStable = new int[576];
-        private static readonly int[] DynPartial = new int[96];
-        private static readonly int[] DynCharFaces = new int[96];
-        private static readonly Vector3[] DynOrigin = new Vector3[96];
+        private static readonly int[] DynPartial = new int[MaxSlots];
+        private static readonly int[] DynCharFaces = new int[MaxSlots];
+        private static readonly Vector3[] DynOrigin = new Vector3[MaxSlots];
         /// <summary>
         /// Axis for each cube face, in the order +X, -X, +Y, -Y, +Z, -Z, which is the order of
         /// Unity's CubemapFace values.
