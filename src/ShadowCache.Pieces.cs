@@ -11,15 +11,15 @@ namespace GaldaTro
             var zdo = nv != null ? nv.GetZDO() : null;
             if (zdo == null || !nv.m_persistent) return;
             int prefab = zdo.GetPrefab();
-            if (!s_colliderless.TryGetValue(prefab, out bool collider))
+            if (!s_colliderless.TryGetValue(prefab, out bool colliderless))
             {
                 var go = nv.gameObject;
-                collider = go.GetComponentInChildren<Collider>(true) == null &&
+                colliderless = go.GetComponentInChildren<Collider>(true) == null &&
                     go.GetComponentInChildren<MeshRenderer>(true) != null &&
                     go.GetComponent<Character>() == null && go.GetComponent<ItemDrop>() == null;
-                s_colliderless[prefab] = collider;
+                s_colliderless[prefab] = colliderless;
             }
-            if (collider) Colliderless.Add(nv.transform);
+            if (colliderless) Colliderless.Add(nv.transform);
         }
 
         private static void AddColliderless(Vector3 center, float range)
@@ -309,8 +309,8 @@ namespace GaldaTro
                 // Swaps use their exact box, so they get no 4 m margin. Other changes test the
                 // light's range plus 4 m against the point of the box closest to the light.
                 float range = Range(t) + (s_change == ChangeKind.Swapped ? 0f : 4f);
-                var sub = have ? bounds.ClosestPoint(t.Center) : position;
-                if ((t.Center - sub).sqrMagnitude >= range * range) continue;
+                var closest = have ? bounds.ClosestPoint(t.Center) : position;
+                if ((t.Center - closest).sqrMagnitude >= range * range) continue;
                 if (s_preps.TryGetValue(t, out var pr)) PatchPrep(pr);
                 else if (s_change == ChangeKind.Placed) s_searches.Remove(t);
                 // The fast path needs a ready light that is not mid-face and not dirty, or a
