@@ -166,7 +166,7 @@ namespace GaldaTro
         /// <summary>
         /// The default 0.15 s settle delays a dirty light's rebuild after an ordinary change.
         /// </summary>
-        internal static void PieceChanged(Vector3 position, UnityEngine.Object who) { PieceChanged(position, 0.15f, who); }
+        internal static void PieceChanged(Vector3 position, UnityEngine.Object who) { PieceChanged(position, SettleSeconds, who); }
 
         internal static void PieceChanged(Vector3 position, float settle, UnityEngine.Object who)
         {
@@ -368,8 +368,8 @@ namespace GaldaTro
         private void ResetDynPool()
         {
             for (int i = 0; i < MaxSlots; i++) { _dynPhysical[i] = -1; _dynPhysicalUniform[i] = -1f; }
-            for (int i = 0; i < 32; i++) _dynNearOwners[i] = -1;
-            for (int i = 0; i < 64; i++) _dynFarOwners[i] = -1;
+            for (int i = 0; i < NearMax; i++) _dynNearOwners[i] = -1;
+            for (int i = 0; i < FarMax; i++) _dynFarOwners[i] = -1;
             _dynPhysicalDirty = false;
             Shader.SetGlobalFloatArray(DynPhysicalId, _dynPhysicalUniform);
         }
