@@ -38,7 +38,7 @@ namespace GaldaTro
             {
                 return;
             }
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < TierCount; i++)
             {
                 int res = TierRes(i);
                 _tierRG[i] = new RenderTexture(res, res, 16, RenderTextureFormat.RFloat)
@@ -144,7 +144,7 @@ namespace GaldaTro
         /// </summary>
         private void ReleaseOnePassFaces()
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < TierCount; i++)
             {
                 if (_tierRG[i] != null)
                 {
@@ -360,7 +360,7 @@ namespace GaldaTro
             // For example, extents.z 1.0 gives inset 0.6, so with x spanning -1 to 1 only vertices
             // with x between -0.4 and 0.4 (and likewise for y) are clamped. A wall no thicker than
             // 0.8 gives inset <= 0 and is left alone.
-            float inset = b.extents.z - 0.4f;
+            float inset = b.extents.z - WallDepth;
             if (inset <= 0f)
             {
                 return null;
@@ -371,7 +371,7 @@ namespace GaldaTro
                 if (verts[i].x >= b.min.x + inset && verts[i].x <= b.max.x - inset &&
                     verts[i].y >= b.min.y + inset && verts[i].y <= b.max.y - inset)
                 {
-                    verts[i].z = Mathf.Clamp(verts[i].z, -0.4f, 0.4f);
+                    verts[i].z = Mathf.Clamp(verts[i].z, -WallDepth, WallDepth);
                 }
             }
             flat = Instantiate(mesh);
@@ -652,7 +652,7 @@ namespace GaldaTro
                 // A cloth mesh is moved 0.15 away from the light after its world transform. A
                 // sheet centred along +x from the light shifts by (0.15, 0, 0). The zero matrix
                 // only arises when no mesh is taken, and then it is unused.
-                Matrix4x4 shift = m == null ? new Matrix4x4() : Matrix4x4.Translate((r.bounds.center - t.Center).normalized * 0.15f) * r.localToWorldMatrix;
+                Matrix4x4 shift = m == null ? new Matrix4x4() : Matrix4x4.Translate((r.bounds.center - t.Center).normalized * ClothPush) * r.localToWorldMatrix;
                 for (int s = 0; s < Materials.Count; s++)
                 {
                     if (Materials[s] == null)
