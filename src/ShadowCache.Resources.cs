@@ -43,11 +43,11 @@ namespace GaldaTro
             if (live == null || !live.IsCreated()) return false;
             var size = _movRes;
             var capacity = near ? _dynNearCapacity : _dynFarCapacity;
-            var old = near ? _nativeMovingNear : _nativeMovingFar;
-            if (old != null && old.IsCreated() && old.width == size
-                && old.volumeDepth == capacity * 6)
+            var array = near ? _nativeMovingNear : _nativeMovingFar;
+            if (array != null && array.IsCreated() && array.width == size
+                && array.volumeDepth == capacity * 6)
                 return true;
-            var previous = old;
+            var previous = array;
             // Cube count comes from the old slice count; 24 slices give 4 cubes.
             var oldCubes = previous != null && previous.IsCreated() ? previous.volumeDepth / 6 : 0;
             // The Shadowmap format with a 16-bit depth buffer and bilinear filtering gives a depth
@@ -58,12 +58,12 @@ namespace GaldaTro
             tex.useMipMap = false;
             tex.filterMode = FilterMode.Bilinear;
             tex.name = near ? "WireNativeMovingNearDepth" : "WireNativeMovingFarDepth";
-            old = tex;
+            array = tex;
             // On failure the field still holds the previous array, because only the local variable
             // was replaced.
-            if (!old.Create())
+            if (!array.Create())
             {
-                old.Release();
+                array.Release();
                 _nativeMovingFailed = true;
                 Plugin.Log.LogWarning("[native-moving] Depth array allocation failed; point lights keep Valheim's own shadows.");
                 return false;
@@ -80,16 +80,16 @@ namespace GaldaTro
                     if (owner < 0 || _nativeMovingActive[owner] <= 0.5f) continue;
                     for (var face = 0; face < 6; face++)
                         Graphics.CopyTexture(previous, cube * 6 + face, 0,
-                            old, cube * 6 + face, 0);
+                            array, cube * 6 + face, 0);
                 }
                 previous.Release();
                 UnityEngine.Object.Destroy(previous);
             }
-            if (near) _nativeMovingNear = old;
-            else _nativeMovingFar = old;
+            if (near) _nativeMovingNear = array;
+            else _nativeMovingFar = array;
             // The new array is published under the tier's global id so shaders sample it from now
             // on.
-            Shader.SetGlobalTexture(near ? NativeMovingNearId : NativeMovingFarId, old);
+            Shader.SetGlobalTexture(near ? NativeMovingNearId : NativeMovingFarId, array);
             Plugin.Note("[native-moving] " + (near ? "NEAR" : "FAR")
                 + " comparison depth array ready: " + capacity + " slots, "
                 + size + "px faces.");
@@ -449,8 +449,8 @@ namespace GaldaTro
             // Fixed bytes for res 1024 with caps 6 + 2 are 96 MB for moving maps, plus 48 MB, plus
             // 72 MB where geometry shaders are supported, 216 MB in all. The tiers get the
             // remaining budget, floored at 0.
-            var df2 = (long)(_fitNearMoving + _fitFarMoving);
-            var heldFixed = df2 * 6 * r2 * 2
+            var movingCubes = (long)(_fitNearMoving + _fitFarMoving);
+            var heldFixed = movingCubes * 6 * r2 * 2
                 + r2 * 2 * 24
                 + (SystemInfo.supportsGeometryShaders ? r2 * 4 * 6 * 3 : 0);
             _heldFixed = heldFixed;
