@@ -183,8 +183,7 @@ namespace GaldaTro
         {
             var native = t.Slot < _near ? _nativeMovingNear : _nativeMovingFar;
             if (native == null) return;
-            var reverseZ = SystemInfo.usesReversedZBuffer;
-            var clear = reverseZ ? 0f : 1f;
+            var clear = SystemInfo.usesReversedZBuffer ? 0f : 1f;
             for (var face = 0; face < 6; face++)
             {
                 _frameCb.SetRenderTarget(new RenderTargetIdentifier(native, 0,
