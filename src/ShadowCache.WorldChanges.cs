@@ -108,7 +108,7 @@ namespace GaldaTro
             if (on && why == "carried" && !IsTorch(light)) return;
             light.shadows = on ? LightShadows.Soft : LightShadows.None;
             if (!on) return;
-            float item = ItemSettle;
+            float nearPlane = ItemSettle;
             if (why == "rolling")
             {
                 foreach (Renderer r in light.transform.root.GetComponentsInChildren<Renderer>())
@@ -116,10 +116,10 @@ namespace GaldaTro
                     if (r is ParticleSystemRenderer) continue;
                     // Example: renderer bounds centred 0.3 from the light with extents magnitude
                     // 0.2 give 0.5, so the near plane becomes at least 0.5.
-                    item = Mathf.Max(item, Vector3.Distance(light.transform.position, r.bounds.center) + r.bounds.extents.magnitude);
+                    nearPlane = Mathf.Max(nearPlane, Vector3.Distance(light.transform.position, r.bounds.center) + r.bounds.extents.magnitude);
                 }
             }
-            light.shadowNearPlane = Mathf.Max(light.shadowNearPlane, item);
+            light.shadowNearPlane = Mathf.Max(light.shadowNearPlane, nearPlane);
             light.shadowStrength = 1f;
             light.shadowNormalBias = 0f;
         }
@@ -195,7 +195,7 @@ namespace GaldaTro
         private void FinishStrongest()
         {
             Tracked pick = null;
-            float span = 0f;
+            float best = 0f;
             foreach (Tracked t in _slots)
             {
                 if (t == null || t.Light == null || !t.Interact || t.DoorFaces == 0 || !t.Ready) continue;
@@ -203,7 +203,7 @@ namespace GaldaTro
                 float r = Mathf.Max(0.01f, Range(t));
                 // Measured against the LIGHT, which sits at its rest spot and does not move with a swing.
                 float strength = t.Light.intensity * Mathf.Max(0f, 1f - Vector3.Distance(RestingPosition(t.Light), s_lastChange) / r);
-                if (strength > span) { span = strength; pick = t; }
+                if (strength > best) { best = strength; pick = t; }
             }
             if (pick == null || !PatchVisible(this, pick)) return;
             // Prefers pending faces that face the change. If none overlap, x & -x keeps the lowest
@@ -630,7 +630,7 @@ namespace GaldaTro
             LostDrops.Clear();
             foreach (KeyValuePair<ItemDrop, DropCaster> e in Drops)
                 if (e.Key == null || !e.Key.isActiveAndEnabled) LostDrops.Add(e.Key);
-            foreach (ItemDrop resting in LostDrops) DropRemoved(resting);
+            foreach (ItemDrop lost in LostDrops) DropRemoved(lost);
             LostDrops.Clear();
         }
         #endregion
