@@ -353,8 +353,7 @@ namespace GaldaTro
                 }
                 // Faces are measured from the light's resting position here, while the drop paths
                 // below measure from t.Center.
-                int faces = FacesFor(sw.Center - RestingPosition(t.Light), sw.Radius);
-                t.DoorFaces |= faces;
+                t.DoorFaces |= FacesFor(sw.Center - RestingPosition(t.Light), sw.Radius);
                 Timing.Count(Timing.Part.ByDoor);
                 t.DoorPrepared = false;   // membership changed while the swing animates: rescan
                 Interacted(t, sw.Center, sw.Radius);
@@ -721,8 +720,7 @@ namespace GaldaTro
                         // reset to fully dirty.
                         if (t.Ready && t.Face < 0 && !t.Dirty)
                         {
-                            int faces = FacesFor(sw.Center - t.Center, sw.Radius);
-                            t.DoorFaces |= faces;
+                            t.DoorFaces |= FacesFor(sw.Center - t.Center, sw.Radius);
                             t.DoorPrepared = false;
                         }
                         else
