@@ -594,17 +594,17 @@ namespace GaldaTro
         {
             float x = d.x, y = d.y, z = d.z;
             float ax = Mathf.Abs(x), ay = Mathf.Abs(y), az = Mathf.Abs(z);
-            float maxY = Mathf.Max(ay, az);
-            float maxX = Mathf.Max(az, ax);
-            float maxZ = Mathf.Max(ax, ay);
+            float maxYZ = Mathf.Max(ay, az);
+            float maxZX = Mathf.Max(az, ax);
+            float maxXY = Mathf.Max(ax, ay);
             float slop = radius * 1.4143f; // sqrt(2)
             int mask = 0;
-            if (x + radius > 0f && x + slop >= maxY) mask |= 0x01;
-            if (x - radius < 0f && -x + slop >= maxY) mask |= 0x02;
-            if (y + radius > 0f && y + slop >= maxX) mask |= 0x04;
-            if (y - radius < 0f && -y + slop >= maxX) mask |= 0x08;
-            if (z + radius > 0f && z + slop >= maxZ) mask |= 0x10;
-            if (z - radius < 0f && -z + slop >= maxZ) mask |= 0x20;
+            if (x + radius > 0f && x + slop >= maxYZ) mask |= 0x01;
+            if (x - radius < 0f && -x + slop >= maxYZ) mask |= 0x02;
+            if (y + radius > 0f && y + slop >= maxZX) mask |= 0x04;
+            if (y - radius < 0f && -y + slop >= maxZX) mask |= 0x08;
+            if (z + radius > 0f && z + slop >= maxXY) mask |= 0x10;
+            if (z - radius < 0f && -z + slop >= maxXY) mask |= 0x20;
             return mask;
         }
 
