@@ -517,21 +517,21 @@ namespace GaldaTro
             bool anyFront = false;
             bool anyBehind = false;
             Vector4 centre = vp * new Vector4(c.x, c.y, c.z, 1f);
-            float xxx = axisX.x * e.x;
-            float xxy = axisX.y * e.x;
-            float xxw = axisX.w * e.x;
-            float yxx = axisY.x * e.y;
-            float yxy = axisY.y * e.y;
-            float ywy = axisY.w * e.y;
-            float zxx = axisZ.x * e.z;
-            float zxy = axisZ.y * e.z;
-            float zwy = axisZ.w * e.z;
+            float xx = axisX.x * e.x;
+            float xy = axisX.y * e.x;
+            float xw = axisX.w * e.x;
+            float yx = axisY.x * e.y;
+            float yy = axisY.y * e.y;
+            float yw = axisY.w * e.y;
+            float zx = axisZ.x * e.z;
+            float zy = axisZ.y * e.z;
+            float zw = axisZ.w * e.z;
             for (int i = 0; i < 8; i++)
             {
                 float sx = (i & 1) != 0 ? 1f : -1f;
                 float sy = (i & 2) != 0 ? 1f : -1f;
                 float sz = (i & 4) != 0 ? 1f : -1f;
-                float w = centre.w + sx * xxw + sy * ywy + sz * zwy;
+                float w = centre.w + sx * xw + sy * yw + sz * zw;
                 // A corner with clip w at or below 0.01 lies behind the eye plane and cannot be
                 // divided safely.
                 if (w <= 0.01f)
@@ -541,8 +541,8 @@ namespace GaldaTro
                 }
                 anyFront = true;
                 float invW = 1f / w;
-                float x = (centre.x + sx * xxx + sy * yxx + sz * zxx) * invW;
-                float y = (centre.y + sx * xxy + sy * yxy + sz * zxy) * invW;
+                float x = (centre.x + sx * xx + sy * yx + sz * zx) * invW;
+                float y = (centre.y + sx * xy + sy * yy + sz * zy) * invW;
                 minX = Mathf.Min(minX, x);
                 maxX = Mathf.Max(maxX, x);
                 minY = Mathf.Min(minY, y);
