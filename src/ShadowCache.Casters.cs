@@ -57,7 +57,7 @@ namespace GaldaTro
                 }
                 // The centre is raised one unit and the radius is 1.2. Because the hash is the
                 // frame count, AddGroup marks every character group volatile.
-                AddGroup(character.transform.position + Vector3.up, 1.2f, Time.frameCount, true, renderers, true, 1);
+                AddGroup(character.transform.position + Vector3.up, 1.2f, Time.frameCount, true, renderers, true, KindCharacter);
             }
             // Removal swaps the last item into slot i and steps i back, so the swapped-in item is
             // still visited; the list order is not preserved.
@@ -150,13 +150,13 @@ namespace GaldaTro
                 // per-renderer path below.
                 if (drop.Stable && drop.CachedGeometry != null)
                 {
-                    AddCachedCasterGroup(position, ItemRadius, drop.GeometryHash, drop.CachedGeometry, 8);
+                    AddCachedCasterGroup(position, ItemRadius, drop.GeometryHash, drop.CachedGeometry, KindDrop);
                     continue;
                 }
                 // Position is quantized at 200 per unit (steps of 0.005) and the Euler angles at 2
                 // per degree. For example, x = 1.234 rounds to 247, so the hash holds steady while
                 // the item rests within a rounding step.
-                AddGroup(position, ItemRadius, Quantize(position, 200f) * 7 + Quantize(transform.eulerAngles, 2f), false, drop.Renderers, false, 8);
+                AddGroup(position, ItemRadius, Quantize(position, 200f) * 7 + Quantize(transform.eulerAngles, 2f), false, drop.Renderers, false, KindDrop);
             }
             // Runs only after every item has been examined, so the settle queue filled above is
             // complete for this pass.
@@ -165,7 +165,7 @@ namespace GaldaTro
             // frame. Kind 2 makes AddGroup compute RippledSubs.
             foreach (Swing swing in Swings)
             {
-                AddGroup(swing.Center, swing.Radius, Time.frameCount, false, swing.Renderers, false, 2);
+                AddGroup(swing.Center, swing.Radius, Time.frameCount, false, swing.Renderers, false, KindSwing);
             }
             foreach (Placement placement in Placements)
             {
@@ -316,7 +316,7 @@ namespace GaldaTro
             group.Hash = s.Version;
             group.Character = false;
             group.Volatile = false;
-            group.Kind = 32;
+            group.Kind = KindStand;
             group.Owner = s.Stand;
             group.Start = start;
             group.Count = Casters.Count - start;
@@ -455,8 +455,8 @@ namespace GaldaTro
                 }
                 Bounds b = r.bounds;
                 Casters.Add(new Caster { Renderer = r, Bounds = b, Radius = b.extents.magnitude, Subs = subs,
-                    Rippled = kind == 2 ? RippledSubs(r, subs) : 0,
-                    Item = kind == 8 || kind == 1 });
+                    Rippled = kind == KindSwing ? RippledSubs(r, subs) : 0,
+                    Item = kind == KindDrop || kind == KindCharacter });
             }
             // Groups whose renderers were all filtered out are not created.
             if (Casters.Count == start)
