@@ -448,8 +448,8 @@ namespace GaldaTro
                 // column 2.
                 int x = Mathf.FloorToInt((g.Center.x - MovingGridX) / MovingGridSize);
                 int z = Mathf.FloorToInt((g.Center.z - MovingGridZ) / MovingGridSize);
-                if (oversized || x < 0 || x >= 16 || z < 0 || z >= 16) { MovingGridOverflow.Add(index); continue; }
-                int id = z * 16 + x;
+                if (oversized || x < 0 || x >= MovingGridWidth || z < 0 || z >= MovingGridWidth) { MovingGridOverflow.Add(index); continue; }
+                int id = z * MovingGridWidth + x;
                 var list = MovingGrid[id] ?? (MovingGrid[id] = new List<int>(8));
                 // A cell joins MovingGridTouched when its list gets its first entry, so it is
                 // listed only once.
@@ -476,7 +476,7 @@ namespace GaldaTro
             // collects the cells it does cover.
             x0 = Mathf.Max(0, x0); x1 = Mathf.Min(15, x1); z0 = Mathf.Max(0, z0); z1 = Mathf.Min(15, z1);
             for (int z = z0; z <= z1; z++) for (int x = x0; x <= x1; x++)
-                if (MovingGrid[z * 16 + x] is List<int> ids) MovingGridQuery.AddRange(ids);
+                if (MovingGrid[z * MovingGridWidth + x] is List<int> ids) MovingGridQuery.AddRange(ids);
             MovingGridQuery.AddRange(MovingGridOverflow);
             // Example: with 100 groups, 75 or more candidates return null.
             if (MovingGridQuery.Count >= _groupCount * 3 / 4) return null;
