@@ -38,13 +38,13 @@ namespace GaldaTro
             // Reassigns when the camera forward has swung far enough from _lastForward that their
             // dot falls below TurnDot. Both branches share one throttle that allows at most one
             // reassignment per 0.25 s and waits while loading.
-            if (_active && (UnityEngine.Object)cam != (UnityEngine.Object)null && UnityEngine.Time.time >= _nextTurnReassign && Vector3.Dot(cam.transform.forward, _lastForward) < TurnDot && !Loading())
+            if (_active && cam != null && UnityEngine.Time.time >= _nextTurnReassign && Vector3.Dot(cam.transform.forward, _lastForward) < TurnDot && !Loading())
             {
                 _nextTurnReassign = UnityEngine.Time.time + 0.25f;
                 Reassign();
                 turned = true;
             }
-            else if (_active && (UnityEngine.Object)cam != (UnityEngine.Object)null && UnityEngine.Time.time >= _nextTurnReassign && !Loading() && (cam.transform.position - _lastReassignEye).sqrMagnitude > 4f)
+            else if (_active && cam != null && UnityEngine.Time.time >= _nextTurnReassign && !Loading() && (cam.transform.position - _lastReassignEye).sqrMagnitude > 4f)
             {
                 // Same throttle, triggered instead by the eye moving more than 2 m from the last
                 // reassignment point (squared distance above 4).
@@ -83,18 +83,17 @@ namespace GaldaTro
 
             // Everything below needs the shader path, cached shadows, both render targets and at
             // least one slot; otherwise only the bookkeeping above runs.
-            if (!_active || !Plugin.UseShader.Value || !Plugin.CachedShadows || (UnityEngine.Object)_dynMaps == (UnityEngine.Object)null || (UnityEngine.Object)_movScratch == (UnityEngine.Object)null || _slots.Length == 0) return;
+            if (!_active || !Plugin.UseShader.Value || !Plugin.CachedShadows || _dynMaps == null || _movScratch == null || _slots.Length == 0) return;
 
             var all = Character.GetAllCharacters();
-            var cam2 = cam;
-            if ((UnityEngine.Object)cam2 == (UnityEngine.Object)null) return;
+            if (cam == null) return;
 
             foreach (var t in _slots)
             {
-                if (t == null || (UnityEngine.Object)t.Light == (UnityEngine.Object)null) continue;
+                if (t == null || t.Light == null) continue;
                 // A slot counts as moving only while it has a physics body that is awake; lights
                 // with no body are always treated as resting.
-                bool moving = (UnityEngine.Object)t.Body != (UnityEngine.Object)null && !t.Body.IsSleeping();
+                bool moving = t.Body != null && !t.Body.IsSleeping();
                 if (moving)
                 {
                     if (!t.Rolling) { t.Rolling = true; MovingLight(t.Light, true, "rolling"); }
@@ -126,7 +125,7 @@ namespace GaldaTro
                         if ((rootTransform.position - t.RootPos).sqrMagnitude > 0.0625f
                             || UnityEngine.Quaternion.Angle(rootTransform.rotation, t.RootRot) > 2f)
                         {
-                            if ((UnityEngine.Object)t.Light.GetComponentInParent<Character>() != (UnityEngine.Object)null)
+                            if (t.Light.GetComponentInParent<Character>() != null)
                             {
                                 // The bearer is a character: its baked faces release now and the
                                 // light is handed to the moving path.
@@ -153,7 +152,7 @@ namespace GaldaTro
             // items relative to the camera.
             if (UnityEngine.Time.frameCount % 60 == 0)
             {
-                Items.RemoveAll(it => (UnityEngine.Object)it == (UnityEngine.Object)null);
+                Items.RemoveAll(it => it == null);
                 ReviewResting();
                 CleanupDroppedItems();
                 ReviewFarItems(cam.transform.position);
@@ -162,7 +161,7 @@ namespace GaldaTro
             var cp = cam.transform.position;
             // Caster distances for refresh pacing are measured from the local player, falling back
             // to the camera when no player exists.
-            var eyePos = (UnityEngine.Object)Player.m_localPlayer != (UnityEngine.Object)null ? Player.m_localPlayer.transform.position : cp;
+            var eyePos = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : cp;
             GeometryUtility.CalculateFrustumPlanes(cam, Frustum);
             // The cutoff is compared against squared distances in skipGroups below.
             float cutoff = FarMovingCutoff(cp);
@@ -199,7 +198,7 @@ namespace GaldaTro
                 // faces this frame.
                 DynFaces[s] = 0;
                 var t = _slots[s];
-                if (t == null || !t.Ready || (UnityEngine.Object)t.Light == (UnityEngine.Object)null || !t.Light.isActiveAndEnabled) continue;
+                if (t == null || !t.Ready || t.Light == null || !t.Light.isActiveAndEnabled) continue;
                 var o = t.FakeFlame ? t.Center : t.Light.transform.position;
                 float range = Range(t);
                 // Outside the frustum: the face hashes are zeroed so the faces are redrawn
@@ -238,7 +237,7 @@ namespace GaldaTro
                     // Groups are dropped if out of reach, if owned by this light's own stand, or
                     // if they are kind 4 and MachineHiddenFrom says so.
                     if (!Within(caster, o, range)) continue;
-                    if ((UnityEngine.Object)t.Stand != (UnityEngine.Object)null && (object)caster.Owner == (object)t.Stand) continue;
+                    if (t.Stand != null && (object)caster.Owner == (object)t.Stand) continue;
                     if (caster.Kind == 4 && MachineHiddenFrom(caster.Owner, t)) continue;
                     int casterFaces = 0;
                     // A group spans Casters[Start..Start+Count). Their face masks are OR-ed
@@ -265,8 +264,7 @@ namespace GaldaTro
                     if (caster.Volatile) volatileNear = Mathf.Min(volatileNear, (caster.Center - o).magnitude / Mathf.Max(0.01f, range));
                     // Tracks the smallest squared distance from the player to any reaching group,
                     // used below to pace refreshes.
-                    var toCaster = caster.Center - eyePos;
-                    float d = toCaster.sqrMagnitude;
+                    float d = (caster.Center - eyePos).sqrMagnitude;
                     if (d < eyeDistSq) eyeDistSq = d;
                     cand |= casterFaces;
                     if (caster.Character) charMember |= casterFaces;
@@ -477,7 +475,7 @@ namespace GaldaTro
                     {
                         // A dropped face gets a three-vertex procedural draw with pass 2 of the
                         // combine material into its slice, and its stored rectangle is reset.
-                        if ((UnityEngine.Object)_combine == (UnityEngine.Object)null) _combine = new Material(CombineShader) { hideFlags = HideFlags.HideAndDontSave };
+                        if (_combine == null) _combine = new Material(CombineShader) { hideFlags = HideFlags.HideAndDontSave };
                         _frameCb.SetRenderTarget(new RenderTargetIdentifier(scratch, 0, CubemapFace.Unknown, FaceSlice(s * 6, f)));
                         _frameCb.DrawProcedural(Matrix4x4.identity, _combine, 2, MeshTopology.Triangles, 3);
                         _dynRect[s * 6 + f] = default;
@@ -560,7 +558,7 @@ namespace GaldaTro
         internal static void BenchmarkSkipMovingGpu(bool skip)
         {
             var cache = Instance;
-            if ((UnityEngine.Object)cache == (UnityEngine.Object)null || cache._benchmarkSkipMovingGpu == skip) return;
+            if (cache == null || cache._benchmarkSkipMovingGpu == skip) return;
             cache._benchmarkSkipMovingGpu = skip;
             // While skipping, hashes are still committed but the buffer never executes, so turning
             // it off invalidates moving faces to force a redraw.
@@ -594,7 +592,7 @@ namespace GaldaTro
             // the main camera.
             UploadDynPhysical();
             if (Plugin.UseShader.Value) PrepareReceiverProjection(cam);
-            if ((UnityEngine.Object)cam != (UnityEngine.Object)Utils.GetMainCamera()) return;
+            if (cam != Utils.GetMainCamera()) return;
             UploadLightPositions();
             long tiledStarted = Timing.Start();
             TiledFrame(cam);
@@ -610,11 +608,11 @@ namespace GaldaTro
 
         internal static void EquipmentVisualChanged(VisEquipment visual)
         {
-            if ((UnityEngine.Object)visual == (UnityEngine.Object)null) return;
+            if (visual == null) return;
             var character = visual.GetComponentInParent<Character>();
             // A character's cached renderers are dropped, and ItemCutsOf is cleared entirely, not
             // just for that character.
-            if ((UnityEngine.Object)character != (UnityEngine.Object)null)
+            if (character != null)
             {
                 CharacterRenderers.Remove(character);
                 ItemCutsOf.Clear();
@@ -623,8 +621,8 @@ namespace GaldaTro
             // Visuals with no character but a parent piece report a change at the piece's
             // position, passing 0f and the piece.
             var piece = visual.GetComponentInParent<Piece>();
-            if ((UnityEngine.Object)piece != (UnityEngine.Object)null)
-                PieceChanged(piece.transform.position, 0f, (UnityEngine.Object)piece);
+            if (piece != null)
+                PieceChanged(piece.transform.position, 0f, piece);
         }
     }
 }
