@@ -47,7 +47,7 @@ namespace GaldaTro
                     int mask = c.Faces(lp) & faces;
                     if (mask == 0) continue;
                     LightCasters.Add(idx);
-                    LightCasterFaces.Add(g.Volatile ? mask | 64 : mask);
+                    LightCasterFaces.Add(g.Volatile ? mask | VolatileBit : mask);
                 }
             }
 
@@ -100,7 +100,7 @@ namespace GaldaTro
                     nat = Union(nat, rr);
                     // nat grows to cover every caster on this face; vol covers only the volatile
                     // ones.
-                    if ((LightCasterFaces[c0] & 64) != 0) vol = Union(vol, rr);
+                    if ((LightCasterFaces[c0] & VolatileBit) != 0) vol = Union(vol, rr);
                 }
                 bool partialFace = !firstUse && (partialFaces & (1 << f)) != 0;
                 // Faces with dynamic casters always redraw the whole face, and never partially.
@@ -245,7 +245,7 @@ namespace GaldaTro
                         Material mat = mats[m];
                         if (mat == null || !mat.HasProperty(LightNormalFactorId) || mat.GetFloat(LightNormalFactorId) != 0f)
                             continue;
-                        mat.SetFloat(LightNormalFactorId, 0.5f);
+                        mat.SetFloat(LightNormalFactorId, FacingValue);
                         s_facingSet.Add(mat);
                     }
                 }
@@ -530,7 +530,7 @@ namespace GaldaTro
                     if (!pick.Ready || pick.DoorFaces == 0) { pick.Interact = false; }
                     // The strongest light waits one frame between door faces; any other light
                     // waits three.
-                    burst = 0; int wait = ReferenceEquals(pick, s_strongest) ? 1 : 3;
+                    burst = 0; int wait = ReferenceEquals(pick, s_strongest) ? 1 : LesserEvery;
                     for (int w = 0; w < wait; w++) yield return null;
                     continue;
                 }
@@ -549,8 +549,8 @@ namespace GaldaTro
                 // While loading, up to six single faces run before a yield. Because an urgent full
                 // map adds 5, the increment here brings burst to 6, so that map is the last work
                 // before the yield.
-                if (Loading()) { if (++burst < 6) continue; }
-                if (fillWanted && share && ++burst < 1) continue;
+                if (Loading()) { if (++burst < LoadingFacesPerFrame) continue; }
+                if (fillWanted && share && ++burst < FillFacesPerFrame) continue;
                 if (pick.PromotionFrom != null && ++burst < 2) continue;
                 burst = 0; yield return null;  // in play: yield each frame while anything is still dirty
             }
@@ -641,7 +641,7 @@ namespace GaldaTro
                 _teleporting = false;
                 _spawnedAt = -10f;
                 _arrivalStreamUntil = Time.time + 2.5f;
-                _fillUntil = Time.time + 8f;
+                _fillUntil = Time.time + FillSeconds;
                 _reassignSoon = true; _finishNow = true;
                 return false;
             }
@@ -700,7 +700,7 @@ namespace GaldaTro
             // reassigns and renders every map at once, and keeps doing so while the loading screen
             // shows.
             _spawnedAt = Time.time;
-            _fillUntil = Time.time + 8f;
+            _fillUntil = Time.time + FillSeconds;
             if (Instance != null)
             {
                 Instance.Reassign();
