@@ -233,16 +233,16 @@ namespace GaldaTro
                 for (int groupIndex = 0; groupIndex < groupCount; groupIndex++)
                 {
                     int group = candidates == null ? groupIndex : candidates[groupIndex];
-                    var caster = Groups[group];
+                    var g = Groups[group];
                     // Groups are dropped if out of reach, if owned by this light's own stand, or
                     // if they are kind 4 and MachineHiddenFrom says so.
-                    if (!Within(caster, o, range)) continue;
-                    if (t.Stand != null && (object)caster.Owner == (object)t.Stand) continue;
-                    if (caster.Kind == 4 && MachineHiddenFrom(caster.Owner, t)) continue;
+                    if (!Within(g, o, range)) continue;
+                    if (t.Stand != null && (object)g.Owner == (object)t.Stand) continue;
+                    if (g.Kind == 4 && MachineHiddenFrom(g.Owner, t)) continue;
                     int casterFaces = 0;
                     // A group spans Casters[Start..Start+Count). Their face masks are OR-ed
                     // together, stopping early once all six bits (0x3f) are set.
-                    for (int i = caster.Start, last = caster.Start + caster.Count; i < last; i++)
+                    for (int i = g.Start, last = g.Start + g.Count; i < last; i++)
                     {
                         casterFaces |= Casters[i].Faces(o);
                         if (casterFaces == 0x3f) break;
@@ -252,7 +252,7 @@ namespace GaldaTro
                         // Sampling-only comparison of the coarse sphere mask against the precise
                         // per-caster mask. Each while loop counts set bits by clearing the lowest
                         // one per pass.
-                        int coarse = FacesFor(caster.Center - o, caster.Radius);
+                        int coarse = FacesFor(g.Center - o, g.Radius);
                         int extra = coarse & ~casterFaces, added = casterFaces & ~coarse;
                         while (extra != 0) { extra &= extra - 1; _benchCoarseExtraFaceLinks++; }
                         while (added != 0) { added &= added - 1; _benchPreciseAddedFaceLinks++; }
@@ -261,13 +261,13 @@ namespace GaldaTro
                     kept.Add(group);
                     // Records the nearest volatile caster as a fraction of the light's range. A
                     // caster 3 m away from a light with range 12 gives 0.25.
-                    if (caster.Volatile) volatileNear = Mathf.Min(volatileNear, (caster.Center - o).magnitude / Mathf.Max(0.01f, range));
+                    if (g.Volatile) volatileNear = Mathf.Min(volatileNear, (g.Center - o).magnitude / Mathf.Max(0.01f, range));
                     // Tracks the smallest squared distance from the player to any reaching group,
                     // used below to pace refreshes.
-                    float d = (caster.Center - eyePos).sqrMagnitude;
+                    float d = (g.Center - eyePos).sqrMagnitude;
                     if (d < eyeDistSq) eyeDistSq = d;
                     cand |= casterFaces;
-                    if (caster.Character) charMember |= casterFaces;
+                    if (g.Character) charMember |= casterFaces;
                     int faceBits = casterFaces;
                     while (faceBits != 0)
                     {
@@ -276,9 +276,9 @@ namespace GaldaTro
                         // 4).
                         int face = faceBits & -faceBits;
                         int index = face == 1 ? 0 : face == 2 ? 1 : face == 4 ? 2 : face == 8 ? 3 : face == 16 ? 4 : 5;
-                        FaceHashNow[index] = FaceHashNow[index] * 31 + caster.Hash;
-                        if (!caster.Volatile) StableHashNow[index] = StableHashNow[index] * 31 + caster.Hash;
-                        if (_benchSampling) FaceKindsNow[index] |= caster.Kind;
+                        FaceHashNow[index] = FaceHashNow[index] * 31 + g.Hash;
+                        if (!g.Volatile) StableHashNow[index] = StableHashNow[index] * 31 + g.Hash;
+                        if (_benchSampling) FaceKindsNow[index] |= g.Kind;
                         faceBits &= faceBits - 1;
                     }
                 }
