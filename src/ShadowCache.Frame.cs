@@ -33,7 +33,7 @@ namespace GaldaTro
         {
             Camera cam = Utils.GetMainCamera();
 
-            bool turned = false;
+            bool reassigned = false;
 
             // Reassigns when the camera forward has swung far enough from _lastForward that their
             // dot falls below TurnDot. Both branches share one throttle that allows at most one
@@ -42,7 +42,7 @@ namespace GaldaTro
             {
                 _nextTurnReassign = UnityEngine.Time.time + 0.25f;
                 Reassign();
-                turned = true;
+                reassigned = true;
             }
             else if (_active && cam != null && UnityEngine.Time.time >= _nextTurnReassign && !Loading() && (cam.transform.position - _lastReassignEye).sqrMagnitude > 4f)
             {
@@ -50,7 +50,7 @@ namespace GaldaTro
                 // reassignment point (squared distance above 4).
                 _nextTurnReassign = UnityEngine.Time.time + 0.25f;
                 Reassign();
-                turned = true;
+                reassigned = true;
             }
 
             bool loading = Loading();
@@ -59,7 +59,7 @@ namespace GaldaTro
                 _reassignSoon = false;
                 // The deferred request is consumed every frame but only acts while loading or
                 // teleport streaming, and never twice in a frame that already reassigned above.
-                if (!turned && _active && (loading || TeleportStreaming())) Reassign();
+                if (!reassigned && _active && (loading || TeleportStreaming())) Reassign();
             }
 
             SeenRead();
@@ -310,11 +310,11 @@ namespace GaldaTro
                     // A face is redrawn when it newly joined the moving set, its hash changed, or
                     // a pickup invalidated it. A changed layer alone is checked only every fourth
                     // frame, staggered by face index.
-                    bool changedWatchedLayer = (_dynFacesLast[s] & (1 << f)) == 0
+                    bool stale = (_dynFacesLast[s] & (1 << f)) == 0
                         || h != _faceHash[i]
                         || (_pickupInvalidFaces[s] & (1 << f)) != 0
                         || (layer != _faceLp[i] && (UnityEngine.Time.frameCount + i) % 4 == 0);
-                    if (!changedWatchedLayer) continue;
+                    if (!stale) continue;
                     draw |= 1 << f;
                     // Partial means the face was drawn before and only volatile casters changed:
                     // same stable hash, same layer, and no pickup invalidation.
@@ -492,11 +492,11 @@ namespace GaldaTro
                         if ((touchedFaces & (1 << queuedFace)) == 0) continue;
                         // A redrawn face only refreshes its touched rectangle; an empty one has
                         // nothing to refresh.
-                        bool sparseMiss = (draw & (1 << queuedFace)) != 0
+                        bool redrawn = (draw & (1 << queuedFace)) != 0
                             && (drop & (1 << queuedFace)) == 0;
-                        RectInt touched = sparseMiss
+                        RectInt touched = redrawn
                             ? _nativeMovingTouched[s * 6 + queuedFace] : new RectInt();
-                        if (sparseMiss && (touched.width <= 0 || touched.height <= 0)) continue;
+                        if (redrawn && (touched.width <= 0 || touched.height <= 0)) continue;
                         if (Batching)
                             s_jobs.Add(new Job { Tracked = t, Slice = FaceSlice(s * 6, queuedFace), Cube = cube, Face = queuedFace, Touched = touched });
                         else
