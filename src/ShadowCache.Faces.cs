@@ -170,14 +170,14 @@ namespace GaldaTro
                     // once per caster.
                     Matrix4x4 gv = gpuProj * view;
                     // Packs the light position with the target slice in w.
-                    Vector4 cast = new Vector4(lp.x, lp.y, lp.z, FaceSlice(rectBase, f));
+                    Vector4 center = new Vector4(lp.x, lp.y, lp.z, FaceSlice(rectBase, f));
                     // Batched mode pays the generic matrix/constant setup once per batch instead of once
                     // per caster.
                     foreach (int ri in FaceRenderers)
                     {
                         Caster c = Casters[ri];
                         if (c.Sheet != null) SheetFace(c, scratch, FaceSlice(rectBase, f), view, gpuProj);
-                        else if (c.Rippled != ((1 << c.Subs) - 1)) AddEntry(ri, gv, cast, new Vector4(CountIndex(ri, t), t.Slot, 0f, 0f));
+                        else if (c.Rippled != ((1 << c.Subs) - 1)) AddEntry(ri, gv, center, new Vector4(CountIndex(ri, t), t.Slot, 0f, 0f));
                     }
                     // The moving scratch is single-use, so publish only this face's ripples for later readers.
                     QueueRippledFace(FaceSlice(rectBase, f), f, lp, near, Mathf.Max(1f, Range(t)), nat);
@@ -477,7 +477,7 @@ namespace GaldaTro
 
                 // Interactive door portions always preempt cached refreshes; the strongest one nearest
                 // the last change wins.
-                float bestAct = -1f;
+                float bestScore = -1f;
                 // Each interacting light gets a score of intensity × (1 − distance / range),
                 // floored at 0. For intensity 2, range 10 and distance 4, the score is 1.2.
                 foreach (Tracked t in _slots)
@@ -487,9 +487,9 @@ namespace GaldaTro
                         // pending door faces.
                         if (!t.Ready || t.DoorFaces == 0) { t.Interact = false; continue; }
                         float range = Mathf.Max(0.01f, Range(t));
-                        float progress = t.Light.intensity * Mathf.Max(0f,
+                        float score = t.Light.intensity * Mathf.Max(0f,
                             1f - Vector3.Distance(RestingPosition(t.Light), s_lastChange) / range);
-                        if (progress > bestAct) { bestAct = progress; pick = t; }
+                        if (score > bestScore) { bestScore = score; pick = t; }
                     }
                 bool share = false;
                 float best = float.MaxValue;
