@@ -238,7 +238,7 @@ namespace GaldaTro
                     // if they are kind 4 and MachineHiddenFrom says so.
                     if (!Within(g, o, range)) continue;
                     if (t.Stand != null && (object)g.Owner == (object)t.Stand) continue;
-                    if (g.Kind == 4 && MachineHiddenFrom(g.Owner, t)) continue;
+                    if (g.Kind == KindMachine && MachineHiddenFrom(g.Owner, t)) continue;
                     int casterFaces = 0;
                     // A group spans Casters[Start..Start+Count). Their face masks are OR-ed
                     // together, stopping early once all six bits (0x3f) are set.
@@ -362,12 +362,12 @@ namespace GaldaTro
                         int pick = face & -face, b = 0;
                         while ((1 << b) != pick) ++b;
                         int idx = s * 6 + b, kinds = DynFaceKinds[idx], why = DynFaceReasons[idx];
-                        if ((kinds & 1) != 0) ++_benchCharacterFaces;
-                        if ((kinds & 2) != 0) ++_benchSwingFaces;
-                        if ((kinds & 4) != 0) ++_benchMachineFaces;
-                        if ((kinds & 8) != 0) ++_benchDropFaces;
-                        if ((kinds & 16) != 0) ++_benchGhostFaces;
-                        if ((kinds & 32) != 0) ++_benchStandFaces;
+                        if ((kinds & KindCharacter) != 0) ++_benchCharacterFaces;
+                        if ((kinds & KindSwing) != 0) ++_benchSwingFaces;
+                        if ((kinds & KindMachine) != 0) ++_benchMachineFaces;
+                        if ((kinds & KindDrop) != 0) ++_benchDropFaces;
+                        if ((kinds & KindGhost) != 0) ++_benchGhostFaces;
+                        if ((kinds & KindStand) != 0) ++_benchStandFaces;
                         if ((why & 1) != 0) ++_benchNewFaces;
                         if ((why & 2) != 0) ++_benchChangedHashFaces;
                         if ((why & 4) != 0) ++_benchMovingLightFaces;
