@@ -71,12 +71,12 @@ namespace GaldaTro
             float near = 60f, ultra = Mathf.Max(near, 150f);
             GeometryUtility.CalculateFrustumPlanes(cam, ReassignFrustum);
             // No local player yet: use the pre-spawn position and a frustum that covers everything.
-            if (me == null && PreSpawnAt(out var preSpanwPos))
+            if (me == null && PreSpawnAt(out var preSpawnPos))
             {
-                playerPos = preSpanwPos;
+                playerPos = preSpawnPos;
                 // The eye is set 1.6 units above the pre-spawn point. The huge orthographic box
                 // makes every light test as inside the frustum.
-                eye = preSpanwPos + Vector3.up * 1.6f;
+                eye = preSpawnPos + Vector3.up * 1.6f;
                 GeometryUtility.CalculateFrustumPlanes(
                     Matrix4x4.Ortho(-100000f, 100000f, -100000f, 100000f, -100000f, 100000f),
                     ReassignFrustum);
@@ -166,11 +166,11 @@ namespace GaldaTro
                     Release(_slots[i]);
             }
 
-            // fast counts near slots already held by promotion candidates. No more than 3 moves
+            // promotions counts near slots already held by promotion candidates. No more than 3 moves
             // into near slots are started in one pass.
-            int fast = 0;
+            int promotions = 0;
             for (int i = 0; i < _near; i++)
-                if (_slots[i] != null && _slots[i].PromotionFrom != null) fast++;
+                if (_slots[i] != null && _slots[i].PromotionFrom != null) promotions++;
             int rest = _slots.Length;
             int rear = UltraStart;
             foreach (var t in Lights)
@@ -181,13 +181,13 @@ namespace GaldaTro
                 // values.
                 if (t.PromotionTo != null)
                 {
-                    var near2 = t.PromotionTo;
+                    var candidate = t.PromotionTo;
                     if (t.Slot < _near || t.Tiny || t.Reach > near)
-                        Release(near2);
+                        Release(candidate);
                     else
                     {
-                        near2.Priority = t.Priority;
-                        near2.Reach = t.Reach;
+                        candidate.Priority = t.Priority;
+                        candidate.Reach = t.Reach;
                     }
 
                     continue;
@@ -216,7 +216,7 @@ namespace GaldaTro
                 if (t.Slot >= 0)
                 {
                     // A held map outside the near slots moves into them, at most a few per pass.
-                    if (fast >= 3 || t.Slot < _near || !full)
+                    if (promotions >= 3 || t.Slot < _near || !full)
                     {
                         t.NearEligibleSince = -1f;
                         continue;
@@ -248,12 +248,12 @@ namespace GaldaTro
                     {
                         t.NearEligibleSince = -1f;
                         BeginNearPromotion(t, c);
-                        fast++;
+                        promotions++;
                         continue;
                     }
                     t.NearEligibleSince = -1f;
                     Release(t);
-                    fast++;
+                    promotions++;
                 }
                 else if (t.Tiny)
                 {
@@ -286,7 +286,7 @@ namespace GaldaTro
                 bool releasedNow = t.ReleasedFrame == Time.frameCount;
                 Take(t, c);
                 // Such a light landing in a near slot also counts against the per-pass cap of 3.
-                if (releasedNow && c < _near && fast < 3) fast++;
+                if (releasedNow && c < _near && promotions < 3) promotions++;
             }
 
             if (_tiered)
@@ -405,7 +405,7 @@ namespace GaldaTro
                 Release(candidate);
                 return;
             }
-            int ringSlot = original.Slot;
+            int oldSlot = original.Slot;
             // changed records whether either wrapper had unfinished work, so that the original
             // renders again after the swap.
             bool changed = original.Dirty || original.Face >= 0 || original.DoorFaces != 0 ||
@@ -413,13 +413,13 @@ namespace GaldaTro
             AbortStage(original);
             // The old slot is emptied in place rather than through Release, so the original keeps
             // its suppression and its forced animators. Its old map is always freed, never kept.
-            _slots[ringSlot] = null;
-            _dynActive[ringSlot] = 0f;
-            _dynFacesLast[ringSlot] = 0;
-            _nativeMovingActive[ringSlot] = 0f;
-            _pickupInvalidFaces[ringSlot] = 0;
-            FreeDynSlot(ringSlot);
-            FreeSlotMap(ringSlot);
+            _slots[oldSlot] = null;
+            _dynActive[oldSlot] = 0f;
+            _dynFacesLast[oldSlot] = 0;
+            _nativeMovingActive[oldSlot] = 0f;
+            _pickupInvalidFaces[oldSlot] = 0;
+            FreeDynSlot(oldSlot);
+            FreeSlotMap(oldSlot);
             _slots[nearSlot] = original;
             original.Slot = nearSlot;
             // The original takes over the candidate's cache center and root pose, so the map now
