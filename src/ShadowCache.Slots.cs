@@ -68,7 +68,7 @@ namespace GaldaTro
             _lastReassignEye = cam.transform.position;
             // near is 60 and ultra is 150. The slot release check adds 15 to each, so near and
             // main slots are given up past a reach of 75 and ultra slots past 165.
-            float near = 60f, ultra = Mathf.Max(near, 150f);
+            float near = Plugin.Distance, ultra = Mathf.Max(near, Plugin.UltraDistance);
             GeometryUtility.CalculateFrustumPlanes(cam, ReassignFrustum);
             // No local player yet: use the pre-spawn position and a frustum that covers everything.
             if (me == null && PreSpawnAt(out var preSpawnPos))
