@@ -161,7 +161,7 @@ namespace GaldaTro
                     FreeDynSlot(i);
                 // Example: an occupant of main slot 5 with a reach of 80 is released because 80 >
                 // 60 + 15. The same light in an ultra slot stays until its reach passes 165.
-                if (_slots[i] != null && (_slots[i].Reach > (i >= UltraStart ? ultra : near) + 15f ||
+                if (_slots[i] != null && (_slots[i].Reach > (i >= UltraStart ? ultra : near) + KeepMargin ||
                                           !Allowed(_slots[i])))
                     Release(_slots[i]);
             }
@@ -216,7 +216,7 @@ namespace GaldaTro
                 if (t.Slot >= 0)
                 {
                     // A held map outside the near slots moves into them, at most a few per pass.
-                    if (promotions >= 3 || t.Slot < _near || !full)
+                    if (promotions >= MaxPromotions || t.Slot < _near || !full)
                     {
                         t.NearEligibleSince = -1f;
                         continue;
@@ -286,7 +286,7 @@ namespace GaldaTro
                 bool releasedNow = t.ReleasedFrame == Time.frameCount;
                 Take(t, c);
                 // Such a light landing in a near slot also counts against the per-pass cap of 3.
-                if (releasedNow && c < _near && promotions < 3) promotions++;
+                if (releasedNow && c < _near && promotions < MaxPromotions) promotions++;
             }
 
             if (_tiered)
@@ -450,7 +450,7 @@ namespace GaldaTro
         {
             int worst = -1;
             // An occupant is only evicted when it is worse by a margin; the near slots use their own margin.
-            float bar = priority + (from == 0 && to == _near ? 2.5f : SwapMargin);
+            float bar = priority + (from == 0 && to == _near ? NearSwapMargin : SwapMargin);
             for (int i = from; i < to; i++)
             {
                 if (_slots[i] == null) return i;
@@ -497,14 +497,14 @@ namespace GaldaTro
             if (!visibleBounds)
             {
                 // Out of view: strongly behind lights in view.
-                score = score * 3f + 2f;
+                score = score * OffscreenWeight + 2f;
             }
             else
             {
                 // In view: a small screen-size and intensity term breaks ties between nearby lights.
                 float projected = distance <= range ? 1f : Mathf.Clamp01(range / distance);
                 float intensity = Mathf.Clamp01(SteadyIntensity(t) / 1.5f);
-                score -= 4f * projected * (0.5f + 0.5f * intensity);
+                score -= ScreenWeight * projected * (0.5f + 0.5f * intensity);
             }
             if (!t.Tiny) return score;
             // Handheld glow ranks behind the other lights.
@@ -831,11 +831,11 @@ namespace GaldaTro
             int width = cam.pixelWidth, height = cam.pixelHeight;
             // Tiles are 16 pixels and rounded up: 1920x1080 gives 120 by 68 tiles. The tile buffer
             // holds 64 four-byte entries per tile and is rebuilt when the tile grid changes.
-            int tilesX = (width + 16 - 1) / 16, tilesY = (height + 16 - 1) / 16;
+            int tilesX = (width + TileSize - 1) / TileSize, tilesY = (height + TileSize - 1) / TileSize;
             if (_tTileBuf == null || tilesX != _tTilesX || tilesY != _tTilesY)
             {
                 _tTileBuf?.Release();
-                _tTileBuf = new ComputeBuffer(tilesX * tilesY * 64, 4);
+                _tTileBuf = new ComputeBuffer(tilesX * tilesY * PerTile, 4);
                 _tTilesX = tilesX;
                 _tTilesY = tilesY;
             }
@@ -895,7 +895,7 @@ namespace GaldaTro
             {
                 // The cap follows the order of Lights, so after a reassign the highest-ranked
                 // lights are gathered first.
-                if (n >= 256) break;
+                if (n >= MaxTiled) break;
                 Light light = t != null ? t.Light : null;
                 if (light == null)
                 {
