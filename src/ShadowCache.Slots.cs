@@ -937,7 +937,6 @@ namespace GaldaTro
                 }
                 else
                 {
-                    float vpX = vp.x, vpY = vp.y, vpZ = vp.z;
                     float minX = float.MaxValue, minY = float.MaxValue;
                     float maxX = float.MinValue, maxY = float.MinValue;
                     // Because projection is linear, each corner of the range cube is c0 plus the
@@ -945,7 +944,7 @@ namespace GaldaTro
                     // signs.
                     Vector4 cx = proj.GetColumn(0) * range, cy = proj.GetColumn(1) * range,
                             cz = proj.GetColumn(2) * range;
-                    Vector4 c0 = proj * new Vector4(vpX, vpY, vpZ, 1f);
+                    Vector4 c0 = proj * new Vector4(vp.x, vp.y, vp.z, 1f);
                     for (int e = 0; e < 8; e++)
                     {
                         float sx = (e & 1) != 0 ? 1f : -1f, sy = (e & 2) != 0 ? 1f : -1f,
