@@ -596,7 +596,7 @@ namespace GaldaTro
                     }
                     else
                     {
-                        AddUntagged(t, r);
+                        AddStaticRenderer(t, r);
                     }
                 }
             }
@@ -647,7 +647,7 @@ namespace GaldaTro
         /// Replacement shaders only draw materials tagged Opaque or TransparentCutout, so untagged
         /// casting materials on static layers are listed for explicit drawing.
         /// </summary>
-        private static void AddUntagged(Tracked t, Renderer r)
+        private static void AddStaticRenderer(Tracked t, Renderer r)
         {
             if ((StaticLayerMask & (1 << r.gameObject.layer)) == 0)
             {

@@ -295,7 +295,7 @@ namespace GaldaTro
 
         /// <summary>
         /// Each active renderer under a root is either skipped, added as a sheet or passed to
-        /// AddUntagged, which drops any renderer off the static layers.
+        /// AddStaticRenderer, which drops any renderer off the static layers.
         /// </summary>
         private static void SortRoot(Tracked t, Transform root)
         {
@@ -325,7 +325,7 @@ namespace GaldaTro
                 if (Sheet(renderer) && (StaticLayerMask & 1 << renderer.gameObject.layer) != 0)
                     t.Sheets.Add(renderer);
                 else
-                    AddUntagged(t, renderer);
+                    AddStaticRenderer(t, renderer);
             }
         }
 
@@ -356,7 +356,7 @@ namespace GaldaTro
         /// Tagged materials go to Direct and other casting materials to Explicit, each with its
         /// material index; materials that cast nothing are dropped.
         /// </summary>
-        private static void AddUntagged(Tracked t, Renderer r)
+        private static void AddStaticRenderer(Tracked t, Renderer r)
         {
             if ((StaticLayerMask & 1 << r.gameObject.layer) == 0)
                 return;
