@@ -290,11 +290,11 @@ namespace GaldaTro
             // plus pool bytes, less the fixed part, never below zero.
             if (!force) _poolBudget = Math.Max(0L, MapBudget(_heldFixed + PoolBytes()) - _heldFixed);
             // Refuses when even the exact request would not fit.
-            if (!force && PoolBytes() + (long)(cubes - old) * CubeBytes(tier) > _poolBudget) return false;
+            if (!force && PoolBytes() + (cubes - old) * CubeBytes(tier) > _poolBudget) return false;
             // Then tries headroom of a quarter, at least 4 cubes. With 20 cubes and 21 asked,
             // grown is max(21, 20 + 5) = 25, taken only if that also fits, else exactly 21.
             int grown = Mathf.Max(cubes, old + Mathf.Max(4, old / 4));
-            if (force || PoolBytes() + (long)(grown - old) * CubeBytes(tier) <= _poolBudget) cubes = grown;
+            if (force || PoolBytes() + (grown - old) * CubeBytes(tier) <= _poolBudget) cubes = grown;
 
             int res = TierRes(tier);
             var next = new RenderTexture(res, res, 16, RenderTextureFormat.Shadowmap) { dimension = TextureDimension.CubeArray, volumeDepth = 6 * cubes, useMipMap = false, filterMode = FilterMode.Bilinear, name = "WireShadowPool" + res };
