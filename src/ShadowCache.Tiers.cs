@@ -508,38 +508,38 @@ namespace GaldaTro
         private readonly List<Tracked> _kept = new List<Tracked>();
         private readonly RenderTexture[] _tierRG = new RenderTexture[4], _tierFlatRG = new RenderTexture[4], _tierRipple = new RenderTexture[4];
         private readonly double[] _receiverInverseWork = new double[32];
-        private readonly float[] _dynActive = new float[96];
-        private readonly int[] _dynPhysical = new int[96];
-        private readonly int[] _dynNearOwners = new int[32];
-        private readonly int[] _dynFarOwners = new int[64];
-        private readonly float[] _dynPhysicalUniform = new float[96];
+        private readonly float[] _dynActive = new float[MaxSlots];
+        private readonly int[] _dynPhysical = new int[MaxSlots];
+        private readonly int[] _dynNearOwners = new int[NearMax];
+        private readonly int[] _dynFarOwners = new int[FarMax];
+        private readonly float[] _dynPhysicalUniform = new float[MaxSlots];
         private readonly List<int> _movingDenied = new List<int>(8);
-        private readonly float[] _farMovingDist = new float[96];
-        private readonly int[] _dynFacesLast = new int[96];
-        private readonly RectInt[] _dynRect = new RectInt[576];
-        private readonly RectInt[] _nativeMovingTouched = new RectInt[576];
+        private readonly float[] _farMovingDist = new float[MaxSlots];
+        private readonly int[] _dynFacesLast = new int[MaxSlots];
+        private readonly RectInt[] _dynRect = new RectInt[MaxSlots * 6];
+        private readonly RectInt[] _nativeMovingTouched = new RectInt[MaxSlots * 6];
         /// <summary>
         /// Starts empty so that loops over it and length checks work before any lamps are assigned.
         /// </summary>
         private Tracked[] _slots = new Tracked[0];
-        private readonly Vector4[] _slotData = new Vector4[96];
-        private readonly float[] _nativeActive = new float[96], _nativeInvRanges = new float[96];
-        private readonly float[] _nativeMovingActive = new float[96], _nativeMovingInvRanges = new float[96];
-        private readonly float[] _uploadedDynActive = new float[96],
-            _uploadedNativeMovingActive = new float[96], _uploadedNativeMovingRanges = new float[96];
-        private readonly float[] _dynFaceMask = new float[96], _uploadedDynFaceMask = new float[96];
+        private readonly Vector4[] _slotData = new Vector4[MaxSlots];
+        private readonly float[] _nativeActive = new float[MaxSlots], _nativeInvRanges = new float[MaxSlots];
+        private readonly float[] _nativeMovingActive = new float[MaxSlots], _nativeMovingInvRanges = new float[MaxSlots];
+        private readonly float[] _uploadedDynActive = new float[MaxSlots],
+            _uploadedNativeMovingActive = new float[MaxSlots], _uploadedNativeMovingRanges = new float[MaxSlots];
+        private readonly float[] _dynFaceMask = new float[MaxSlots], _uploadedDynFaceMask = new float[MaxSlots];
         private int _nearMovingCap = 32;
         private int _farMovingCap = 8;
         private int _fitKey = int.MinValue;
-        private readonly int[] _pickupInvalidFaces = new int[96];
-        private readonly int[] _faceSlot = new int[576];
-        private readonly List<int>[] _groupsBySlot = new List<int>[96];
-        private readonly int[] _faceLp = new int[576];
-        private readonly int[] _faceStable = new int[576];
-        private readonly RectInt[] _dynVolRect = new RectInt[576];
-        private readonly int[] _faceHash = new int[576];
+        private readonly int[] _pickupInvalidFaces = new int[MaxSlots];
+        private readonly int[] _faceSlot = new int[MaxSlots * 6];
+        private readonly List<int>[] _groupsBySlot = new List<int>[MaxSlots];
+        private readonly int[] _faceLp = new int[MaxSlots * 6];
+        private readonly int[] _faceStable = new int[MaxSlots * 6];
+        private readonly RectInt[] _dynVolRect = new RectInt[MaxSlots * 6];
+        private readonly int[] _faceHash = new int[MaxSlots * 6];
         private readonly Plane[] _lPlanes = new Plane[6];
-        private readonly Vector4[] _lightNow = new Vector4[96];
+        private readonly Vector4[] _lightNow = new Vector4[MaxSlots];
         /// <summary>
         /// Counts of lamps left out of the tiled pass, by reason, logged in index order by
         /// TiledCheckOnce.
@@ -567,7 +567,7 @@ namespace GaldaTro
         /// Per slot, the tier and cube of its published map, or -1 for none, held as floats for
         /// SetGlobalFloatArray.
         /// </summary>
-        private readonly float[] _mapTier = new float[96], _mapCube = new float[96];
+        private readonly float[] _mapTier = new float[MaxSlots], _mapCube = new float[MaxSlots];
         /// <summary>
         /// Scratch counts per tier for SizePoolsForWaiting, cleared on each call.
         /// </summary>
