@@ -36,9 +36,9 @@ namespace GaldaTro
         {
             // Each buffer holds 256 entries of 16 bytes, one Vector4 per light, matching the
             // _tPos, _tColor and _tRect arrays.
-            _tPosBuf = new ComputeBuffer(256, 16);
-            _tColorBuf = new ComputeBuffer(256, 16);
-            _tRectBuf = new ComputeBuffer(256, 16);
+            _tPosBuf = new ComputeBuffer(MaxTiled, 16);
+            _tColorBuf = new ComputeBuffer(MaxTiled, 16);
+            _tRectBuf = new ComputeBuffer(MaxTiled, 16);
             _tMat = new Material(TiledShader) { hideFlags = HideFlags.HideAndDontSave };
             _tKernel = TiledCompute.FindKernel("Cull");
             _tCb = new CommandBuffer { name = "Wire's Shadows tiled lights" };
@@ -82,7 +82,7 @@ namespace GaldaTro
                     // Each tile's record is read at a stride of 64 uints, with its light count
                     // first. A tile counts as used when that count is above zero, and most keeps
                     // the largest count.
-                    int len = (int)data[t * 64];
+                    int len = (int)data[t * PerTile];
                     if (len > 0) used++;
                     if (len > most) most = len;
                 }
@@ -102,9 +102,9 @@ namespace GaldaTro
             {
                 // Created once, with every entry set to -1 so the readback can tell which entries
                 // the copy has reached.
-                _tCapture = new ComputeBuffer(256, sizeof(float));
-                var none = new float[256];
-                for (int i = 0; i < 256; i++) none[i] = -1f;
+                _tCapture = new ComputeBuffer(LutSize, sizeof(float));
+                var none = new float[LutSize];
+                for (int i = 0; i < LutSize; i++) none[i] = -1f;
                 _tCapture.SetData(none);
                 _tCaptureOn = new CommandBuffer { name = "Wire's Shadows falloff copy" };
                 // Before lighting, the buffer is bound as random-write target 1 and the capture
@@ -135,12 +135,12 @@ namespace GaldaTro
                 if (req.hasError || _tCapture == null) return;
                 var data = req.GetData<float>();
                 // an entry still at -1 hasn't been written by the copy yet
-                for (int i = 0; i < 256; i++) if (data[i] < 0f) return;
+                for (int i = 0; i < LutSize; i++) if (data[i] < 0f) return;
                 // Linear, clamped and bilinear, so the shader can sample between the 256 entries.
                 // Apply with true drops the CPU copy, so the pixels can't be read from script
                 // afterwards.
-                _tLut = new Texture2D(256, 1, TextureFormat.RFloat, false, true) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, hideFlags = HideFlags.HideAndDontSave };
-                for (int i = 0; i < 256; i++) _tLut.SetPixel(i, 0, new Color(data[i], 0, 0, 0));
+                _tLut = new Texture2D(LutSize, 1, TextureFormat.RFloat, false, true) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear, hideFlags = HideFlags.HideAndDontSave };
+                for (int i = 0; i < LutSize; i++) _tLut.SetPixel(i, 0, new Color(data[i], 0, 0, 0));
                 _tLut.Apply(false, true);
                 _tHaveLut = true;
                 // The copy is complete, so the hook buffers and the capture buffer are released
@@ -549,9 +549,9 @@ namespace GaldaTro
         /// <summary>
         /// 256 entries each, the size of the tiled compute buffers.
         /// </summary>
-        private readonly Vector4[] _tPos = new Vector4[256];
-        private readonly Vector4[] _tColor = new Vector4[256];
-        private readonly Vector4[] _tRect = new Vector4[256];
+        private readonly Vector4[] _tPos = new Vector4[MaxTiled];
+        private readonly Vector4[] _tColor = new Vector4[MaxTiled];
+        private readonly Vector4[] _tRect = new Vector4[MaxTiled];
         /// <summary>
         /// Below zero means the one-time check is not yet scheduled.
         /// </summary>
