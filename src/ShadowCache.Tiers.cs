@@ -240,7 +240,7 @@ namespace GaldaTro
         {
             ReleaseTiers();
             _poolBudget = budget;
-            for (int t = 0; t < 4; t++)
+            for (int t = 0; t < TierCount; t++)
             {
                 _poolUsed[t].Clear();
                 // force skips the budget and takes the headroom growth, so each tier starts with
@@ -262,7 +262,7 @@ namespace GaldaTro
             // textures are destroyed.
             ReleaseOnePassFaces();
             DropAllKept();
-            for (int t = 0; t < 4; t++)
+            for (int t = 0; t < TierCount; t++)
             {
                 if (_pool[t] != null) { _pool[t].Release(); Destroy(_pool[t]); _pool[t] = null; }
                 _poolUsed[t].Clear();
@@ -276,7 +276,7 @@ namespace GaldaTro
             long b = 0;
             // Counts every cube a pool holds, free or not, since each _poolUsed list is as long as
             // its pool.
-            for (int t = 0; t < 4; t++) b += _poolUsed[t].Count * CubeBytes(t);
+            for (int t = 0; t < TierCount; t++) b += _poolUsed[t].Count * CubeBytes(t);
             return b;
         }
 
@@ -321,10 +321,10 @@ namespace GaldaTro
         /// <summary>Sizes the pools for the lamps this frame already knows it has to draw, before any of them are asked.</summary>
         private void SizePoolsForWaiting()
         {
-            Array.Clear(_waiting, 0, 4);
+            Array.Clear(_waiting, 0, TierCount);
             foreach (Tracked t in _slots)
                 if (t != null && t.Light != null && t.Dirty && t.RenderCube < 0) _waiting[Mathf.Clamp(t.WantTier, 0, 3)]++;
-            for (int t = 0; t < 4; t++)
+            for (int t = 0; t < TierCount; t++)
             {
                 if (_waiting[t] == 0) continue;
                 int inUse = 0;
@@ -345,7 +345,7 @@ namespace GaldaTro
             // then.
             foreach (Tracked t in _slots) if (t != null && (t.Face >= 0 || t.RenderCube >= 0 || t.Dirty || t.PromotionFrom != null || t.PromotionTo != null)) return;
             bool changed = false;
-            for (int tier = 0; tier < 4; tier++)
+            for (int tier = 0; tier < TierCount; tier++)
             {
                 var used = _poolUsed[tier];
                 int old_count = used.Count, inuse = 0;
@@ -403,7 +403,7 @@ namespace GaldaTro
         private void FreeCube(int tier, int cube)
         {
             // An out-of-range tier or cube is ignored.
-            if (tier < 0 || tier >= 4 || cube < 0 || cube >= _poolUsed[tier].Count) return;
+            if (tier < 0 || tier >= TierCount || cube < 0 || cube >= _poolUsed[tier].Count) return;
             _poolUsed[tier][cube] = false;
         }
 
@@ -429,7 +429,7 @@ namespace GaldaTro
         {
             // Tries the wanted tier first, then each smaller one down to tier 3, so a lamp may be
             // drawn coarser than it wants instead of not at all.
-            for (int tier = Mathf.Clamp(t.WantTier, 0, 3); tier < 4; tier++)
+            for (int tier = Mathf.Clamp(t.WantTier, 0, 3); tier < TierCount; tier++)
             {
                 int cube = AllocCube(tier);
                 if (cube < 0)
@@ -506,7 +506,7 @@ namespace GaldaTro
         /// them, and CompactPools remaps them.
         /// </summary>
         private readonly List<Tracked> _kept = new List<Tracked>();
-        private readonly RenderTexture[] _tierRG = new RenderTexture[4], _tierFlatRG = new RenderTexture[4], _tierRipple = new RenderTexture[4];
+        private readonly RenderTexture[] _tierRG = new RenderTexture[TierCount], _tierFlatRG = new RenderTexture[TierCount], _tierRipple = new RenderTexture[TierCount];
         private readonly double[] _receiverInverseWork = new double[32];
         private readonly float[] _dynActive = new float[MaxSlots];
         private readonly int[] _dynPhysical = new int[MaxSlots];
@@ -557,7 +557,7 @@ namespace GaldaTro
         /// </summary>
         private float _tCheckAt = -1f;
         /// <summary>One pool texture per tier, each a cube array.</summary>
-        private readonly RenderTexture[] _pool = new RenderTexture[4];
+        private readonly RenderTexture[] _pool = new RenderTexture[TierCount];
         /// <summary>
         /// One flag per cube in the matching pool. GrowPool and CompactPools keep each list's
         /// length equal to its pool's cube count.
@@ -571,6 +571,6 @@ namespace GaldaTro
         /// <summary>
         /// Scratch counts per tier for SizePoolsForWaiting, cleared on each call.
         /// </summary>
-        private readonly int[] _waiting = new int[4];
+        private readonly int[] _waiting = new int[TierCount];
     }
 }
