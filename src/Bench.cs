@@ -33,9 +33,9 @@ namespace GaldaTro
         /// <summary>
         /// These arrays are indexed by mode number, so their size must match Modes.
         /// </summary>
-        private readonly double[] _ms = new double[8];
-        private readonly double[] _cpu = new double[8];
-        private readonly int[] _runs = new int[8];
+        private readonly double[] _ms = new double[Modes];
+        private readonly double[] _cpu = new double[Modes];
+        private readonly int[] _runs = new int[Modes];
         private const int Modes = 8;
         private bool _quick;
         private float _start;
