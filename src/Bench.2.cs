@@ -8,7 +8,7 @@ namespace GaldaTro
     {
         private const float Window = 3.9f; // seconds to average over in each phase
         private const float Settle = 2.5f; // after a change of setup
-        private const float Quick = 0.5f;  // between modes that share the same setup
+        private const float ShortSettle = 0.5f;  // between modes that share the same setup
         private const int Modes = 5;
         private const int Rounds = 2;      // ABAB, so drift in the scene shows as a difference instead of a mode standing out
 
@@ -63,7 +63,7 @@ namespace GaldaTro
             // Mode 4 turns off both the shader and the cached shadows.
             Plugin.UseShader.Value = mode != 4;
             Plugin.CachedShadows = mode != 4;
-            _settle = OnlyMoving(prev, mode) ? Quick : Settle;
+            _settle = OnlyMoving(prev, mode) ? ShortSettle : Settle;
             _start = Time.realtimeSinceStartup;
             _sum = 0;
             _frames = 0;

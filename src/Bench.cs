@@ -17,7 +17,7 @@ namespace GaldaTro
     /// </summary>
     internal sealed class Bench : MonoBehaviour
     {
-        private const float Quick = 0.5f;
+        private const float ShortSettle = 0.5f;
         private float _drawingAt;
         private const float MaxWait = 30f;
         private float Window = 3.2f;
@@ -130,7 +130,7 @@ namespace GaldaTro
             // follows mode 0. In the full run, phase 2 (mode 2 after mode 0) and phase 3 (mode 2
             // after mode 2) get 0.5 s, and phase 4 (mode 0 after mode 2) waits the full 2 s.
             bool reuse = mode == prev || mode == 2 && prev == 0;
-            _settle = reuse ? Quick : Settle;
+            _settle = reuse ? ShortSettle : Settle;
             _start = Time.realtimeSinceStartup;
             _frameMs.Clear();
         }
