@@ -149,13 +149,13 @@ internal static class ContactShadows
         Vector3 ld = -sun.transform.forward;
         Vector4 lp = GL.GetGPUProjectionMatrix(cam.projectionMatrix, true) * cam.worldToCameraMatrix * new Vector4(ld.x, ld.y, ld.z, 0.0f);
         bool rev = SystemInfo.usesReversedZBuffer;
-        float tan = Mathf.Max(ld.y, 0.01f);
+        float sin = Mathf.Max(ld.y, 0.01f);
         // ld.y is the sine of the sun's elevation, so len is Reach[0] times the cotangent of the
         // elevation, clamped to 60..188. At 45 degrees len is 60, which picks CSMain. At 30
         // degrees it is about 104, which picks CSMid. At 10 degrees it is about 340 and clamps to
         // 188, which picks CSLong. Below the horizon ld.y is floored at 0.01, so len also clamps
         // to 188.
-        float len = Mathf.Clamp(Reach[0] * Mathf.Sqrt(Mathf.Max(0.0f, 1.0f - tan * tan)) / tan, Reach[0], Reach[Reach.Length - 1]);
+        float len = Mathf.Clamp(Reach[0] * Mathf.Sqrt(Mathf.Max(0.0f, 1.0f - sin * sin)) / sin, Reach[0], Reach[Reach.Length - 1]);
         // The clamp makes the loop stop at the last entry at the latest.
         int variant = 0;
         for (; Reach[variant] < len; variant++)
