@@ -343,8 +343,7 @@ internal static class Occlusion
         s_kTest = Compute.FindKernel("Test");
         s_kClear = Compute.FindKernel("Clear");
         s_gpuReset = true;
-        var m = new Material(MaskShader) { hideFlags = HideFlags.HideAndDontSave };
-        s_mask = m;
+        s_mask = new Material(MaskShader) { hideFlags = HideFlags.HideAndDontSave };
         // These values depend on whether the platform's depth buffer runs in reverse, and are set
         // once when enabling.
         s_mask.SetFloat("_WireFar", SystemInfo.usesReversedZBuffer ? 0 : 1);
