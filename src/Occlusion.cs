@@ -186,14 +186,14 @@ internal static class Occlusion
         {
             var w = s_answer[2 + i];
             // The low 31 bits are the slot index, and the top bit means hidden.
-            var piece = (int)(w & 0x7FFFFFFF);
-            if (piece >= s_count) continue;
-            var slot = s_slots[piece];
+            var index = (int)(w & 0x7FFFFFFF);
+            if (index >= s_count) continue;
+            var slot = s_slots[index];
             // Skips slots freed since the test, and slots registered after it, whose index may now
             // belong to another piece.
             if (slot == null || slot.Since > frame) continue;
-            if ((w & 0x80000000u) != 0) { if (!slot.Hidden) Hide(piece); }
-            else if (slot.Hidden) Show(piece);
+            if ((w & 0x80000000u) != 0) { if (!slot.Hidden) Hide(index); }
+            else if (slot.Hidden) Show(index);
         }
     }
 
