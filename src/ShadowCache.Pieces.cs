@@ -79,7 +79,7 @@ namespace GaldaTro
         }
 
         private static Material SheetMaterial(Material orig)
-        {  // an alpha-tested renderer's castor-shader copy, memoised by original
+        {  // an alpha-tested renderer's caster-shader copy, memoised by original
             if (DistanceShader == null) return null;
             bool cut = orig.HasProperty("_Cutoff");
             if (!cut && orig.GetTag("RenderType", false, "") != "Opaque") return null;
