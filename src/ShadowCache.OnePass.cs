@@ -67,6 +67,21 @@ namespace GaldaTro
         }
 
         /// <summary>
+        /// Destroys the mesh copies a cache made and empties it.
+        /// </summary>
+        private static void DestroyMeshCopies(Dictionary<Mesh, Mesh> copies)
+        {
+            foreach (Mesh copy in copies.Values)
+            {
+                if (copy != null)
+                {
+                    Destroy(copy);
+                }
+            }
+            copies.Clear();
+        }
+
+        /// <summary>
         /// Destroys every material and mesh these caches instantiated and empties the caches, so
         /// the next lookup builds fresh copies.
         /// </summary>
@@ -83,22 +98,8 @@ namespace GaldaTro
                 }
             }
             RippleCache.Clear();
-            foreach (KeyValuePair<Mesh, Mesh> kvp in FlatMeshes)
-            {
-                if (kvp.Value != null)
-                {
-                    Destroy(kvp.Value);
-                }
-            }
-            FlatMeshes.Clear();
-            foreach (KeyValuePair<Mesh, Mesh> kvp in LoweredMeshes)
-            {
-                if (kvp.Value != null)
-                {
-                    Destroy(kvp.Value);
-                }
-            }
-            LoweredMeshes.Clear();
+            DestroyMeshCopies(FlatMeshes);
+            DestroyMeshCopies(LoweredMeshes);
             // These two maps own nothing: wall meshes are the FlatMeshes values destroyed above,
             // and masks are plain ints.
             WallOfRenderer.Clear();
